@@ -1,0 +1,15 @@
+using System;
+
+namespace LapTiming;
+
+// A roster class's summary.
+internal sealed class ClassInfo {
+  public int FastestLapMs = 0xFFFFFF;
+  public int FastestSectorMs = 0xFFFFFF;
+  public string ClassName = Localization.Labels.c();
+  public int Id;
+  public int CarCount;
+  // The class's estimated lap time, or -1 when unknown.
+  public double EstimatedLapTime = -1.0;
+  public int[] CarIndices = Array.Empty<int>();
+}
