@@ -64,7 +64,7 @@ public sealed class SessionInfo
         DriverCarIdx = driver?.Int("DriverCarIdx") ?? -1;
         PaceCarIdx = driver?.Int("PaceCarIdx") ?? -1;
         Drivers = ReadList(driver?["Drivers"], ToDriver);
-        Tires = ReadList(driver?["Tires"], ToTire);
+        Tires = ReadList(driver?["DriverTires"], ToTire);
 
         YamlNode? rules = weekend?["WeekendOptions"];
         IncidentLimit = rules?.Int("IncidentLimit") ?? -1;

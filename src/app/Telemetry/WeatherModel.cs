@@ -32,7 +32,7 @@ public sealed record WeatherModel(string? Sky, double? RainPct, double? AirC, do
     {
         int? sessionNum = Int(frame, "SessionNum");
         string usage = sessionNum is { } n ? Usage(session, n) : "";
-        VarInfo rg = frame.Vars.Find("SessionTrackRubberState");
+        VarInfo rg = frame.Vars.Find("WeatherDeclaredWet");
         bool? declaredWet = rg is not null ? frame.GetBool(rg) : null;
         return new WeatherModel(
             SkyName(Int(frame, "Skies")), Pct(Dbl(frame, "Precipitation")),
