@@ -24,8 +24,8 @@ public sealed record Look
     /// <summary>0–16 — how far the cast is offset, device pixels at the laid-out scale. <see cref="Normalized"/> clamps to these.</summary>
     public const int MaxDistance = 16;
 
-    /// <summary>A widget kind's own corner radius: flush (0) for Standings and the two kinds that follow ThrottleFlag, 4 otherwise.</summary>
-    public static int OwnCorners(WidgetKind kind) => kind is WidgetKind.Standings or WidgetKind.ThrottleFlag or WidgetKind.FrictionArc ? 0 : 4;
+    /// <summary>A widget kind's own corner radius: flush (0) for the three tables, Standings, SpectatorStandings and Stints, 4 otherwise.</summary>
+    public static int OwnCorners(WidgetKind kind) => kind is WidgetKind.Standings or WidgetKind.SpectatorStandings or WidgetKind.Stints ? 0 : 4;
 
     /// <summary>Glass or Dark; the backing's style.</summary>
     public string Style { get; init; } = "Glass";

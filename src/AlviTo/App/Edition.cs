@@ -11,7 +11,7 @@ internal static class Edition
     public static readonly bool Free = typeof(Edition).Assembly
         .GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == "Edition")?.Value == "free";
 
-    public static bool IsPro(WidgetKind kind) => kind is WidgetKind.Wind or >= WidgetKind.Atom and <= WidgetKind.Register;
+    public static bool IsPro(WidgetKind kind) => kind is WidgetKind.Wind or >= WidgetKind.ReferenceGraph and <= WidgetKind.PitExit;
 
     // the settings as this edition applies them
     public static Settings Effective(Settings s) => Free ? Limit(s) : s;

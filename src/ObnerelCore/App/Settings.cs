@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using RaceOverlay.Rendering;
-using RaceOverlay.Sim;
 
 namespace RaceOverlay.App;
 
@@ -493,7 +492,7 @@ public sealed record Settings
         OldStyle = null, OldBackground = null, OldBadges = null, OldTextShadow = null, OldShadowColor = null, OldShadowStrength = null,
     };
 
-    private static Look Legacy(WidgetSettings w, string old) => new()
+    private static Look Legacy(WidgetSettings w, string old) => new Look
     {
         Style = Pick(w.OldStyle, old, "Glass", "Dark"),
         Background = Clamp(w.OldBackground ?? 1, 0, 1),

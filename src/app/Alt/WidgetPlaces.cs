@@ -18,3 +18,10 @@ public sealed record WidgetPlace
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public int? H { get; init; }
 }
+
+/// <summary>The corners the un-pinned widgets of a display can hang from.</summary>
+internal static class WidgetPlaces
+{
+    /// <summary>Bottom left; DisplayLayout.Where starts from it.</summary>
+    public const string Default = "BL";
+}

@@ -1,9 +1,3 @@
-using RaceOverlay.Core.Data;
-using RaceOverlay.Core.Engine;
-using RaceOverlay.Core.Overlays;
-using RaceOverlay.Core.Rendering;
-using RaceOverlays.Shared;
-using RaceOverlays.Shared.Overlays;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

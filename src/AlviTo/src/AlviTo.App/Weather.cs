@@ -1,7 +1,3 @@
-using RaceOverlay.Core.Data;
-using RaceOverlay.Core.Engine;
-using RaceOverlay.Core.Overlays;
-using RaceOverlay.Core.Rendering;
 using System.Text.Json;
 
 namespace RaceOverlay.App;

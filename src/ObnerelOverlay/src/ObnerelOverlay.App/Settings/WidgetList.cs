@@ -1,5 +1,4 @@
 using System;
-using RaceOverlay.App.Widgets;
 
 namespace RaceOverlay.App;
 
