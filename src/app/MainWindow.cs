@@ -302,7 +302,7 @@ public partial class MainWindow : Window
         later.Click += (_, _) => Dismiss();
         never.Click += (_, _) =>
         {
-            store.Update(s => s with { Support = s.Support with { Opens = SupportAsk.Off } });
+            store.Update(s => s with { Support = s.Support with { Never = true } });
             Dismiss();
         };
 
