@@ -59,7 +59,7 @@ internal sealed class YouTubeClient : IDisposable
     try
     {
       using HttpResponseMessage response = await this._http.GetAsync(
-          Labels.ApiBaseUrl() + endpoint + Labels.QueryStart() + query + Labels.KeyParameter() + Uri.EscapeDataString(this._key),
+          ServiceAddress.Of("RACEOVERLAY_YOUTUBE_API", Labels.ApiBaseUrl()) + endpoint + Labels.QueryStart() + query + Labels.KeyParameter() + Uri.EscapeDataString(this._key),
           ct
         )
         .ConfigureAwait(false);

@@ -164,7 +164,7 @@ internal sealed class TwitchAuthClient(HttpClient http, SecretStore store, strin
 	}
 
 	private Task<HttpResponseMessage> PostFormAsync(string url, System.ValueTuple<string, string>[] form, CancellationToken cancellationToken) {
-		return http.PostAsync(url, new FormUrlEncodedContent(form.Select((System.ValueTuple<string, string> f) => new KeyValuePair<string, string>(f.Item1, f.Item2))), cancellationToken);
+		return http.PostAsync(ServiceAddress.Of("RACEOVERLAY_TWITCH_ID", url), new FormUrlEncodedContent(form.Select((System.ValueTuple<string, string> f) => new KeyValuePair<string, string>(f.Item1, f.Item2))), cancellationToken);
 	}
 
 	private static System.ValueTuple<string, string> ParseTokens(string json) {

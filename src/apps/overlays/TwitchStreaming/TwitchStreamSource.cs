@@ -330,11 +330,11 @@ internal sealed partial class TwitchStreamSource : IStreamSource
         while (true)
         {
             var bearer = services.Auth.Secrets.Current.TwitchAccess ?? throw new AuthenticationRequiredException();
-            using var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, Localization.Labels.aAF() + path);
+            using var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, ServiceAddress.Of("RACEOVERLAY_TWITCH_API", Localization.Labels.aAF()) + path);
             httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue(Localization.Labels.aAf(), bearer);
             httpRequestMessage.Headers.Add(Localization.Labels.aAG(), services.Auth.ClientId);
             using var httpResponseMessage = await services.Http.SendAsync(httpRequestMessage, ct).ConfigureAwait(continueOnCapturedContext: false);
-            if (httpResponseMessage.StatusCode == HttpStatusCode.Unauthorized && num == 0 && await services.Auth.a(ct).ConfigureAwait(continueOnCapturedContext: false) != null)
+            if (httpResponseMessage.StatusCode == HttpStatusCode.Unauthorized && num == 0 && await services.Auth.RefreshTokenAsync(ct).ConfigureAwait(continueOnCapturedContext: false) != null)
             {
                 num++;
                 continue;
