@@ -114,7 +114,7 @@ internal static class Labels
     public static string Zy() => "Enter a key first.";
     public static string ZZ() => "check of the entered key";
     public static string Zz() => "licence activation of ";
-    public static string zA() => "This key is already active on as many PCs as it allows. Remove it from one of them first.";
+    public static string zA() => "The licence server refused this key: it may be active on too many PCs. Free one under My account.";
     public static string za() => "That key was not found. Check it and try again.";
     public static string zB() => "That key is not valid.";
     public static string zC() => "activation";

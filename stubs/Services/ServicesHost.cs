@@ -1,6 +1,7 @@
 // Stand-in for the outside servers: the router. One web app on 127.0.0.1 carries every HTTP service under its
-// real path (Twitch's /helix/ and /oauth2/, YouTube's /youtube/v3/), with /stub/ for what only the real
-// world does (a channel that goes live, a YouTube chat message); the Twitch chat relay has a port of its own.
+// real path (Twitch's /helix/ and /oauth2/, YouTube's /youtube/v3/, the paint server's /fetch.php, Polar's /v1/),
+// with /stub/ for what only the real world does (a channel that goes live, a YouTube chat message, a paint
+// uploaded); the Twitch chat relay has a port of its own.
 // A further service is one more file with a Map method, and one line below.
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Logging;
@@ -32,6 +33,8 @@ public sealed class ServicesHost : IAsyncDisposable
         ("RACEOVERLAY_TWITCH_API", Http),
         ("RACEOVERLAY_TWITCH_ID", Http),
         ("RACEOVERLAY_YOUTUBE_API", Http),
+        ("RACEOVERLAY_PAINT_SERVER", Http),
+        ("RACEOVERLAY_LICENCE_SERVER", Http),
     ];
 
     /// <summary>Starts every service; port 0 takes a free one.</summary>
@@ -47,6 +50,8 @@ public sealed class ServicesHost : IAsyncDisposable
         TwitchApi.Map(app, twitch, chat);
         TwitchSignIn.Map(app, twitch);
         YouTubeApi.Map(app, new YouTubeWorld());
+        PaintServer.Map(app);
+        LicenceServer.Map(app);
 
         await app.StartAsync();
         return new ServicesHost(app, chat);

@@ -1,9 +1,11 @@
 using RaceOverlay.App;
 using RaceOverlay.Licensing;
+using RaceOverlay.Rendering;
 
 namespace RaceOverlay.Tests;
 
 // The checks that decide whether the program runs (licence, tester expiry) and the support prompt's timing.
+[Collection(StubServicesCollection.Name)]
 public sealed class LicenceTests
 {
     private static readonly DateTime Now = new(2026, 6, 10, 12, 0, 0, DateTimeKind.Utc);
@@ -27,6 +29,17 @@ public sealed class LicenceTests
         // A clock set back past the end of the subscription does not bring it back.
         Assert.Equal((true, "No valid licence on this PC: Your subscription has ended."),
             Blocked(true, checkedYesterday with { ExpiresAtUtc = Now.AddDays(1), MaxSeenUtc = Now.AddDays(2) }));
+    }
+
+    [Fact]
+    public async Task TheLicenceServerStandInRefusesAnActivationAndNothingUnlocks()
+    {
+        using var dir = new TempDir();
+        var licence = new LicenceManager(dir.Path, PolarApiClient.CreateDefault(), new Log(dir.Path));
+
+        Assert.False(licence.WaitForCheck(TimeSpan.FromSeconds(2)));
+        Assert.Equal(Localization.Labels.zA(), await licence.ActivateAsync("ABCD-1234-EFGH-5678"));
+        Assert.Equal((LicenceKind.NeedsKey, false, false), (licence.State.Kind, licence.HasRecord, licence.Unlocked));
     }
 
     [Fact]

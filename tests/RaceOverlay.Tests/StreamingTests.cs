@@ -27,7 +27,15 @@ public sealed class StubServicesFixture : IAsyncLifetime
     public async Task DisposeAsync() => await Host.DisposeAsync();
 }
 
-public sealed class StreamingTests(StubServicesFixture stub) : IClassFixture<StubServicesFixture>, IDisposable
+// Every class that talks to stubs/Services shares one: they set the same process-wide variables, so they run in turn.
+[CollectionDefinition(Name)]
+public sealed class StubServicesCollection : ICollectionFixture<StubServicesFixture>
+{
+    public const string Name = "stubs/Services";
+}
+
+[Collection(StubServicesCollection.Name)]
+public sealed class StreamingTests(StubServicesFixture stub) : IDisposable
 {
     private readonly TempDir dir = new();
     private readonly CancellationTokenSource end = new();
