@@ -235,7 +235,7 @@ namespace PedalOverlay
                 lapTime = 100d;
             }
 
-            double classLap = roster.Classes[self.ClassIndex].dgj;
+            double classLap = roster.Classes[self.ClassIndex].EstimatedLapTime;
             bool racing = roster.Kind == SessionKind.Race && input.lapPos[player] >= 1d;
             int count = 0;
             for (int car = 0; car < input.Cars && count < this.candidates.Length; car++)
@@ -267,7 +267,7 @@ namespace PedalOverlay
                 double fraction = lapDelta - Math.Round(lapDelta);
                 bool mismatch = fraction < 0d != gap < 0d && Math.Abs(gap - (fraction * lapTime)) > 1d;
                 int laps = !racing | mismatch ? 0 : lapDelta >= 0.5 ? 1 : lapDelta <= -0.5 ? -1 : 0;
-                double otherClassLap = roster.Classes[other.ClassIndex].dgj;
+                double otherClassLap = roster.Classes[other.ClassIndex].EstimatedLapTime;
                 int cls = other.ClassIndex == self.ClassIndex || !(otherClassLap > 0d) || !(classLap > 0d)
                     ? 0
                     : otherClassLap < classLap ? -1 : otherClassLap > classLap ? 1 : 0;
@@ -284,7 +284,7 @@ namespace PedalOverlay
                 return entry.LastLapTime;
             }
 
-            double classLap = roster.Classes[entry.ClassIndex].dgj;
+            double classLap = roster.Classes[entry.ClassIndex].EstimatedLapTime;
             return classLap > 0d ? classLap : roster.PlayerEstLap;
         }
     }

@@ -70,9 +70,9 @@ internal sealed class WindTelemetryReader
         if (source.LayoutVersion != layoutVersion)
         {
             layoutVersion = source.LayoutVersion;
-            directionVar = frame.Vars.Find("CarYaw");
-            speedVar = frame.Vars.Find("WindDirection");
-            yawVar = frame.Vars.Find("WindSpeed");
+            directionVar = frame.Vars.Find("WindDir");
+            speedVar = frame.Vars.Find("WindVel");
+            yawVar = frame.Vars.Find("YawNorth");
         }
         var rawNorth = directionVar == null ? double.NaN : frame.GetDouble(directionVar, 0);
         var rawCar = yawVar == null ? double.NaN : frame.GetDouble(yawVar, 0);

@@ -882,7 +882,7 @@ internal sealed class RaceTracker
         return centiMarks[slot] == centi && lastCenti[car] >= centi;
     }
 
-    public A GetGap(int leader, int follower, double lapTime, int decimals = 1)
+    public Gap GetGap(int leader, int follower, double lapTime, int decimals = 1)
     {
         if ((uint)leader >= (uint)Cars || (uint)follower >= (uint)Cars || !seen[leader] || !carValid[follower])
         {
@@ -893,7 +893,7 @@ internal sealed class RaceTracker
 
         if (laps >= 1)
         {
-            return new A(RaceOverlay.Race.GapKind.Laps, (int)laps);
+            return new Gap(RaceOverlay.Race.GapKind.Laps, (int)laps);
         }
 
         double seconds;
@@ -916,7 +916,7 @@ internal sealed class RaceTracker
             return default;
         }
 
-        return new A(RaceOverlay.Race.GapKind.Time, Math.Max(0, FuelMath.A(seconds, decimals)));
+        return new Gap(RaceOverlay.Race.GapKind.Time, Math.Max(0, FuelMath.A(seconds, decimals)));
     }
 
     /// <summary>

@@ -204,7 +204,7 @@ internal static class LeaderboardRenderer
 		}
 		string gap = RaceTextFormatter.FormatGap(row.Delta100, options.Formats);
 		OverlayPainter.DrawLabel(context, brush, gap, columns.DeltaRight, top, FontWeight.SemiBold, text, style, true);
-		if (row.Trend == RaceOverlay.Race.Trend.Squared || !options.Trend)
+		if (row.Trend == RaceOverlay.Race.Trend.None || !options.Trend)
 		{
 			return;
 		}

@@ -10,21 +10,21 @@ namespace LapTiming;
 /// </summary>
 internal readonly partial record struct TimingBoard(int TrackTemp10, int Sof, int IncMine, int IncPenalty,
     int IncLimit, FuelQuantity Remaining, int Lap, int TotalLaps, bool LapsEstimated, SessionKind Session,
-    FuelQuantity Length, TimingBoard.TimingRow[] Rows, int Ahead = 3, int Behind = 3, bool HasTyres = false,
+    FuelQuantity Length, G[] Rows, int Ahead = 3, int Behind = 3, bool HasTyres = false,
     bool TeamRacing = false)
 {
     private const int GoldClassColor = 0xFFD23F;
     private const int BlueClassColor = 0x33C3FF;
     private const int FocusIndex = 5;
 
-    private static readonly TimingRow[] SampleRows =
+    private static readonly G[] SampleRows =
     {
-        CreateRow(1, Labels.MP(), Labels.PC(), 'A', 463, 87003, 4100, GoldClassColor, -96, LapRelation.LapAhead,
+        CreateRow(1, Labels.MP(), Labels.PC(), 'A', 463, 87003, 4100, GoldClassColor, -96, LapRelation.Ahead,
             false, default, Trend.None, Labels.Pc(), Labels.Om()),
         CreateRow(9, Labels.PD(), Labels.Pd(), 'C', 386, 16706564, 1900, BlueClassColor, -71, LapRelation.Same,
             false, default, Trend.Losing, Labels.PE(), Labels.Os()),
         CreateRow(14, Labels.Pe(), Labels.PF(), 'C', 214, 16550439, 1600, BlueClassColor, -43,
-            LapRelation.LapBehind, false, default, Trend.Gaining, Labels.Pf(), Labels.Oj()),
+            LapRelation.Behind, false, default, Trend.Gaining, Labels.Pf(), Labels.Oj()),
         CreateRow(2, Labels.MM(), Labels.PG(), 'A', 273, 87003, 2800, BlueClassColor, -21, LapRelation.Same,
             false, default, Trend.Gaining, Labels.Pf(), Labels.OR(), new PitStatus(PitKind.Stop, 0, 82)),
         CreateRow(6, Labels.MR(), Labels.Pg(), 'B', 305, 50946, 2000, BlueClassColor, -9, LapRelation.Same,
@@ -33,13 +33,13 @@ internal readonly partial record struct TimingBoard(int TrackTemp10, int Sof, in
             true, default, Trend.None, Labels.Pf(), Labels.OL()),
         CreateRow(4, Labels.Pi(), Labels.PJ(), 'B', 291, 50946, 2200, BlueClassColor, 8, LapRelation.Same,
             false, new PitStatus(PitKind.Out, 0, int.MinValue), Trend.Gaining, Labels.Pj(), Labels.Oq()),
-        CreateRow(2, Labels.PK(), Labels.Pk(), 'A', 392, 87003, 3600, GoldClassColor, 19, LapRelation.LapAhead,
+        CreateRow(2, Labels.PK(), Labels.Pk(), 'A', 392, 87003, 3600, GoldClassColor, 19, LapRelation.Ahead,
             false, default, Trend.Losing, Labels.PL(), Labels.Ol()),
         CreateRow(7, Labels.Pl(), Labels.PM(), 'D', 126, 16550439, 1400, BlueClassColor, 44, LapRelation.Same,
             false, new PitStatus(PitKind.Live, 19, 121), Trend.Gaining, Labels.PL(), Labels.Os()),
         CreateRow(5, Labels.cd(), Labels.cb(), 'A', 326, 87003, 3400, BlueClassColor, 61, LapRelation.Same,
             false, default, Trend.Losing, Labels.Pm(), Labels.OR()),
-        CreateRow(10, Labels.PN(), Labels.Pn(), 'B', 227, 50946, 1700, BlueClassColor, 83, LapRelation.LapBehind,
+        CreateRow(10, Labels.PN(), Labels.Pn(), 'B', 227, 50946, 1700, BlueClassColor, 83, LapRelation.Behind,
             false, default, Trend.Gaining, Labels.PO(), Labels.OL()),
     };
 
@@ -70,7 +70,7 @@ internal readonly partial record struct TimingBoard(int TrackTemp10, int Sof, in
     public static TimingBoard BuildBoard(BoardOptions options,
         UnitSystem units = UnitSystem.Metric)
     {
-        var ordered = new List<TimingRow>(SampleRows.Length);
+        var ordered = new List<G>(SampleRows.Length);
         int taken = 0;
         for (int i = FocusIndex - 1; i >= 0 && taken < options.AheadCount; i--)
         {
@@ -98,21 +98,21 @@ internal readonly partial record struct TimingBoard(int TrackTemp10, int Sof, in
         };
     }
 
-    private static TimingRow CreateRow(int number, string name, string car, char licenseLetter, int safetyRating,
+    private static G CreateRow(int number, string name, string car, char licenseLetter, int safetyRating,
         int licenseColor, int iRating, int classColor, int gapTenths, LapRelation relation, bool isMe = false,
         PitStatus pit = default, Trend trend = Trend.None, string? flag = null, string? brand = null,
         PitStatus? pitDisplay = null)
     {
         bool inPit = pit.Kind == PitKind.Live;
         char tire = Labels.ov()[number % 3];
-        return new TimingRow(number, name, car, licenseLetter, safetyRating, licenseColor, iRating, classColor,
+        return new G(number, name, car, licenseLetter, safetyRating, licenseColor, iRating, classColor,
             gapTenths * 10, relation, inPit, pit, isMe, trend, flag, tire, null, brand,
             pitDisplay ?? ScalePitStatus(pit));
     }
 
     internal static PitStatus ScalePitStatus(PitStatus status)
     {
-        if (status.Kind is PitKind.None or PitKind.Slow or PitKind.Towing)
+        if (status.Kind is PitKind.None or PitKind.Slow or PitKind.Tow)
         {
             return default;
         }

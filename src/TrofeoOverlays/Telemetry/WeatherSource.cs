@@ -36,7 +36,7 @@ internal sealed class WeatherReader {
         if (source.SessionVersion != sessionVersion || session != sessionNum) {
             sessionVersion = source.SessionVersion;
             sessionNum = session;
-            usage = WeatherText.NormalizeLabel(WeatherModel.A(source.Session, session));
+            usage = WeatherText.NormalizeLabel(WeatherModel.Usage(source.Session, session));
         }
         return new WeatherSnapshot(Capped(frame, skyVar, WeatherText.SkyCount),
             Percent(frame, rainVar), Temperature(airTempVar), Temperature(trackTempVar),

@@ -116,14 +116,14 @@ namespace App.Fuel.Projection
                          && tracker.pitStart[i] == _entryTime[i] && double.IsFinite(tracker.pitStop[i])
                          && Math.Abs(tracker.Time - _entryTime[i] - tracker.pitStop[i]) < 1e-6)
                 {
-                    CarEntry car = tracker.Roster.a(i);
+                    CarEntry car = tracker.Roster.CarAt(i);
                     if (car != null)
                     {
                         PitStatus pit = tracker.GetPitSignal(i);
                         double stationary = pit.Kind == PitKind.Stop && pit.Tenths > 0 ? pit.Tenths / 10.0 : double.NaN;
                         AddSample(
                             car.ClassIndex,
-                            tracker.Roster.Classes[car.ClassIndex].dgi,
+                            tracker.Roster.Classes[car.ClassIndex].ClassName,
                             EstimateGap(tracker.pitStop[i], stationary, tracker.lapPos[i] - _entryLapPos[i], tracker.GetEstLapTime(i)),
                             stationary);
                     }

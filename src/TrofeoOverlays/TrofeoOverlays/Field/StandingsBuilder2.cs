@@ -118,7 +118,7 @@ internal sealed class StandingsBuilder2 {
     LapRelation ra = LapRelation.Same;
     if (state.Roster.Kind == SessionKind.Race) {
       double laps = state.lapPos[i] - state.lapPos[me];
-      ra = laps >= 0.5 ? LapRelation.LapsAhead : laps <= -0.5 ? LapRelation.LapsBehind : LapRelation.Same;
+      ra = laps >= 0.5 ? LapRelation.Ahead : laps <= -0.5 ? LapRelation.Behind : LapRelation.Same;
     }
     var (car, pilot) = state.Roster.CarLabel(cfg, fullNames);
     int pc = state.GetRankEstimate(i);

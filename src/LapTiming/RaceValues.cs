@@ -1,0 +1,173 @@
+using System.Globalization;
+using RaceOverlay.Race;
+
+namespace LapTiming;
+
+/// <summary>A gap: hundredths of a second for a time gap, whole laps for a lapped car.</summary>
+internal readonly record struct Gap(GapKind Kind, int Value);
+
+/// <summary>A length or an amount left: seconds of a timed session, or laps.</summary>
+internal readonly record struct FuelQuantity(QuantityKind Kind, int Value);
+
+/// <summary>Rounding of times and amounts to the hundredths the overlays show.</summary>
+internal static class FuelMath
+{
+    /// <summary><paramref name="value"/> in hundredths, rounded to one decimal when <paramref name="digits"/> is below two.</summary>
+    public static int A(double value, int digits) =>
+        digits < 2 ? (int)Math.Round(value * 10, MidpointRounding.AwayFromZero) * 10 : (int)Math.Round(value * 100, MidpointRounding.AwayFromZero);
+
+    /// <summary>Hundredths rounded to the shown precision: tenths when <paramref name="digits"/> is below two.</summary>
+    public static int cuv(int hundredths, int digits) =>
+        digits < 2 ? (int)Math.Round(hundredths / 10d, MidpointRounding.AwayFromZero) * 10 : hundredths;
+
+    /// <summary>Whether two row arrays hold the same rows.</summary>
+    public static bool A(G[]? a, G[]? b) => ReferenceEquals(a, b) || (a != null && b != null && a.AsSpan().SequenceEqual(b));
+}
+
+/// <summary>The laps-left arithmetic of timed sessions, shared by the race tracker and the fuel calculator.</summary>
+internal static class PaceMath
+{
+    private const int RacingState = 4;
+    private const int LapSentinel = 32_000;
+
+    /// <summary>Seconds left in the session: its whole length before the green, then the time the sim reports; NaN when unknown.</summary>
+    public static double ResolveValue(int state, double sessionLength, double timeRemain) =>
+        state < RacingState ? (sessionLength > 0 ? sessionLength : double.NaN) : timeRemain >= 0 ? timeRemain : double.NaN;
+
+    /// <summary>The laps still started after the current one: the flag falls on the first line crossing after the clock runs out.</summary>
+    public static double EstimateLapsLeft(double fraction, double secondsLeft, double lapTime)
+    {
+        if (!double.IsFinite(secondsLeft) || !double.IsFinite(fraction) || !(lapTime > 0))
+            return double.NaN;
+        return Math.Max(0, Math.Ceiling((secondsLeft - (1 - fraction) * lapTime) / lapTime));
+    }
+
+    /// <summary>The laps left after <paramref name="currentLap"/>, no more than a lap cap or a lap total allows.</summary>
+    public static double CapByLaps(double lapsLeft, int lapCap, int lapsTotal, int currentLap)
+    {
+        if (lapCap is > 0 and < LapSentinel)
+            lapsLeft = Math.Min(lapsLeft, Math.Max(0, lapCap - currentLap));
+        if (lapsTotal is > 0 and < LapSentinel)
+            lapsLeft = Math.Min(lapsLeft, Math.Max(0, lapsTotal - currentLap));
+        return lapsLeft;
+    }
+
+    /// <summary>Once the leader's flag is known the others race until it falls: the time until then, else the session's.</summary>
+    public static double ClampNonNegative(double remaining, double untilFlag) =>
+        double.IsNaN(untilFlag) ? remaining : Math.Max(0, untilFlag);
+
+    /// <summary>A car's lap time to estimate with: its last lap when that was a clean racing lap, else the one before, its best, or the fallback.</summary>
+    public static double ChooseValue(double last, double prev, double best, int lapCount, bool settling, bool caution, double fallback)
+    {
+        if (last > 0 && lapCount > 2 && !settling && !caution)
+            return last;
+        if (prev > 0)
+            return prev;
+        return best > 0 ? best : fallback;
+    }
+}
+
+/// <summary>
+/// Laps left after the current one, per car, held through a lap so that a lap time that wobbles does
+/// not make the figure flicker: it is worked out again on each new lap and while not racing.
+/// </summary>
+internal sealed class Smoother
+{
+    private double[] held = [];
+    private int[] heldLap = [];
+
+    public double Update(int car, int lap, double fraction, double secondsLeft, double lapTime, bool notRacing)
+    {
+        if (car < 0)
+            return double.NaN;
+        if (car >= held.Length)
+        {
+            int old = held.Length;
+            Array.Resize(ref held, car + 1);
+            Array.Resize(ref heldLap, car + 1);
+            Array.Fill(held, double.NaN, old, held.Length - old);
+        }
+        if (double.IsNaN(secondsLeft))
+            return held[car];
+        if (notRacing || lap != heldLap[car] || double.IsNaN(held[car]))
+        {
+            double estimate = PaceMath.EstimateLapsLeft(fraction, secondsLeft, lapTime);
+            if (double.IsFinite(estimate) || notRacing)
+            {
+                held[car] = estimate;
+                heldLap[car] = lap;
+            }
+        }
+        return held[car];
+    }
+}
+
+/// <summary>Track facts read from the session info.</summary>
+internal static class TrackInfo
+{
+    /// <summary>Metres from a track length such as "5.51 km" or "3.42 mi"; -1 when unknown.</summary>
+    public static double ParseLength(string text)
+    {
+        string[] parts = text.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length == 0 || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double value) || !(value > 0))
+            return -1;
+        string unit = parts.Length > 1 ? parts[1].ToLowerInvariant() : "km";
+        return unit switch
+        {
+            "km" => value * 1000,
+            "mi" => value * 1609.344,
+            "m" => value,
+            _ => -1,
+        };
+    }
+}
+
+/// <summary>A track outline: points east (X) and north (Y) in metres, and the heading along it at each point.</summary>
+internal sealed class TrackShape
+{
+    public TrackShape(string key, double length, float[] xPoints, float[] yPoints)
+    {
+        Key = key;
+        Length = length;
+        XPoints = xPoints;
+        YPoints = yPoints;
+        Heading = new float[xPoints.Length];
+        for (int i = 0; i < xPoints.Length; i++)
+        {
+            int next = (i + 1) % xPoints.Length;
+            // Clockwise from north, the sense of the car's yaw.
+            Heading[i] = MathF.Atan2(xPoints[next] - xPoints[i], yPoints[next] - yPoints[i]);
+        }
+    }
+
+    public string Key { get; }
+    public double Length { get; }
+    public float[] XPoints { get; }
+    public float[] YPoints { get; }
+    public float[] Heading { get; }
+}
+
+/// <summary>The flag shown for a driver's flair.</summary>
+internal static class FlairFormatting
+{
+    private static readonly Lazy<Dictionary<string, string>> Countries = new(() =>
+    {
+        var codes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var culture in CultureInfo.GetCultures(CultureTypes.SpecificCultures))
+        {
+            try
+            {
+                var region = new RegionInfo(culture.Name);
+                codes.TryAdd(region.EnglishName, region.TwoLetterISORegionName.ToLowerInvariant());
+            }
+            catch (ArgumentException)
+            {
+            }
+        }
+        return codes;
+    });
+
+    /// <summary>The flag code (the country's two letters) for an iRacing flair name; null for none or an unknown name.</summary>
+    public static string? A(string? flairName) =>
+        flairName is { Length: > 0 } name && Countries.Value.TryGetValue(name.Trim(), out var code) ? code : null;
+}
