@@ -249,15 +249,15 @@ internal sealed class ReferenceTracker
         zonesImported = importedVersion;
         LapRecord? current;
         var key = options.Lap;
-        if (key == ReferenceKeys.Lap)
+        if (key == ReferenceOptions.Session)
         {
             current = ownReference.SessionBest;
         }
-        else if (key == ReferenceKeys.Class)
+        else if (key == ReferenceOptions.ClassBest)
         {
             current = ClassReferenceLap();
         }
-        else if (key == ReferenceKeys.Garage61)
+        else if (key == ReferenceOptions.Garage61)
         {
             current = importedLap;
         }
