@@ -102,11 +102,11 @@ internal static class Labels
     public static string Xa() => "PolarApi";
     public static string XB() => "https://api.polar.sh";
     public static string XE() => "key ";
-    public static string Xe() => ", activation ";
+    public static string Xe() => " (activation ";
     public static string BK() => "none";
     public static string XF() => ", last checked ";
     public static string Xf() => "yyyy-MM-dd HH:mm";
-    public static string aQ() => ".";
+    public static string aQ() => ")";
     public static string Xj() => "Enter the licence key from your purchase email.";
     public static string XP() => "start";
     public static string Xp() => "licence check still running: the overlays start on the saved licence";
