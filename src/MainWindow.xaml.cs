@@ -11,7 +11,6 @@ using Velopack;
 using Ime = System.Windows.Input.InputMethod;
 using Point = System.Windows.Point;
 using Rect = System.Windows.Rect;
-using VPoint = Vortice.Mathematics.Point;
 using VRect = Vortice.Mathematics.Rect;
 using Win = System.Windows.Application;
 using WpfImage = System.Windows.Controls.Image;

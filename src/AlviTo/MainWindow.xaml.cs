@@ -10,7 +10,6 @@ using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
 using Panel = System.Windows.Controls.Panel;
 using TextBox = System.Windows.Controls.TextBox;
-using RaceOverlay.Core;
 using Application = System.Windows.Application;
 using Brushes = System.Windows.Media.Brushes;
 using Brush = System.Windows.Media.Brush;
@@ -108,7 +107,7 @@ public partial class MainWindow
         UIElement importRow = ImportRow(
             "Import style",
             free ? "PRO feature. Import a style exported from AlviTo." : "A style exported from AlviTo.",
-            ".obnerel-style", scopePanel.ImportStyleFile, scopePanel.BuildTiles);
+            Profiles.StyleExtension, scopePanel.ImportStyleFile, scopePanel.BuildTiles);
 
         StackPanel tilesPanel = new() { Margin = new Thickness(12) };
         tilesPanel.Children.Add(scopePanel.tilesHost);

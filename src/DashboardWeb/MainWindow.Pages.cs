@@ -11,63 +11,66 @@ namespace RaceOverlay.App;
 public partial class MainWindow
 {
     private UIElement[] CarLeftRightGroups()
-        => [Group("Display",
-            ValueRow("Show as", null, ["Bars", "Cars"], ["Bars", "Cars"], s => s.Left.Style, (s, v) => s with { Left = s.Left with { Style = v } }),
-            .. Reveal(s => s.Left.Style == "Bars",
-                SliderRow("Bar width", 4, 40, s => s.Left.Width, (s, v) => s with { Left = s.Left with { Width = v } }, 1, 1, Px),
-                SliderRow("Bar length", 40, 400, s => s.Left.Height, (s, v) => s with { Left = s.Left with { Height = v } }, 1, 1, Px,
+        => [Group("Display", [
+            ValueRow("Show as", null, ["Bars", "Cars"], ["Bars", "Cars"], DashBindings.Instance.GetCarStyle, DashBindings.Instance.WithCarStyle),
+            .. Reveal(DashBindings.Instance.IsNotCarsStyle,
+                SliderRow("Bar width", 4, 40, DashBindings.Instance.GetCarBarWidth, DashBindings.Instance.WithCarBarWidth, 1, 1, Px),
+                SliderRow("Bar length", 40, 400, DashBindings.Instance.GetCarBarLength, DashBindings.Instance.WithCarBarLength, 1, 1, Px,
                     "It stands for your car, nose at the top."),
-                SliderRow("Gap", 40, 1200, s => s.Left.Gap, (s, v) => s with { Left = s.Left with { Gap = v } }, 1, 1, Px,
-                    "Between the bars, where your car is."))),
+                SliderRow("Gap", 40, 1200, DashBindings.Instance.GetCarBarGap, DashBindings.Instance.WithCarBarGap, 1, 1, Px,
+                    "Between the bars, where your car is."))]),
         Group("Visibility",
-            ValueRow("Show", null, ["Only when a car is beside you", "Always"], ["Beside", "Always"], s => s.Left.When, (s, v) => s with { Left = s.Left with { When = v } }))];
+            ValueRow("Show", null, ["Only when a car is beside you", "Always"], ["Beside", "Always"], DashBindings.Instance.GetCarShow, DashBindings.Instance.WithCarShow))];
 
     private UIElement[] StandingsGroups()
     {
         const string RaceHint = "Estimated, if the race ended now.";
-        var (practice, spectating) = (false, false);
+        // The columns and rows are kept per layout (Race, Practice & qualifying, Spectating): the panel reads and
+        // writes the one picked under Edit the layout for.
+        var panel = new StandingsOptionsPanel { Window = this };
         var iChange = RaceOnly(SwitchRow("iRating change", RaceHint,
-            s => s.Standings.IChange, (s, v) => s with { Standings = s.Standings with { IChange = v } }), RaceHint, () => (practice, spectating));
+            panel.GetIRatingGain, panel.SetIRatingGain), RaceHint, panel.GetModes);
         var gained = RaceOnly(SwitchRow("Positions gained", "Since the start.",
-            s => s.Standings.Gained, (s, v) => s with { Standings = s.Standings with { Gained = v } }), "Since the start.", () => (practice, spectating));
+            panel.GetGained, panel.SetGained), "Since the start.", panel.GetModes);
         var box = RaceOnly(SwitchRow("Time in the box", BoxDetail,
-            s => s.Standings.BoxTime, (s, v) => s with { Standings = s.Standings with { BoxTime = v } }), BoxDetail, () => (practice, spectating));
+            panel.GetBox, panel.SetBox), BoxDetail, panel.GetModes);
         var top = DimWhile(ValueRow("Cars from the top", TopDetail, ["P1", "P1–2", "P1–3", "P1–4", "P1–5"], [1, 2, 3, 4, 5],
-            s => s.Standings.Top, (s, v) => s with { Standings = s.Standings with { Top = v } }), s => s.Standings.Pinned,
+            panel.GetTopRows, panel.SetTopRows), panel.HasFullClassRows,
             TopDetail, "Lower Rows of your class from All to choose.");
         var sectorTimes = ChoiceRow("Sector times from", null, ["Fastest lap", "Last lap"],
-            s => s.Standings.SectorMode, (s, v) => s with { Standings = s.Standings with { SectorMode = v } });
+            panel.GetSectorLapIndex, panel.SetSectorLapIndex);
 
-        var preview = WindowChoiceRow("Edit the layout for", "Each has its own columns and rows. Spectating is used whenever you're not driving.", LayoutNames, SetPreviewWindow);
+        var preview = WindowChoiceRow("Edit the layout for", "Each has its own columns and rows. Spectating is used whenever you're not driving.", LayoutNames, panel.SetMode);
 
         var columns = new ReorderList([.. new UIElement[]
         {
             AlwaysRow("Position"),
             gained,
             AlwaysRow("Car number"),
-            SwitchRow("Country flags", null, s => s.Standings.Flags, (s, v) => s with { Standings = s.Standings with { Flags = v } }),
+            SwitchRow("Country flags", null, panel.GetFlags, panel.SetFlags),
             WithDetails(AlwaysRow("Driver"), null,
                 SwitchRow("Session flags", "Chequered, black, slow-down, repair, disqualified and yellow flags beside each car.",
-                    s => s.Standings.SessionFlags, (s, v) => s with { Standings = s.Standings with { SessionFlags = v } }),
-                ChoiceRow(TeamNamesLabel, null, TeamNamesOptions, s => s.Standings.TeamOnly ? 1 : 0, (s, v) => s with { Standings = s.Standings with { TeamOnly = v == 1 } })),
+                    panel.GetSessionFlags, panel.SetSessionFlags),
+                ChoiceRow(TeamNamesLabel, null, TeamNamesOptions, panel.GetTeamNames, panel.SetTeamNames)),
             box,
-            SwitchRow("Car logos", null, s => s.Standings.Logos, (s, v) => s with { Standings = s.Standings with { Logos = v } }),
-            SwitchRow(LicencePage, null, s => s.Standings.Licence, (s, v) => s with { Standings = s.Standings with { Licence = v } }),
-            WithDetails(SwitchRow("iRating", null, s => s.Standings.IRating, (s, v) => s with { Standings = s.Standings with { IRating = v } }),
-                s => s.Standings.Licence || s.Standings.IRating,
+            SwitchRow("Car logos", null, panel.GetLogos, panel.SetLogos),
+            SwitchRow(LicencePage, null, panel.GetLicence, panel.SetLicence),
+            WithDetails(SwitchRow("iRating", null, panel.GetIRating, panel.SetIRating),
+                panel.HasIRating,
                 iChange),
-            SwitchRow("Tyre compound", TyreHint, s => s.Standings.Tyre, (s, v) => s with { Standings = s.Standings with { Tyre = v } }),
+            SwitchRow("Tyre compound", TyreHint, panel.GetTyres, panel.SetTyres),
             AlwaysRow("Gap"),
-            SwitchRow("Interval", "Gap to the car ahead.", s => s.Standings.Interval, (s, v) => s with { Standings = s.Standings with { Interval = v } }),
-            SwitchRow("Best lap", null, s => s.Standings.Best, (s, v) => s with { Standings = s.Standings with { Best = v } }),
-            SwitchRow("Last lap", null, s => s.Standings.Last, (s, v) => s with { Standings = s.Standings with { Last = v } }),
-            SwitchRow("Fastest lap badge", "Marks who holds the fastest lap in each class.", s => s.Standings.PB, (s, v) => s with { Standings = s.Standings with { PB = v } }),
-            WithDetails(ValueRow("Sectors", "Times per sector, or what you gained or lost.", ["Off", "Sector times", "Gained / lost vs you"], SectorModes, s => s.Standings.Sectors, (s, v) => s with { Standings = s.Standings with { Sectors = v } }),
-                s => s.Standings.Sectors != "Off", sectorTimes),
-            SwitchRow("Last lap difference", "Your last lap minus theirs.", s => s.Standings.LastLapDelta, (s, v) => s with { Standings = s.Standings with { LastLapDelta = v } }),
-        }.Cast<Border>()], () => new Border { Style = StyleOf("Divider"), VerticalAlignment = VerticalAlignment.Stretch, MinHeight = Cell + 12 });
-        columns.Moved += (from, to) => { ChangeDisplayed(s => s with { Standings = Move(s.Standings, from, to) }); ApplyOrder(); };
-        Bind(_ => { ApplyOrder(); });
+            SwitchRow("Interval", "Gap to the car ahead.", panel.GetInterval, panel.SetInterval),
+            SwitchRow("Best lap", null, panel.GetBest, panel.SetBest),
+            SwitchRow("Last lap", null, panel.GetLast, panel.SetLast),
+            SwitchRow("Fastest lap badge", "Marks who holds the fastest lap in each class.", panel.GetFastestBadge, panel.SetFastestBadge),
+            WithDetails(ValueRow("Sectors", "Times per sector, or what you gained or lost.", ["Off", "Sector times", "Gained / lost vs you"], SectorModes, panel.GetSectors, panel.SetSectors),
+                panel.HasSectors, sectorTimes),
+            SwitchRow("Last lap difference", "Your last lap minus theirs.", panel.GetDif, panel.SetDif),
+        }.Cast<Border>()], panel.CreateDivider);
+        panel.columns = columns;
+        columns.Moved += panel.MoveColumn;
+        Bind(panel.ShowColumns);
         // Without Pro the order is fixed.
         if (free) for (var i = 0; i < 17; i++) ((UIElement)columns.GripOf(i)).Visibility = Visibility.Hidden;
         var hint = Text(free ? "Changing the column order is part of Obnerel Pro, which arrives soon." : "Drag a column by its handle to move it, or press Alt+Up or Alt+Down on its row. One order for all three layouts.",
@@ -77,29 +80,29 @@ public partial class MainWindow
         return [Group("Layout", preview),
             Group("Columns",
                 new StackPanel { Children = { columns, new Border { Style = StyleOf("Divider") }, hint } },
-                SliderRow("Name column width", 100, 400, s => s.Standings.NameWidth, (s, v) => s with { Standings = s.Standings with { NameWidth = v } }, 2, 1, Px,
+                SliderRow("Name column width", 100, 400, DashBindings.Instance.GetStandingsNameWidth, DashBindings.Instance.WithStandingsNameWidth, 2, 1, Px,
                     "For all three layouts and the Spectator standings. Longer names are cut to fit.")),
             Group("Rows",
-                SliderRow("Rows of your class", 3, 61, s => ToStop(s.Standings.Rows, 61), (s, v) => s with { Standings = s.Standings with { Rows = FromStop(v, 61) } }, 1, 1,
+                SliderRow("Rows of your class", 3, 61, panel.GetClassRows, panel.SetClassRows, 1, 1,
                     v => v >= 61 ? "All" : Count(v)),
                 top,
                 SliderRow("Rows of other classes", 0, 11,
-                    s => ToStop(s.Standings.OtherRows, 11), (s, v) => s with { Standings = s.Standings with { OtherRows = FromStop(v, 11) } }, 1, 1,
-                    v => v == 0 ? "Off" : v >= 11 ? "All" : Count(v),
+                    panel.GetOtherRows, panel.SetOtherRows, 1, 1,
+                    DashBindings.Instance.FormatStandingsOtherRows,
                     "Off shows only your class.")),
-            Group("Top bar",
-                SwitchRow("Top bar", "For all three layouts and the Spectator standings. All slots Empty hides it too.", s => s.Standings.Bar, (s, v) => s with { Standings = s.Standings with { Bar = v } }),
-                .. Reveal(s => s.Standings.Bar,
-                    ReadoutRow("Left", s => s.Standings.BarLeft, (s, v) => s with { Standings = s.Standings with { BarLeft = v } }),
-                    ReadoutRow("Centre left", s => s.Standings.BarMid, (s, v) => s with { Standings = s.Standings with { BarMid = v } }),
-                    ReadoutRow("Centre", s => s.Standings.BarCentre, (s, v) => s with { Standings = s.Standings with { BarCentre = v } }),
-                    ReadoutRow("Centre right", s => s.Standings.BarRight, (s, v) => s with { Standings = s.Standings with { BarRight = v } }),
-                    ReadoutRow("Right", s => s.Standings.BarFar, (s, v) => s with { Standings = s.Standings with { BarFar = v } }))),
+            Group("Top bar", [
+                SwitchRow("Top bar", "For all three layouts and the Spectator standings. All slots Empty hides it too.", DashBindings.Instance.GetStandingsTopBar, DashBindings.Instance.WithStandingsTopBar),
+                .. Reveal(DashBindings.Instance.IsStandingsTopBarShown,
+                    ReadoutRow("Left", DashBindings.Instance.GetStandingsTop1, DashBindings.Instance.WithStandingsTop1),
+                    ReadoutRow("Centre left", DashBindings.Instance.GetStandingsTop2, DashBindings.Instance.WithStandingsTop2),
+                    ReadoutRow("Centre", DashBindings.Instance.GetStandingsTop3, DashBindings.Instance.WithStandingsTop3),
+                    ReadoutRow("Centre right", DashBindings.Instance.GetStandingsTop4, DashBindings.Instance.WithStandingsTop4),
+                    ReadoutRow("Right", DashBindings.Instance.GetStandingsTop5, DashBindings.Instance.WithStandingsTop5))]),
             Group("Visibility",
                 ValueRow("Show after", "In practice and qualifying, while you drive: hidden until you've completed that many laps.", ["Right away", "Your 1st lap", "Your 2nd lap"], [0, 1, 2],
-                    s => s.Standings.After, (s, v) => s with { Standings = s.Standings with { After = v } }),
+                    DashBindings.Instance.GetStandingsShowAfter, DashBindings.Instance.WithStandingsShowAfter),
                 ValueRow("In qualifying", "In the pits only: hidden while you drive.", QualifyingLabels, QualifyingModes,
-                    s => s.Standings.Qualifying, (s, v) => s with { Standings = s.Standings with { Qualifying = v } }))];
+                    DashBindings.Instance.GetStandingsQualifying, DashBindings.Instance.WithStandingsQualifying))];
     }
 
     private UIElement RaceOnly(UIElement row, string raceDetail, Func<(bool, bool)> layout)

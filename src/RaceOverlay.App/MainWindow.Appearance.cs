@@ -165,7 +165,7 @@ public partial class MainWindow
 
         internal void OnExportClick(object sender, RoutedEventArgs e)
         {
-            if (Owner.Owner.PickExportFile(name, ".obnerel-profile") is { } file)
+            if (Owner.Owner.PickExportFile(name, Profiles.ProfileExtension) is { } file)
             {
                 Owner.RunAction(() => Owner.Owner.profiles.Export(name, file), $"Exported to {Path.GetFileName(file)}.");
             }

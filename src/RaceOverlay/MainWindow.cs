@@ -604,7 +604,7 @@ public partial class MainWindow : Window
             SetBusy(true);
             try
             {
-                Garage61Result result = await RunOrFallback(() => window.ImportLap(file, now, data), new Garage61Result(false, "That file could not be read.", ""));
+                Garage61Result result = await RunOrFallback(() => LapFileImporter.ImportGarage61Lap(file, now, data), new Garage61Result(false, "That file could not be read.", ""));
                 detail.Text = result.Message;
                 if (result.Ok)
                     window.Update(s => s with { Reference = s.Reference with { Garage61Stamp = result.Stamp, Lap = "Garage61" } });

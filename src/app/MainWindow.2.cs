@@ -11,8 +11,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using global::RaceOverlay.ISI;
-using global::RaceOverlay.SimHub;
 using RaceOverlay.Rendering;
 
 namespace RaceOverlay.App;

@@ -24,12 +24,14 @@ public partial class MainWindow : Window
     {
         var picks = new StackPanel { Orientation = Orientation.Horizontal,
                                      VerticalAlignment = VerticalAlignment.Center };
+        var editor = new ColourEditor { Window = this, read = read, write = write, styleDefault = styleDefault,
+                                        defaultName = defaultName, swatches = swatches };
         RadioButton? own = null;
         if (styleDefault is not null)
         {
             own = new RadioButton { Style = StyleOf("Swatch"), ToolTip = defaultName };
             AutomationProperties.SetName(own, defaultName);
-            own.Checked += (_, _) => Refresh(s => write(s, ""));
+            own.Checked += editor.OnClearClicked;
             picks.Children.Add(own);
         }
 
@@ -40,7 +42,7 @@ public partial class MainWindow : Window
                                            Background = Fixed(0xFF000000 | (uint)rgb), ToolTip = name,
                                            Margin = new Thickness(picks.Children.Count == 0 ? 0 : 6, 0, 0, 0) };
             AutomationProperties.SetName(swatch, name);
-            swatch.Checked += (_, _) => Refresh(s => write(s, colour));
+            swatch.Checked += new ColourSwatch { colour = colour, Picker = editor }.OnSwatchClicked;
             picks.Children.Add(swatch);
         }
         RadioGroup(picks);
@@ -70,32 +72,14 @@ public partial class MainWindow : Window
         {
             stylePopups.Add(popup);
         }
-        square.Checked += (_, _) =>
-        {
-            picker.Show(read(store.Current));
-            popup.IsOpen = true;
-        };
-        square.Unchecked += (_, _) => picker.Discard();
-        popup.Opened += (_, _) => picker.Focus();
-        popup.Closed += (_, _) => { square.IsChecked = false; picker.Discard(); };
-        picker.Picked += rgb =>
-        {
-            string hex = WidgetSettings.ColorText(rgb);
-            foreach (var p in picks.Children.OfType<RadioButton>())
-            {
-                p.IsChecked = false;
-            }
-            if (own is not null)
-            {
-                own.IsChecked = false;
-            }
-            if (!buildingStyles) Refresh(s => write(s, hex));
-        };
-        picker.Done += () =>
-        {
-            popup.IsOpen = false;
-            square.IsChecked = false;
-        };
+        // The picker shows the colour the settings hold (SyncAndShowPicker); a pick writes it, unless a free
+        // build's Styles page is outside its Pro preview.
+        square.Checked += editor.OnPopupShown;
+        square.Unchecked += editor.OnPopupHidden;
+        popup.Opened += editor.OnPickerOpened;
+        popup.Closed += editor.OnPickerClosed;
+        picker.Picked += editor.SetColour;
+        picker.Done += editor.ResetSquare;
 
         var field = new TextBox
         {
@@ -122,39 +106,21 @@ public partial class MainWindow : Window
 
         // Typing off the presets proves the swatch is not the truth: the
         // hex box is.
-        field.TextChanged += (_, _) =>
-        {
-            if (!field.IsKeyboardFocused || !WidgetSettings.TryParseColor(field.Text, out int typed))
-            {
-                return;
-            }
-            string exact = WidgetSettings.ColorText(typed);
-            if (exact == read(store.Current))
-            {
-                return;
-            }
-            popup.IsOpen = false;
-            foreach (var p in picks.Children.OfType<RadioButton>())
-            {
-                p.IsChecked = false;
-            }
-            if (own is not null)
-            {
-                own.IsChecked = false;
-            }
-            hint.Text = "";
-            Refresh(s => write(s, exact));
-        };
+        field.TextChanged += editor.OnTextChanged;
 
         // Blur holds the field to what it reads like; typed text that went
         // nowhere comes back to the colour everything shows.
-        field.LostKeyboardFocus += (_, _) => Normalise(field, read(store.Current));
+        field.LostKeyboardFocus += editor.OnFieldLostFocus;
 
-        Bind(s =>
-        {
-            popup.IsOpen = false;
-            Normalise(field, read(s));
-        });
+        editor.popup = popup;
+        editor.picker = picker;
+        editor.square = square;
+        editor.styleControl = styleControl;
+        editor.hint = hint;
+        editor.field = field;
+        editor.own = own;
+        editor.picks = [.. picks.Children.OfType<RadioButton>()];
+        Bind(editor.SyncAndShowPicker);
 
         var line = new StackPanel { Orientation = Orientation.Horizontal };
         line.Children.Add(picks);
@@ -292,19 +258,11 @@ public partial class MainWindow : Window
         var never = Link("Don't ask again", "Don't ask again");
         never.VerticalAlignment = VerticalAlignment.Center;
 
-        void Dismiss()
-        {
-            SupportLayer.Child = null;
-            SupportLayer.Visibility = Visibility.Collapsed;
-        }
-
-        coffee.Click += (_, _) => Open(url);
-        later.Click += (_, _) => Dismiss();
-        never.Click += (_, _) =>
-        {
-            store.Update(s => s with { Support = s.Support with { Never = true } });
-            Dismiss();
-        };
+        // Each answer closes the card and is kept: Maybe later waits a month, the other two end the asking.
+        var answer = new SupportDialogState { Window = this, url = url };
+        coffee.Click += answer.OnOpenUrl;
+        later.Click += answer.OnLater;
+        never.Click += answer.OnNever;
 
         var buttons = new DockPanel { LastChildFill = false, Margin = new Thickness(0, 24, 0, 0) };
         DockPanel.SetDock(coffee, Dock.Right);
@@ -327,14 +285,7 @@ public partial class MainWindow : Window
         card.SetResourceReference(Border.BorderBrushProperty, "BorderStrong");
         AutomationProperties.SetName(card, "Support AlviTo");
         // Escape dismisses the card, like Maybe later.
-        card.PreviewKeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Escape)
-            {
-                Dismiss();
-                e.Handled = true;
-            }
-        };
+        card.PreviewKeyDown += answer.OnKeyDown;
         // Tab cycles within the card.
         KeyboardNavigation.SetTabNavigation(card, KeyboardNavigationMode.Cycle);
 

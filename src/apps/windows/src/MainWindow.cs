@@ -12,8 +12,7 @@ using System.Windows.Threading;
 
 using RaceOverlay.Race;
 using Microsoft.Win32;
-using RaceOverlay.Core;
-using ModelSettings = RaceOverlay.Core.Settings;
+using ModelSettings = RaceOverlay.App.Settings;
 using AppWindows = System.Windows;
 
 namespace RaceOverlay.App;

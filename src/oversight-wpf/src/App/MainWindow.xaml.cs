@@ -14,13 +14,13 @@ public partial class MainWindow : Window
     {
         var fields = new UIElement[]
         {
-            ProOnly(ColourRow("Throttle", ThrottleColours, s => s.PedalColors.Throttle, (s, c) => WithPedalColors(s, o => o with { Throttle = c }), detail: "Shared by the Pedals, Input graph, Inputs panel and Reference graph.", initialLabel: "Style default")),
-            ProOnly(ColourRow("Brake", BrakeColours, s => s.PedalColors.Brake, (s, c) => WithPedalColors(s, o => o with { Brake = c }), initialLabel: "Style default")),
-            ProOnly(ColourRow("Clutch", ClutchColours, s => s.PedalColors.Clutch, (s, c) => WithPedalColors(s, o => o with { Clutch = c }), initialLabel: "Style default")),
-            ProOnly(ColourRow("Brake with ABS", AbsColours, s => s.PedalColors.Abs, (s, c) => WithPedalColors(s, o => o with { Abs = c }), initialLabel: "Style default")),
+            ProOnly(ColourRow("Throttle", ThrottleColours, s => s.PedalColors.Throttle, (s, c) => WithPedalColors(s, o => o with { Throttle = c }), detail: "Shared by the Pedals, Input graph, Inputs panel and Reference graph.", defaultName: "Style default")),
+            ProOnly(ColourRow("Brake", BrakeColours, s => s.PedalColors.Brake, (s, c) => WithPedalColors(s, o => o with { Brake = c }), defaultName: "Style default")),
+            ProOnly(ColourRow("Clutch", ClutchColours, s => s.PedalColors.Clutch, (s, c) => WithPedalColors(s, o => o with { Clutch = c }), defaultName: "Style default")),
+            ProOnly(ColourRow("Brake with ABS", AbsColours, s => s.PedalColors.Abs, (s, c) => WithPedalColors(s, o => o with { Abs = c }), defaultName: "Style default")),
         };
         return Group("Colours", tc
-            ? [.. fields, ProOnly(ColourRow("Throttle with TC", TcColours, s => s.PedalColors.Tc, (s, c) => WithPedalColors(s, o => o with { Tc = c }), platform: s => s.Look.Style == "Dark" ? 0xC58CFF : 0xD7A6FF, initialLabel: "Style default"))]
+            ? [.. fields, ProOnly(ColourRow("Throttle with TC", TcColours, s => s.PedalColors.Tc, (s, c) => WithPedalColors(s, o => o with { Tc = c }), styleDefault: s => s.Look.Style == "Dark" ? 0xC58CFF : 0xD7A6FF, defaultName: "Style default"))]
             : fields);
     }
 
@@ -29,47 +29,42 @@ public partial class MainWindow : Window
     // RELATIVE. The table's columns, rows and bars, and when it shows.
     private UIElement[] RelativeGroups() => new UIElement[]
     {
-            Group("Columns", SwitchRow("Country flags", null, s => s.Relative.Flags, (s, v) => s with { Relative = s.Relative with { Flags = v } }), SwitchRow("Time in the box", BoxDetail, s => s.Relative.InBox, (s, v) => s with { Relative = s.Relative with { InBox = v } }), SwitchRow("Car logos", null, s => s.Relative.Logos, (s, v) => s with { Relative = s.Relative with { Logos = v } }), SwitchRow(LicencePage, null, s => s.Relative.Class, (s, v) => s with { Relative = s.Relative with { Class = v } }), SwitchRow("iRating", null, s => s.Relative.Rating, (s, v) => s with { Relative = s.Relative with { Rating = v } }), SwitchRow("Tyre compound", TyreHint, s => s.Relative.Compound, (s, v) => s with { Relative = s.Relative with { Compound = v } }), SwitchRow("Gain / loss arrows", "In the gain colour when you're closing in or pulling away, the loss colour when losing ground.", s => s.Relative.Arrows, (s, v) => s with { Relative = s.Relative with { Arrows = v } }), ChoiceRow(TeamNamesLabel, null, TeamNamesOptions, s => s.Relative.TeamNames, (s, v) => s with { Relative = s.Relative with { TeamNames = v } }),
-            SliderRow("Name column width", 100, 400, s => s.Relative.NameWidth, (s, v) => s with { Relative = s.Relative with { NameWidth = v } }, 2, 1, Px, RelativeNameWidthDetail)),
-            Group("Rows", ValueRow("Cars ahead", null, Counts, [1, 2, 3, 4, 5], s => s.Relative.Ahead, (s, v) => s with { Relative = s.Relative with { Ahead = v } }), ValueRow("Cars behind", null, Counts, [1, 2, 3, 4, 5], s => s.Relative.Behind, (s, v) => s with { Relative = s.Relative with { Behind = v } }), SwitchRow("Cars in the pit lane", null, s => s.Relative.Pit, (s, v) => s with { Relative = s.Relative with { Pit = v } })),
-            Group("Top bar", [SwitchRow("Top bar", "All slots Empty hides it too.", s => s.Relative.Bar.Show, (s, v) => s with { Relative = s.Relative with { Bar = s.Relative.Bar with { Show = v } } }), .. Reveal(s => s.Relative.Bar.Show, ReadoutRow("Left", s => s.Relative.Bar.Left, (s, v) => s with { Relative = s.Relative with { Bar = s.Relative.Bar with { Left = v } } }, "Top left"), ReadoutRow("Centre left", s => s.Relative.Bar.CentreLeft, (s, v) => s with { Relative = s.Relative with { Bar = s.Relative.Bar with { CentreLeft = v } } }, "Top centre left"), ReadoutRow("Centre right", s => s.Relative.Bar.CentreRight, (s, v) => s with { Relative = s.Relative with { Bar = s.Relative.Bar with { CentreRight = v } } }, "Top centre right"), ReadoutRow("Right", s => s.Relative.Bar.Right, (s, v) => s with { Relative = s.Relative with { Bar = s.Relative.Bar with { Right = v } } }, "Top right"))]),
-            Group("Bottom bar", [SwitchRow("Bottom bar", "All slots Empty hides it too.", s => s.Relative.Footer.Show, (s, v) => s with { Relative = s.Relative with { Footer = s.Relative.Footer with { Show = v } } }), .. Reveal(s => s.Relative.Footer.Show, ReadoutRow("Left", s => s.Relative.Footer.Left, (s, v) => s with { Relative = s.Relative with { Footer = s.Relative.Footer with { Left = v } } }, "Bottom left"), ReadoutRow("Centre left", s => s.Relative.Footer.CentreLeft, (s, v) => s with { Relative = s.Relative with { Footer = s.Relative.Footer with { CentreLeft = v } } }, "Bottom centre left"), ReadoutRow("Centre right", s => s.Relative.Footer.CentreRight, (s, v) => s with { Relative = s.Relative with { Footer = s.Relative.Footer with { CentreRight = v } } }, "Bottom centre right"), ReadoutRow("Right", s => s.Relative.Footer.Right, (s, v) => s with { Relative = s.Relative with { Footer = s.Relative.Footer with { Right = v } } }, "Bottom right"))]),
-            Group("Visibility", ValueRow("In qualifying", "In the pits only: hidden while you drive.", QualifyingLabels, QualifyingModes, s => s.Relative.Qualifying, (s, v) => s with { Relative = s.Relative with { Qualifying = v } })),
+            Group("Columns", SwitchRow("Country flags", null, DashBindings.Instance.GetRelativeFlags, DashBindings.Instance.SetRelativeFlags), SwitchRow("Time in the box", BoxDetail, DashBindings.Instance.GetRelativeBox, DashBindings.Instance.SetRelativeBox), SwitchRow("Car logos", null, DashBindings.Instance.GetRelativeLogos, DashBindings.Instance.SetRelativeLogos), SwitchRow(LicencePage, null, DashBindings.Instance.GetRelativeLicence, DashBindings.Instance.SetRelativeLicence), SwitchRow("iRating", null, DashBindings.Instance.GetRelativeIRating, DashBindings.Instance.SetRelativeIRating), SwitchRow("Tyre compound", TyreHint, DashBindings.Instance.GetRelativeTyres, DashBindings.Instance.SetRelativeTyres), SwitchRow("Gain / loss arrows", "In the gain colour when you're closing in or pulling away, the loss colour when losing ground.", DashBindings.Instance.GetRelativeTrend, DashBindings.Instance.SetRelativeTrend), ChoiceRow(TeamNamesLabel, null, TeamNamesOptions, DashBindings.Instance.GetRelativeTeamNameMode, DashBindings.Instance.SetRelativeTeamNameMode),
+            SliderRow("Name column width", 100, 400, DashBindings.Instance.GetRelativeNameWidth, DashBindings.Instance.SetRelativeNameWidth, 2, 1, Px, RelativeNameWidthDetail)),
+            Group("Rows", ValueRow("Cars ahead", null, Counts, [1, 2, 3, 4, 5], DashBindings.Instance.GetRelativeAhead, DashBindings.Instance.SetRelativeAhead), ValueRow("Cars behind", null, Counts, [1, 2, 3, 4, 5], DashBindings.Instance.GetRelativeBehind, DashBindings.Instance.SetRelativeBehind), SwitchRow("Cars in the pit lane", null, DashBindings.Instance.GetRelativePitCars, DashBindings.Instance.SetRelativePitCars)),
+            Group("Top bar", [SwitchRow("Top bar", "All slots Empty hides it too.", DashBindings.Instance.GetRelativeTopBar, DashBindings.Instance.SetRelativeTopBar), .. Reveal(DashBindings.Instance.GetRelativeTopBarAlias, ReadoutRow("Left", DashBindings.Instance.GetRelativeTop1, DashBindings.Instance.SetRelativeTop1, "Top left"), ReadoutRow("Centre left", DashBindings.Instance.GetRelativeTop2, DashBindings.Instance.SetRelativeTop2, "Top centre left"), ReadoutRow("Centre right", DashBindings.Instance.GetRelativeTop3, DashBindings.Instance.SetRelativeTop3, "Top centre right"), ReadoutRow("Right", DashBindings.Instance.GetRelativeTop4, DashBindings.Instance.SetRelativeTop4, "Top right"))]),
+            Group("Bottom bar", [SwitchRow("Bottom bar", "All slots Empty hides it too.", DashBindings.Instance.GetRelativeBottomBar, DashBindings.Instance.WithRelativeBottomBar), .. Reveal(DashBindings.Instance.GetRelativeBottomBar2, ReadoutRow("Left", DashBindings.Instance.GetRelativeBottom1, DashBindings.Instance.WithRelativeBottom1, "Bottom left"), ReadoutRow("Centre left", DashBindings.Instance.GetRelativeBottom2, DashBindings.Instance.WithRelativeBottom2, "Bottom centre left"), ReadoutRow("Centre right", DashBindings.Instance.GetRelativeBottom3, DashBindings.Instance.WithRelativeBottom3, "Bottom centre right"), ReadoutRow("Right", DashBindings.Instance.GetRelativeBottom4, DashBindings.Instance.WithRelativeBottom4, "Bottom right"))]),
+            Group("Visibility", ValueRow("In qualifying", "In the pits only: hidden while you drive.", QualifyingLabels, QualifyingModes, DashBindings.Instance.GetRelativeQualifying, DashBindings.Instance.WithRelativeQualifying)),
     };
 
     // STINTS. The session table's columns and how many rows it shows.
     private UIElement[] StintsGroups()
     {
-        var columns = new ReorderList(new ElementList<Border>(new List<Border>(new UIElement[]
+        var panel = new StintsColumnsPanel { Window = this };
+        var columns = new ReorderList([.. new UIElement[]
             {
                 AlwaysRow("Position"),
                     AlwaysRow("Car number"),
                     AlwaysRow("Team"),
-                    SwitchRow("Stint lap", "The lap of the stint the car is on.", s => s.Stints.StintLap, (s, v) => s with { Stints = s.Stints with { StintLap = v } }),
-                    SwitchRow("Started lap", "The race lap the stint began on.", s => s.Stints.StartedLap, (s, v) => s with { Stints = s.Stints with { StartedLap = v } }),
-                    SwitchRow("Start time", "The race time the stint began at.", s => s.Stints.StartedAt, (s, v) => s with { Stints = s.Stints with { StartedAt = v } }),
-                    SwitchRow("Last stint", "Laps of the stint before.", s => s.Stints.History, (s, v) => s with { Stints = s.Stints with { History = v } }),
-                    SwitchRow("Box in", "In how many laps and on which lap, from the laps of the car's last stint.", s => s.Stints.ShowBoxIn, (s, v) => s with { Stints = s.Stints with { ShowBoxIn = v } }),
-            }.Cast<Border>())), () => new Border { Style = StyleOf("Divider") });
+                    SwitchRow("Stint lap", "The lap of the stint the car is on.", DashBindings.Instance.GetStintEnabled, DashBindings.Instance.WithStintEnabled),
+                    SwitchRow("Started lap", "The race lap the stint began on.", DashBindings.Instance.GetStintStarted, DashBindings.Instance.WithStintStarted),
+                    SwitchRow("Start time", "The race time the stint began at.", DashBindings.Instance.GetStintStartTime, DashBindings.Instance.WithStintStartTime),
+                    SwitchRow("Last stint", "Laps of the stint before.", DashBindings.Instance.GetStintLast, DashBindings.Instance.WithStintLast),
+                    SwitchRow("Box in", "In how many laps and on which lap, from the laps of the car's last stint.", DashBindings.Instance.GetStintBoxIn, DashBindings.Instance.WithStintBoxIn),
+            }.Cast<Border>()], panel.CreateDivider);
 
-        columns.Moved += (from, to) => Update(s =>
-        {
-            var names = Sim.SessionColumns.Order(s.Stints.ColumnOrder);
-            var name = names[from];
-            names.RemoveAt(from);
-            names.Insert(to, name);
-            return s with { Stints = s.Stints with { ColumnOrder = names } };
-        });
-        Bind(s => columns.Update());
+        panel.columns = columns;
+        columns.Moved += panel.MoveColumn;
+        Bind(panel.ShowColumns);
 
         var note = Text("Drag a column by its handle to move it, or press Alt+Up or Alt+Down on its row.", "Text.Detail");
         note.Margin = new Thickness(FrameWidth, 10, FrameWidth, 12);
 
         return
         [
-            Group("Columns", [new StackPanel { Children = { columns, new Border { Style = StyleOf("Divider") }, note } }, SliderRow("Name column width", 100, 400, s => s.Stints.NameWidth, (s, v) => s with { Stints = s.Stints with { NameWidth = v } }, 2, 1, Px, "Longer names are cut to fit.")]),
-            Group("Rows", SliderRow("Rows of your class", 3, 61, s => s.Stints.Rows, (s, v) => s with { Stints = s.Stints with { Rows = v } }, 1, 1, s => Render.Session.RowsSummary((int)s), "Around your car."),
-                      SliderRow("Rows of other classes", 0, 11, s => s.Stints.OtherClassRows, (s, v) => s with { Stints = s.Stints with { OtherClassRows = v } }, 1, 1, s => Render.Session.RowsSummary((int)s), "Off shows only your class."))
+            Group("Columns", [new StackPanel { Children = { columns, new Border { Style = StyleOf("Divider") }, note } }, SliderRow("Name column width", 100, 400, DashBindings.Instance.GetStintNameWidth, DashBindings.Instance.WithStintNameWidth, 2, 1, Px, "Longer names are cut to fit.")]),
+            Group("Rows", SliderRow("Rows of your class", 3, 61, DashBindings.Instance.GetStintClassRows, DashBindings.Instance.WithStintClassRows, 1, 1, DashBindings.Instance.FormatStintClassRows, "Around your car."),
+                      SliderRow("Rows of other classes", 0, 11, DashBindings.Instance.GetStintOtherRows, DashBindings.Instance.WithStintOtherRows, 1, 1, DashBindings.Instance.FormatStintOtherRows, "Off shows only your class."))
         ];
     }
 
@@ -85,17 +80,17 @@ public partial class MainWindow : Window
     private UIElement[] ChatGroups() => new UIElement[]
     {
             Group("Channels", ChannelsRow()),
-            Group("Messages", ValueRow("Fade out", "A message leaves this long after it arrived.", ["Off", "30 s", "60 s", "2 min"], ChatOptions.FadeChoices, s => s.Chat.FadeAfter, (s, v) => s with { Chat = s.Chat with { FadeAfter = v } }), SwitchRow("Platform logo", "The Twitch or YouTube logo before each message.", s => s.Chat.Icon, (s, v) => s with { Chat = s.Chat with { Icon = v } })),
-            Group("Dimensions", SliderRow("Width", 200, 800, s => s.Chat.Width, (s, v) => s with { Chat = s.Chat with { Width = v } }, 1, 1, Px, "A long message wraps at it."), SliderRow("Height", 80, 800, s => s.Chat.Height, (s, v) => s with { Chat = s.Chat with { Height = v } }, 1, 1, Px, "The oldest messages are cut off at the top."))
+            Group("Messages", ValueRow("Fade out", "A message leaves this long after it arrived.", ["Off", "30 s", "60 s", "2 min"], ChatOptions.FadeChoices, DashBindings.Instance.GetChatFadeSeconds, DashBindings.Instance.WithChatFadeSeconds), SwitchRow("Platform logo", "The Twitch or YouTube logo before each message.", DashBindings.Instance.GetChatBadges, DashBindings.Instance.WithChatBadges)),
+            Group("Dimensions", SliderRow("Width", 200, 800, DashBindings.Instance.GetChatWidth, DashBindings.Instance.WithChatWidth, 1, 1, DashBindings.Instance.FormatChatWidth, "A long message wraps at it."), SliderRow("Height", 80, 800, DashBindings.Instance.GetChatHeight, DashBindings.Instance.WithChatHeight, 1, 1, DashBindings.Instance.FormatChatHeight, "The oldest messages are cut off at the top."))
     };
 
     // STREAM STATS. Which channels it reads and what each row shows.
     private UIElement[] StatsGroups() => new UIElement[]
     {
             Group("Channels", ChannelsRow()),
-            Group("Platforms", SwitchRow("Twitch", "A row for your Twitch channel.", s => s.Stats.Twitch, (s, v) => s with { Stats = s.Stats with { Twitch = v } }), SwitchRow("YouTube", "A row for your YouTube channel.", s => s.Stats.YouTube, (s, v) => s with { Stats = s.Stats with { YouTube = v } })),
-            Group("Show in each row", SwitchRow("Platform logo", "The Twitch or YouTube logo before the row.", s => s.Stats.Icon, (s, v) => s with { Stats = s.Stats with { Icon = v } }), SwitchRow("Live time", "A red dot and how long you have been live, or Offline.", s => s.Stats.Uptime, (s, v) => s with { Stats = s.Stats with { Uptime = v } }), SwitchRow("Viewers", null, s => s.Stats.Viewers, (s, v) => s with { Stats = s.Stats with { Viewers = v } }), SwitchRow("Followers", "Subscribers on YouTube.", s => s.Stats.Followers, (s, v) => s with { Stats = s.Stats with { Followers = v } }), SwitchRow("Problems", "An amber line under a row when something is wrong, for example a missing sign-in.", s => s.Stats.Errors, (s, v) => s with { Stats = s.Stats with { Errors = v } })),
-            Group("Dimensions", SliderRow("Width", 200, 800, s => s.Stats.Width, (s, v) => s with { Stats = s.Stats with { Width = v } }, 1, 1, Px, "Auto is as wide as what is on. Wider spreads it out."))
+            Group("Platforms", SwitchRow("Twitch", "A row for your Twitch channel.", DashBindings.Instance.GetStreamTwitch, DashBindings.Instance.WithStreamTwitch), SwitchRow("YouTube", "A row for your YouTube channel.", DashBindings.Instance.GetStreamYouTube, DashBindings.Instance.WithStreamYouTube)),
+            Group("Show in each row", SwitchRow("Platform logo", "The Twitch or YouTube logo before the row.", DashBindings.Instance.GetStreamLogo, DashBindings.Instance.WithStreamLogo), SwitchRow("Live time", "A red dot and how long you have been live, or Offline.", DashBindings.Instance.GetStreamLiveTime, DashBindings.Instance.WithStreamLiveTime), SwitchRow("Viewers", null, DashBindings.Instance.GetStreamViewers, DashBindings.Instance.WithStreamViewers), SwitchRow("Followers", "Subscribers on YouTube.", DashBindings.Instance.GetStreamFollowers, DashBindings.Instance.WithStreamFollowers), SwitchRow("Problems", "An amber line under a row when something is wrong, for example a missing sign-in.", DashBindings.Instance.GetStreamProblems, DashBindings.Instance.WithStreamProblems)),
+            Group("Dimensions", SliderRow("Width", 200, 800, DashBindings.Instance.GetStreamWidth, DashBindings.Instance.WithStreamWidth, 1, 1, DashBindings.Instance.FormatStreamWidth, "Auto is as wide as what is on. Wider spreads it out."))
     };
 
     // STREAMING SETUP. The Twitch and YouTube channels the stream overlays read.
@@ -146,62 +141,14 @@ public partial class MainWindow : Window
     /// Twitch app to sign in to.</summary>
     private UIElement TwitchAccountRow()
     {
-        var auth = stream.Twitch;
         var button = new Button { Style = StyleOf("Button.Primary"), Height = 30, Padding = new Thickness(14, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center };
         var row = (Border)Row("Twitch account", "", button, false);
-        var detail = (TextBlock)((Panel)((SettingRow)row.Child).Children[0]).Children[1];
-        // The sign-in under way, if any.
-        Task? signing = null;
-
-        void refresh(string? error)
-        {
-            if (!Auth.Sign.ClientIdIsSet)
-            {
-                button.Content = "Unavailable"; button.IsEnabled = false;
-                detail.Text = Render.Strings.Streaming.TwitchNoApp;
-                return;
-            }
-            button.IsEnabled = true;
-            var account = stream.Secrets.Current.TwitchAccount;
-            if (signing != null)
-            {
-                button.Content = "Cancel";
-                detail.Text = "Opening your browser.";
-            }
-            else
-            {
-                button.Content = account == null ? Render.Strings.Streaming.SignIn : "Change";
-                detail.Text = error ?? account ?? "A browser opens to sign in.";
-            }
-        }
-
-        button.Click += async (_, _) =>
-        {
-            // Pressed again while signing in, it gives up on the sign-in.
-            if (signing != null)
-            {
-                auth.Cancel();
-                return;
-            }
-            string? error = null;
-            signing = auth.SignIn();
-            refresh(null);
-            try { await signing; }
-            catch (OperationCanceledException) { }
-            catch (Exception e) { error = e.Message; }
-            signing = null;
-            if (closing.IsCancellationRequested) return;
-            refresh(error);
-        };
-
-        void changed(Secrets secrets) => Dispatcher.Invoke(() => refresh(null));
-        auth.Secrets.Changed += changed;
-        Closed += (_, _) =>
-        {
-            if (signing != null) auth.Cancel();
-            auth.Secrets.Changed -= changed;
-        };
-        refresh(null);
+        // The device-code sign-in, its cancel and its messages live in TwitchAccountState.
+        var account = new TwitchAccountState { auth = stream.Twitch, button = button, detail = DetailOf(row), Window = this };
+        button.Click += account.ButtonClick;
+        account.auth.Secrets.Changed += account.OnSecretsChanged;
+        Closed += account.Detach;
+        account.Refresh();
         return row;
     }
 }

@@ -1,8 +1,5 @@
 using System;
 using System.Globalization;
-using RaceOverlay.Core;
-using RaceOverlay.Game;
-using RaceOverlay.Overlay;
 
 namespace RaceOverlay.App;
 
