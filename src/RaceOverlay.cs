@@ -51,7 +51,7 @@ namespace TwitchAuth {
             global::App.Fuel.Projection.FuelForecast plus3,
             int tankFill1000 = -2147483648,
             int tankNeed1000 = -2147483648,
-            RaceOverlay.Race.PitLight light = RaceOverlay.Race.PitLight.None,
+            RaceOverlay.Race.PitLight light = RaceOverlay.Race.PitLight.Off,
             int stintLaps = -2147483648,
             bool inPit = false,
             int added10 = -2147483648,

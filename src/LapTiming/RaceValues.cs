@@ -137,7 +137,56 @@ internal sealed class TrackShape
             int next = (i + 1) % xPoints.Length;
             // Clockwise from north, the sense of the car's yaw.
             Heading[i] = MathF.Atan2(xPoints[next] - xPoints[i], yPoints[next] - yPoints[i]);
+            ClosedLength += Math.Sqrt(Math.Pow(xPoints[next] - xPoints[i], 2) + Math.Pow(yPoints[next] - yPoints[i], 2));
         }
+    }
+
+    /// <summary>The outline's own length in metres, back to its first point.</summary>
+    public double ClosedLength { get; }
+
+    /// <summary>The point at a lap fraction, between the two outline points around it; any fraction wraps onto the lap.</summary>
+    public void SampleAt(double pct, out double x, out double y)
+    {
+        int count = XPoints.Length;
+        double position = (pct - Math.Floor(pct)) * count;
+        int i = Math.Min((int)position, count - 1), next = (i + 1) % count;
+        double f = position - i;
+        x = XPoints[i] + (XPoints[next] - XPoints[i]) * f;
+        y = YPoints[i] + (YPoints[next] - YPoints[i]) * f;
+    }
+
+    /// <summary>
+    /// The demo race's track: a closed loop of 4 km whose radius swells and narrows round the lap, so that it has
+    /// fast sweeps and slow corners to brake for. 512 points, evenly spaced along it.
+    /// </summary>
+    public static TrackShape CreateCircle()
+    {
+        const int Fine = 4096, Points = 512;
+        const double Metres = 4000;
+        var fine = new (double X, double Y)[Fine];
+        for (int k = 0; k < Fine; k++)
+        {
+            double t = 2 * Math.PI * k / Fine;
+            double r = 1 + 0.28 * Math.Cos(2 * t) + 0.14 * Math.Sin(3 * t) + 0.07 * Math.Cos(5 * t + 1);
+            fine[k] = (r * Math.Sin(t), r * Math.Cos(t));
+        }
+        var along = new double[Fine + 1];
+        for (int k = 0; k < Fine; k++)
+            along[k + 1] = along[k] + Math.Sqrt(Math.Pow(fine[(k + 1) % Fine].X - fine[k].X, 2) + Math.Pow(fine[(k + 1) % Fine].Y - fine[k].Y, 2));
+        double scale = Metres / along[Fine];
+        var xs = new float[Points];
+        var ys = new float[Points];
+        for (int i = 0, k = 0; i < Points; i++)
+        {
+            double at = along[Fine] * i / Points;
+            while (along[k + 1] < at)
+                k++;
+            double f = (at - along[k]) / (along[k + 1] - along[k]);
+            var (a, b) = (fine[k], fine[(k + 1) % Fine]);
+            xs[i] = (float)((a.X + (b.X - a.X) * f) * scale);
+            ys[i] = (float)((a.Y + (b.Y - a.Y) * f) * scale);
+        }
+        return new TrackShape(Localization.Labels.DemoTrackName(), Metres, xs, ys);
     }
 
     public string Key { get; }

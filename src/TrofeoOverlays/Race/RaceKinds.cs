@@ -35,6 +35,9 @@ internal enum TrafficKind { None, Ahead, Behind, Self }
 /// <summary>iRacing's CarLeftRight values (irsdk_CarLeftRight).</summary>
 internal enum LeftRight { Off = 0, Clear = 1, CarLeft = 2, CarRight = 3, CarLeftRight = 4, TwoCarsLeft = 5, TwoCarsRight = 6 }
 
+/// <summary>The fuel panel's pit light: red under two laps of fuel, yellow under three, green when one stop covers the rest.</summary>
+internal enum PitLight { Off, Red, Yellow, Green }
+
 /// <summary>An audio cue; the players cast it to and from an int.</summary>
 internal enum Cue { None = 0, Beep, Brake }
 

@@ -214,7 +214,7 @@ public sealed class SimulatedRace : PlaybackSource
         P(Labels.SessionHeader());
         P(Labels.SessionLine01());
         var demo = ReferenceEquals(Track, DefaultTrack);
-        P(Labels.TrackNameKey() + (demo ? Labels.DemoTrackName() : Track.Key));
+        P(Labels.TrackNameLine() + (demo ? Labels.DemoTrackName() : Track.Key));
         P(Labels.TrackDisplayNameKey() + (demo ? Labels.DemoTrackDisplayName() : Track.Key));
         if (demo) P(Labels.DemoTrackExtra());
         var km = Track.Length / 1000;

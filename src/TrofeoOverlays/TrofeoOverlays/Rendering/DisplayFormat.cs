@@ -19,6 +19,9 @@ internal static class Units
     /// <summary>A speed from km/h.</summary>
     public static double B(double kmh, UnitSystem units) => units == UnitSystem.Imperial ? kmh / 1.609344 : kmh;
 
+    /// <summary>A fuel volume from litres: US gallons in imperial units.</summary>
+    public static double a(double litres, UnitSystem units) => units == UnitSystem.Imperial ? litres / 3.785411784 : litres;
+
     /// <summary>The speed unit.</summary>
     public static string a(UnitSystem units) => units == UnitSystem.Imperial ? "mph" : "km/h";
 }

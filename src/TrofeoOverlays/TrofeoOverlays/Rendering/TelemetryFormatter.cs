@@ -1,4 +1,5 @@
 using App.Fuel.Projection;
+using RaceOverlay.Race;
 using PedalOverlay;
 
 namespace TwitchAuth
