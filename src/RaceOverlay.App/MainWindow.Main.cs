@@ -246,7 +246,7 @@ public partial class MainWindow
         ApplyTheme(s.Theme);
         Preview.Show(styles);
         inlineProPreview?.Show(styles);
-        RefuelPreview.Show(s);
+        RefuelPreview.Show(styles);
         ShowRefuelPreview(s);
     }
 

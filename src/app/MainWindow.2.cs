@@ -74,7 +74,7 @@ public partial class MainWindow : Window
             cpuValue.Text = ((cpu - lastCpu).TotalSeconds / seconds * 100).ToString("F1", CultureInfo.InvariantCulture) + " %";
             rendersValue.Text = ((drawn - lastRenders) / seconds).ToString("F1", CultureInfo.InvariantCulture) + " /s";
         }
-        memoryValue.Text = (PedalOverlay.NativeMethods.GetPrivateMemoryUsage() / 1048576.0).ToString("F0", CultureInfo.InvariantCulture) + " MB";
+        memoryValue.Text = (NativeMethods.GetPrivateMemoryUsage() / 1048576.0).ToString("F0", CultureInfo.InvariantCulture) + " MB";
         lastCpu = cpu;
         lastAt = Stopwatch.GetTimestamp();
         lastRenders = drawn;
