@@ -165,12 +165,12 @@ public partial class MainWindow
     void BuildNav()
     {
         foreach (var page in new[] { GeneralPage, StylesPage, ProfilesPage })
-            AddNavItem(page, NavLabel(page));
+            AddNavItem(page, NavLabel(page), NavLabel(page));
         foreach (var (section, sectionPages) in Sections)
         {
             Nav.Children.Add(Text(section, "Text.Group"));
             foreach (var page in sectionPages)
-                AddNavItem(page, NavLabel(page));
+                AddNavItem(page, NavLabel(page), NavLabel(page));
         }
         Nav.Children.Add(new Border { Style = StyleOf("Divider") });
         AddNavItem(PaintsPage, PaintsPage);
