@@ -11,9 +11,7 @@ internal readonly record struct DashState(int Speed, int Gear, int Rpm, int Lit,
 
     public static DashState CreateSample(DashOptions options, UnitSystem units)
     {
-        var frame = TelemetryFrame2.ExampleFrame;
-        frame.Speed = 39.72222f;
-        frame.Gear = 4;
+        var frame = TelemetryFrame2.ExampleFrame with { Speed = 39.72222f, Gear = 4 };
         return Create(in frame, 6570f, DefaultLightThresholds, options, units);
     }
 
@@ -39,7 +37,7 @@ internal readonly record struct DashState(int Speed, int Gear, int Rpm, int Lit,
     private static int ToDisplaySpeed(float speed, UnitSystem units)
     {
         if (float.IsNaN(speed)) return int.MinValue;
-        return (int)Math.Round(global::TwitchAuth.Units.ConvertSpeed(Math.Abs(speed) * 3.6, units));
+        return (int)Math.Round(global::TwitchAuth.Units.B(Math.Abs(speed) * 3.6, units));
     }
 
     internal static int RoundToTens(float rpm)

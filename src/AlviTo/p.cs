@@ -41,10 +41,6 @@ internal sealed partial class GraphicsHost : IDisposable
 
     private readonly Dictionary<string, ID2D1Bitmap1?> flags = new();
 
-    internal RenderPasses? regionCache;
-
-    internal SessionState? sessionState;
-
     internal RenderCache<(bool, bool, int, int)>? flagsCache;
 
     internal RenderCache<int>? indexCache;
@@ -91,6 +87,8 @@ internal sealed partial class GraphicsHost : IDisposable
 
     public void Dispose() => ReleaseAll();
 
+    partial void ReleaseBoards();
+
     private void ReleaseAll()
     {
         foreach (var bitmap in logos.Values.Concat(flags.Values))
@@ -101,10 +99,7 @@ internal sealed partial class GraphicsHost : IDisposable
 
         // The scene chain goes with the stack: recreating renderers over devices that
         // are about to be replaced would leak every target.
-        regionCache?.Dispose();
-        regionCache = null;
-        sessionState?.Dispose();
-        sessionState = null;
+        ReleaseBoards();
         flagsCache?.Dispose();
         flagsCache = null;
         indexCache?.Dispose();

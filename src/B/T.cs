@@ -71,8 +71,8 @@ internal static class PedalRenderer {
 		float icon = Gauges.FontSizeFor(block);
 		float ring = Math.Clamp(bars/2, 12, 22);
 		float gear = p.ShowGear ? Gauges.MeasureLabelWidth(block) : 0;
-		float speed = p.ShowSpeed ? MathF.Max(WidgetPainter.MeasureTextWidth(Localization.Labels.SpeedSample(), icon, FontWeight.SemiBold, 0, Localization.Labels.UiFont()),
-			WidgetPainter.MeasureTextWidth(TwitchAuth.Units.Abbreviation(p.Units), CaptionSize, FontWeight.Normal, 0, Localization.Labels.UiFont())) : 0;
+		float speed = p.ShowSpeed ? MathF.Max(WidgetPainter.MeasureTextWidth(Localization.Labels.nZ(), icon, FontWeight.SemiBold, 0, Localization.Labels.SQ()),
+			WidgetPainter.MeasureTextWidth(TwitchAuth.Units.a(p.Units), CaptionSize, FontWeight.Normal, 0, Localization.Labels.SQ())) : 0;
 		float middleW = Gauges.HasTextColumns(in p) ? gear + (p.ShowGear && p.ShowSpeed ? ColumnGap : 0) + speed
 		                                            + 2*NumberGap : 0;
 		float wheelW = p.Wheel is null ? 2*ring : Gauges.ScaleByPercentDiagonal(ring, p.WheelPictureSize);
@@ -89,7 +89,7 @@ internal static class PedalRenderer {
 			MathF.Max(d.Graph.Width, height + number + middleW + wheelBox) + 2*NumberGap);
 	}
 
-	private static float NumberW => WidgetPainter.MeasureTextWidth(Localization.Labels.NumberSample(), 12, FontWeight.SemiBold, 0, Localization.Labels.UiFont());
+	private static float NumberW => WidgetPainter.MeasureTextWidth(Localization.Labels.NumberSample(), 12, FontWeight.SemiBold, 0, Localization.Labels.SQ());
 
 	/// <summary>The height of a number with its caption below it</summary>
 	private static float TextBlockHeight(float size) => size*Ascent + CaptionGap + CaptionSize*Ascent;
@@ -226,13 +226,13 @@ internal static class PedalRenderer {
 		RectangleF cell = GetBarRect(in d, in l, row, scale);
 		float size = 12;
 		float textY = cell.Y + cell.Height/2 + size*Ascent/2
-		              - WidgetPainter.CenterTextVertically(0, size, 1.55f, Localization.Labels.UiFont());
+		              - WidgetPainter.CenterTextVertically(0, size, 1.55f, Localization.Labels.SQ());
 		if (reading == int.MinValue) {
 			Gauges.DrawCenteredText(target, brush, WeatherText.MissingText, l.NumberX, textY, size, p.DimColor, in p);
 			return;
 		}
 		Gauges.FillBar(target, brush, cell, reading, bar, scale, true, 3);
-		Gauges.DrawNumber(target, brush, reading, l.NumberX, textY, size, p.Text, in p, Localization.Labels.MonoFont());
+		Gauges.DrawNumber(target, brush, reading, l.NumberX, textY, size, p.Text, in p, Localization.Labels.c());
 	}
 	#endregion
 }

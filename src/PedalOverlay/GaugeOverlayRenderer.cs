@@ -10,6 +10,7 @@ using Vortice.Direct2D1;
 using Vortice.DirectWrite;
 using Vortice.Mathematics;
 using RectangleF = System.Drawing.RectangleF;
+using Gauges = RaceOverlay.Rendering.OverlayRenderer; // not PedalOverlay.OverlayRenderer, the input graph
 
 namespace PedalOverlay
 {
@@ -62,13 +63,13 @@ namespace PedalOverlay
         {
             float segmentWidth = (ContentWidth(in state) - 2f * OuterPadding - (state.Segments - 1) * SegmentGap) / state.Segments;
             float left = OuterPadding + index * (segmentWidth + SegmentGap);
-            float x = OverlayRenderer.SnapToGrid(left, scale);
-            float y = OverlayRenderer.SnapToGrid(SegmentTop, scale);
+            float x = Gauges.SnapToGrid(left, scale);
+            float y = Gauges.SnapToGrid(SegmentTop, scale);
             return new RectangleF(
                 x,
                 y,
-                OverlayRenderer.SnapToGrid(left + segmentWidth, scale) - x,
-                OverlayRenderer.SnapToGrid(16f, scale) - y);
+                Gauges.SnapToGrid(left + segmentWidth, scale) - x,
+                Gauges.SnapToGrid(16f, scale) - y);
         }
 
         internal static Color4 GetSegmentColor(in DashState state, int index)
@@ -106,7 +107,7 @@ namespace PedalOverlay
                 }
                 for (int segment = 0; segment < state.Segments; segment++)
                 {
-                    OverlayRenderer.DrawCellFrame(context, cache.Brush, GetSegmentBounds(in state, segment, scale), scale, 3f);
+                    Gauges.DrawCellFrame(context, cache.Brush, GetSegmentBounds(in state, segment, scale), scale, 3f);
                 }
                 if (state.ShowSpeed)
                 {
@@ -140,7 +141,7 @@ namespace PedalOverlay
             {
                 DrawValue(context, brush, state.Rpm, RpmCentre(in state), valueTop, in style);
             }
-            OverlayRenderer.DrawGearLabel(context, brush, state.Gear, GearCentre(in state), GearBase, GearFontSize, in style);
+            Gauges.DrawGearLabel(context, brush, state.Gear, GearCentre(in state), GearBase, GearFontSize, in style);
 
             context.Transform = previous;
         }
@@ -149,10 +150,10 @@ namespace PedalOverlay
         {
             if (value == int.MinValue)
             {
-                OverlayRenderer.DrawCenteredText(context, brush, WeatherText.MissingText, centreX, top, ValueFontSize, style.DimColor, in style);
+                Gauges.DrawCenteredText(context, brush, WeatherText.MissingText, centreX, top, ValueFontSize, style.DimColor, in style);
                 return;
             }
-            OverlayRenderer.DrawNumber(context, brush, value, centreX, top, ValueFontSize, style.Text, in style, Labels.c());
+            Gauges.DrawNumber(context, brush, value, centreX, top, ValueFontSize, style.Text, in style, Labels.c());
         }
 
         private static void DrawUnitLabel(ID2D1DeviceContext context, ID2D1SolidColorBrush brush, string text, float centreX, in OverlayPainter.OverlayStyle2 style)
@@ -164,9 +165,9 @@ namespace PedalOverlay
         static GaugeOverlayRenderer()
         {
             OverlaySnapshot pedals = OverlaySnapshot.FromOptions(in TelemetryFrame2.ExampleFrame, new PedalsOptions(), UnitSystem.Metric, null, default(PedalColors));
-            int pedalsOffset = (int)MathF.Ceiling(OverlayRenderer.OverlaySize(in pedals).X / 2f) + 12;
+            int pedalsOffset = (int)MathF.Ceiling(Gauges.OverlaySize(in pedals).X / 2f) + 12;
             DashState sample = new DashState(0, 0, 0, 0, 15, true, true, false, UnitSystem.Metric, default(ShiftLights));
-            DefaultWindow = new WidgetAnchor(false, true, 0, OverlayRenderer.DefaultOptions.MarginY, false, true, -(pedalsOffset + (int)MathF.Ceiling(ContentWidth(in sample) / 2f)));
+            DefaultWindow = new WidgetAnchor(false, true, 0, Gauges.DefaultOptions.MarginY, false, true, -(pedalsOffset + (int)MathF.Ceiling(ContentWidth(in sample) / 2f)));
             SegmentColors = new Color4[] { OverlayPainter.BlueAccent, OverlayPainter.DarkRedColor, OverlayPainter.PaleGray, OverlayPainter.OrangeColor };
             WhiteBarColor = WidgetPainter.WhiteWithAlpha(1f);
         }

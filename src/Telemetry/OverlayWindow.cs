@@ -280,5 +280,3 @@ internal sealed class OverlayHost : IDisposable
         ready.Dispose();
     }
 }
-
-internal readonly record struct OverlayTint(Color4 Color, bool Drop = false);

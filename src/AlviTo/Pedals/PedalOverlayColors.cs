@@ -1,5 +1,6 @@
 using RaceOverlay.App;
 using RaceOverlay.Rendering;
+using Gauges = RaceOverlay.Rendering.OverlayRenderer; // not PedalOverlay.OverlayRenderer, the input graph
 using Vortice.Mathematics;
 
 namespace PedalOverlay;
@@ -38,13 +39,13 @@ internal readonly record struct PedalColors(
 		return WidgetPainter.FromRgb(rgb, 1f);
 	}
 
-	public Color4 ThrottleIn => Throttle ?? OverlayRenderer.HighlightColor;
+	public Color4 ThrottleIn => Throttle ?? Gauges.HighlightColor;
 
-	public Color4 BrakeIn => Brake ?? OverlayRenderer.TrackColor;
+	public Color4 BrakeIn => Brake ?? Gauges.TrackColor;
 
-	public Color4 ClutchIn => Clutch ?? OverlayRenderer.FrameColor;
+	public Color4 ClutchIn => Clutch ?? Gauges.FrameColor;
 
-	public Color4 AbsIn => Abs ?? OverlayRenderer.AccentColor;
+	public Color4 AbsIn => Abs ?? Gauges.AccentColor;
 
-	public Color4 ResolveTc(in OverlayPainter.OverlayStyle2 style) => Tc ?? OverlayRenderer.PurpleColor(in style);
+	public Color4 ResolveTc(in OverlayPainter.OverlayStyle2 style) => Tc ?? Gauges.PurpleColor(in style);
 }

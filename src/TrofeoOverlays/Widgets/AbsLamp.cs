@@ -4,6 +4,7 @@ using Vortice.Mathematics;
 using RaceOverlay.App;
 using RaceOverlay.Race;
 using RaceOverlay.Rendering;
+using Gauges = RaceOverlay.Rendering.OverlayRenderer; // not PedalOverlay.OverlayRenderer, the input graph
 
 namespace PedalOverlay;
 
@@ -64,8 +65,8 @@ internal static class WheelMarker {
     private static readonly float LabelHeight = float.Ceiling(36.48f);
     private static readonly Vector2 BaseSize = new(64, LabelHeight + 2 * Padding);
 
-    public static readonly WidgetAnchor Layout = new(false, true, 0, OverlayRenderer.DefaultOptions.MarginY, false, true,
-        (int)MathF.Ceiling(OverlayRenderer.OverlaySize(OverlaySnapshot.FromOptions(global::App.Fuel.Projection.TelemetryFrame2.ExampleFrame,
+    public static readonly WidgetAnchor Layout = new(false, true, 0, Gauges.DefaultOptions.MarginY, false, true,
+        (int)MathF.Ceiling(Gauges.OverlaySize(OverlaySnapshot.FromOptions(global::App.Fuel.Projection.TelemetryFrame2.ExampleFrame,
             new PedalsOptions(), UnitSystem.Metric, null, default)).X / 2f)
         + 12 + (int)MathF.Ceiling(BaseSize.X / 2f));
 

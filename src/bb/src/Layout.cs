@@ -223,7 +223,7 @@ internal static class FuelPanelRenderer
 					var top = i < columns ? 11 : d.Captions ? CaptionHeight : 43.2f;
 					if (d.Captions)
 					{
-						WidgetPainter.DrawTextWithShadow(context, brush, FieldLabels[field], x, top, 11, FontWeight.Normal, 0.06f, style.Dim, false, style.Shadow, Localization.Labels.SQ(), 1.55f);
+						WidgetPainter.DrawTextWithShadow(context, brush, FieldLabels[field], x, top, 11, FontWeight.Normal, 0.06f, style.DimColor, false, style.Shadow, Localization.Labels.SQ(), 1.55f);
 						top += LabelHeight;
 					}
 					WidgetPainter.DrawTextWithShadow(context, brush, labels[field], x, top, 22, FontWeight.SemiBold, 0, valueColor, false, style.Shadow, Localization.Labels.SQ(), 1.1f);
@@ -334,13 +334,13 @@ internal static class FuelPanelRenderer
 		{
 			var car = d.View.ForecastFor(i + 1);
 			if (d.Captions)
-				WidgetPainter.DrawTextWithShadow(context, brush, labels[i], header, top, 11, FontWeight.Normal, 0.06f, style.Dim, false, style.Shadow, Localization.Labels.SQ(), 1.55f);
+				WidgetPainter.DrawTextWithShadow(context, brush, labels[i], header, top, 11, FontWeight.Normal, 0.06f, style.DimColor, false, style.Shadow, Localization.Labels.SQ(), 1.55f);
 			if (d.Amounts)
 			{
 				var valueTextWidth = WidgetPainter.DrawTextWithShadow(context, brush, lanes[i], header, valueTop, 22, FontWeight.SemiBold, 0, ResolveNumberColor(in style), false, style.Shadow, Localization.Labels.SQ(), 1.1f);
 				if (d.Stint)
 				{
-					WidgetPainter.DrawText(context, brush, Localization.Labels.Ud(), header + valueTextWidth, WidgetPainter.CenterTextVertically(valueTop, 22, 1.1f, Localization.Labels.SQ()), 11, FontWeight.Normal, 0.06f, style.Dim, false, style.Shadow, Localization.Labels.SQ());
+					WidgetPainter.DrawText(context, brush, Localization.Labels.Ud(), header + valueTextWidth, WidgetPainter.CenterTextVertically(valueTop, 22, 1.1f, Localization.Labels.SQ()), 11, FontWeight.Normal, 0.06f, style.DimColor, false, style.Shadow, Localization.Labels.SQ());
 				}
 			}
 
@@ -350,7 +350,7 @@ internal static class FuelPanelRenderer
 			{
 				if (pair)
 				{
-					var totalTextWidth = WidgetPainter.DrawTextWithShadow(context, brush, Localization.Labels.Uc(), header, metricTop, 12, FontWeight.Normal, 0.06f, style.Dim, false, style.Shadow, Localization.Labels.SQ(), 1.55f);
+					var totalTextWidth = WidgetPainter.DrawTextWithShadow(context, brush, Localization.Labels.Uc(), header, metricTop, 12, FontWeight.Normal, 0.06f, style.DimColor, false, style.Shadow, Localization.Labels.SQ(), 1.55f);
 					WidgetPainter.DrawTextWithShadow(context, brush, totalText[i], header + totalTextWidth, metricTop, 12, FontWeight.SemiBold, 0.06f, style.Text, false, style.Shadow, Localization.Labels.SQ(), 1.55f);
 				}
 				metricTop += CellWidth;
@@ -358,7 +358,7 @@ internal static class FuelPanelRenderer
 
 			if (d.Needed)
 			{
-				var needTextWidth = WidgetPainter.DrawTextWithShadow(context, brush, Localization.Labels.UD(), header, metricTop, 12, FontWeight.Normal, 0.06f, style.Dim, false, style.Shadow, Localization.Labels.SQ(), 1.55f);
+				var needTextWidth = WidgetPainter.DrawTextWithShadow(context, brush, Localization.Labels.UD(), header, metricTop, 12, FontWeight.Normal, 0.06f, style.DimColor, false, style.Shadow, Localization.Labels.SQ(), 1.55f);
 				WidgetPainter.DrawTextWithShadow(context, brush, neededText[i], header + needTextWidth, metricTop, 12, FontWeight.SemiBold, 0.06f, ColorForLaps(car.Needed100, d.View.Average100, in style), false, style.Shadow, Localization.Labels.SQ(), 1.55f);
 			}
 			header += cells == 3 ? amounts[i] + gap : slot;
@@ -388,24 +388,24 @@ internal static class FuelPanelRenderer
 		var added = v.Added10 == int.MinValue ? WeatherText.MissingText : Localization.Labels.ES() + FuelFormat.Tenths(v.Added10);
 		var statWidth = SlotGap + WidgetPainter.DrawText(context, brush, added + Localization.Labels.l(), SlotGap, statTop, 30, FontWeight.SemiBold, 0, style.Text, false, style.Shadow, Localization.Labels.SQ());
 
-		WidgetPainter.DrawText(context, brush, Localization.Labels.UF() + FormatTenths(v.Ordered10) + Localization.Labels.l() + sign, statWidth, statTop, 15, FontWeight.Medium, 0, style.Dim, false, style.Shadow, Localization.Labels.SQ());
+		WidgetPainter.DrawText(context, brush, Localization.Labels.UF() + FormatTenths(v.Ordered10) + Localization.Labels.l() + sign, statWidth, statTop, 15, FontWeight.Medium, 0, style.DimColor, false, style.Shadow, Localization.Labels.SQ());
 
 		if (v.Done)
-			WidgetPainter.DrawText(context, brush, Localization.Labels.Uf(), edge, statTop, 11, FontWeight.Normal, 0.08f, style.Dim, true, style.Shadow, Localization.Labels.SQ());
+			WidgetPainter.DrawText(context, brush, Localization.Labels.Uf(), edge, statTop, 11, FontWeight.Normal, 0.08f, style.DimColor, true, style.Shadow, Localization.Labels.SQ());
 		else
 		{
 			var ahead = WidgetPainter.DrawText(context, brush, FormatTenths(v.ReadyIn10) + Localization.Labels.UG(), edge, statTop, 20, FontWeight.SemiBold, 0.044f, style.Text, true, style.Shadow, Localization.Labels.SQ());
-			WidgetPainter.DrawText(context, brush, Localization.Labels.Ug(), edge - ahead, statTop, 11, FontWeight.Normal, 0.08f, style.Dim, true, style.Shadow, Localization.Labels.SQ());
+			WidgetPainter.DrawText(context, brush, Localization.Labels.Ug(), edge - ahead, statTop, 11, FontWeight.Normal, 0.08f, style.DimColor, true, style.Shadow, Localization.Labels.SQ());
 		}
 
 		DrawFuelMeter(context, brush, in v, width, CenterOffset(height), scale);
 		var footerY = FooterTop + extra;
-		var refuelLeft = SlotGap + WidgetPainter.DrawTextWithShadow(context, brush, Localization.Labels.UH(), SlotGap, footerY, 12, FontWeight.Normal, 0.06f, style.Dim, false, style.Shadow, Localization.Labels.SQ(), 1.55f);
+		var refuelLeft = SlotGap + WidgetPainter.DrawTextWithShadow(context, brush, Localization.Labels.UH(), SlotGap, footerY, 12, FontWeight.Normal, 0.06f, style.DimColor, false, style.Shadow, Localization.Labels.SQ(), 1.55f);
 		WidgetPainter.DrawTextWithShadow(context, brush, FormatTenths(v.TankAfter10) + Localization.Labels.l() + sign.ToUpperInvariant(), refuelLeft, footerY, 12, FontWeight.SemiBold, 0.06f, style.Text, false, style.Shadow, Localization.Labels.SQ(), 1.55f);
 		var repair = !v.Done ? FormatTenths(v.Repairs10) + Localization.Labels.UG() : FormatTenths(v.Lasts10) + Localization.Labels.Ud();
 		var pairRight = v.Done ? Localization.Labels.UI() : Localization.Labels.Uh();
 		var pairWidth = WidgetPainter.DrawTextWithShadow(context, brush, repair, edge, footerY, 12, FontWeight.SemiBold, 0.06f, style.Text, true, style.Shadow, Localization.Labels.SQ(), 1.55f);
-		WidgetPainter.DrawTextWithShadow(context, brush, pairRight, edge - pairWidth, footerY, 12, FontWeight.Normal, 0.06f, style.Dim, true, style.Shadow, Localization.Labels.SQ(), 1.55f);
+		WidgetPainter.DrawTextWithShadow(context, brush, pairRight, edge - pairWidth, footerY, 12, FontWeight.Normal, 0.06f, style.DimColor, true, style.Shadow, Localization.Labels.SQ(), 1.55f);
 	}
 
 	private static void DrawFuelMeter(ID2D1DeviceContext context, ID2D1SolidColorBrush brush, in FuelPlan v, float width, float top, float scale)

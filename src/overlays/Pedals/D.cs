@@ -258,7 +258,7 @@ internal static class OverlayRenderer
             float sx = CenterPoint(in d).X;
             WidgetPainter.DrawTextWithShadow(dc, b, Labels.VL(),
                 sx - WidgetPainter.MeasureTextWidth(Labels.VL(), 9f, FontWeight.Normal, 0.06f, Labels.SQ()) / 2,
-                30 + d.BarHeight + 4, 9f, FontWeight.Normal, 0.06f, p.Dim, false, p.Shadow, Labels.SQ(), 1.55f);
+                30 + d.BarHeight + 4, 9f, FontWeight.Normal, 0.06f, p.DimColor, false, p.Shadow, Labels.SQ(), 1.55f);
         }
     }
 
@@ -280,7 +280,7 @@ internal static class OverlayRenderer
             DrawNumber(dc, b, gear, cx, top, size, p.Text, in p, Labels.c());
             return;
         }
-        DrawCenteredText(dc, b, WeatherText.MissingText, cx, top, size, p.Dim, in p);
+        DrawCenteredText(dc, b, WeatherText.MissingText, cx, top, size, p.DimColor, in p);
     }
 
     /// <summary>
@@ -292,7 +292,7 @@ internal static class OverlayRenderer
         float top = y - WidgetPainter.CenterTextVertically(0f, size, 1.55f, Labels.SQ());
         if (speed == int.MinValue)
         {
-            DrawCenteredText(dc, b, WeatherText.MissingText, cx, top, size, p.Dim, in p);
+            DrawCenteredText(dc, b, WeatherText.MissingText, cx, top, size, p.DimColor, in p);
         }
         else
         {
@@ -302,7 +302,7 @@ internal static class OverlayRenderer
         WidgetPainter.DrawTextWithShadow(dc, b, un,
             cx - WidgetPainter.MeasureTextWidth(un, 9f, FontWeight.Normal, 0f, Labels.SQ()) / 2,
             unitsY - WidgetPainter.CenterTextVertically(0f, 9f, 1.55f, Labels.SQ()),
-            9f, FontWeight.Normal, 0f, p.Dim, false, p.Shadow, Labels.SQ(), 1.55f);
+            9f, FontWeight.Normal, 0f, p.DimColor, false, p.Shadow, Labels.SQ(), 1.55f);
     }
 
     /// <summary>
@@ -333,7 +333,7 @@ internal static class OverlayRenderer
             string cell = PedalLabels[d.ShowClutch ? i : i + 1];
             WidgetPainter.DrawTextWithShadow(w, b, cell,
                          r.X + r.Width / 2 - WidgetPainter.MeasureTextWidth(cell, 9f, FontWeight.Normal, 0.06f, Labels.SQ()) / 2,
-                         labelsY, 9f, FontWeight.Normal, 0.06f, plate.Dim, false, plate.Shadow, Labels.SQ(), 1.55f);
+                         labelsY, 9f, FontWeight.Normal, 0.06f, plate.DimColor, false, plate.Shadow, Labels.SQ(), 1.55f);
         }
     }
 
@@ -373,7 +373,7 @@ internal static class OverlayRenderer
         float centerX = r.X + r.Width / 2;
         if (percent == int.MinValue)
         {
-            DrawCenteredText(w, b, WeatherText.MissingText, centerX, 8f, ValueTextSize, p.Dim, in p);
+            DrawCenteredText(w, b, WeatherText.MissingText, centerX, 8f, ValueTextSize, p.DimColor, in p);
             return;
         }
         FillBar(w, b, r, percent, color, screenScaling, false, d.Rounded ? CornerRadius : 3f);
@@ -419,7 +419,7 @@ internal static class OverlayRenderer
         {
             DrawCenteredText(w, b, WeatherText.MissingText, center.X,
                 showValue ? valueY : center.Y + 4.2f - WidgetPainter.CenterTextVertically(0f, 12f, 1.55f, Labels.SQ()),
-                12f, p.Dim, in p);
+                12f, p.DimColor, in p);
             return;
         }
         if (showValue)

@@ -1,6 +1,7 @@
 using System;
 using System.Numerics;
 using PedalOverlay;
+using StyledRun = PedalOverlay.WidgetPainter.StyledRun;
 using TwitchAuth;
 using Vortice.Direct2D1;
 using Vortice.DirectWrite;
@@ -14,7 +15,7 @@ internal static class OverlayPainter
 
     public static OverlayStyle2 CreateStyle(in WidgetStyle look)
     {
-        bool isCircuit = look.Style == OverlayStyle.Circuit;
+        bool isCircuit = look.Style == OverlayStyle.Glass;
         var baseStyle = (isCircuit ? GlassStyle : FlatStyle) with { Box = look.Background, Badge = look.Badges, Look = look };
         var style = baseStyle;
         if (look.Shadow is { } sh)

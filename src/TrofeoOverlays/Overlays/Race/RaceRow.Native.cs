@@ -90,7 +90,7 @@ internal static class WeatherPainter {
             behind ? OverlayPainter.PaleGray : col.Text, false, col.Shadow, SQ(), 1.55f);
 
         string name = TruncateName(entry.Name, nameW - hlw - 6f);
-        if (name.Length > 0) WidgetPainter.DrawTextWithShadow(context, br, name, nameX + hlw + 6f, 10.700001f, SmallSize, FontWeight.Normal, 0f, col.Dim, false, col.Shadow, SQ(), 1.55f);
+        if (name.Length > 0) WidgetPainter.DrawTextWithShadow(context, br, name, nameX + hlw + 6f, 10.700001f, SmallSize, FontWeight.Normal, 0f, col.DimColor, false, col.Shadow, SQ(), 1.55f);
         context.Transform = oldT;
     }
 

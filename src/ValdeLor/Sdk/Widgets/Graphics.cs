@@ -39,11 +39,11 @@ internal static class PlatformIcons
     public static readonly Color4 YouTubeColor = WidgetPainter.FromRgb(0xFF0000, 1f);
 
     private static readonly Lazy<ID2D1PathGeometry> glitchGeometry =
-        new Lazy<ID2D1PathGeometry>(() => ParsePath(Localization.Labels.yx()));
+        new Lazy<ID2D1PathGeometry>(() => ParsePath(GlitchPathData));
     private static readonly Lazy<ID2D1PathGeometry> playGeometry =
-        new Lazy<ID2D1PathGeometry>(() => ParsePath(Localization.Labels.yY()));
+        new Lazy<ID2D1PathGeometry>(() => ParsePath(YouTubePathData));
     private static readonly Lazy<ID2D1PathGeometry> triangleGeometry =
-        new Lazy<ID2D1PathGeometry>(() => ParsePath(Localization.Labels.yy()));
+        new Lazy<ID2D1PathGeometry>(() => ParsePath(PlayPathData));
 
     public static void DrawIcon(ID2D1DeviceContext ctx, ID2D1SolidColorBrush brush, Platform platform,
         float x, float y, float side, float opacity, OverlayTint? shadow = default)

@@ -54,7 +54,7 @@ internal readonly struct WidgetStyle : IEquatable<WidgetStyle>
     {
         var prop = new App.Look();   // just for defaults where necessary
 
-        var style = look.Style == Localization.Labels.Dv() ? OverlayStyle.Pop : OverlayStyle.Normal;
+        var style = look.Style == Localization.Labels.Dv() ? OverlayStyle.Glass : OverlayStyle.Dark;
         var background = (float)look.Background;
         var badges = (float)look.Badges;
         Color4? shadow = look.TextShadow ? ParseColor(look.ShadowColor, Localization.Labels.c(), (float)look.ShadowStrength) : null;

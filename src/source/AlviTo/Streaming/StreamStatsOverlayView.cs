@@ -218,7 +218,7 @@ namespace RaceOverlay.Rendering
                     : line.Known ? Localization.Labels.Offline() : Localization.Labels.Unknown();
                 OverlayPainter.DrawLabel(context, cache, txt, cols.Live + 14f, y,
                     line.Live ? FontWeight.SemiBold : FontWeight.Normal,
-                    line.Live ? p.Text : p.Dim, p, false);
+                    line.Live ? p.Text : p.DimColor, p, false);
             }
 
             if ((parts & StatsParts.Viewers) != 0)
@@ -244,7 +244,7 @@ namespace RaceOverlay.Rendering
                       Localization.Labels.Language());
             WidgetPainter.DrawText(context, cache, term, ends,
                 WidgetPainter.CenterTextVertically(top, 14f, 1.55f, Localization.Labels.Language()),
-                12f, FontWeight.Normal, 0f, p.Dim, true, p.Shadow, Localization.Labels.Language());
+                12f, FontWeight.Normal, 0f, p.DimColor, true, p.Shadow, Localization.Labels.Language());
             OverlayPainter.DrawLabel(context, cache, value, ends - termWidth - 4f, y,
                 FontWeight.SemiBold, p.Text, p, true);
         }

@@ -62,7 +62,7 @@ internal static class LapTableRenderer
         // The title, top-left.
         const float titleY = 5.700001f;
         WidgetPainter.DrawTextWithShadow(dc, brush, Strings.LapTimesTables, Pad, titleY,
-            12f, FontWeight.SemiBold, 0.08f, style.Dim, false, style.Shadow, AppStrings.FontUI, 1.55f);
+            12f, FontWeight.SemiBold, 0.08f, style.DimColor, false, style.Shadow, AppStrings.FontUI, 1.55f);
 
         // The standing best lap, top-right, with its label to its left.
         if (view.Best.Length > 0)
@@ -72,7 +72,7 @@ internal static class LapTableRenderer
                 style.Shadow, AppStrings.FontUI, 1.55f);
             WidgetPainter.DrawTextWithShadow(dc, brush, AppStrings.BestLabel, w - Pad - bw - 6f,
                 titleY,
-                12f, FontWeight.Normal, 0.08f, style.Dim, true,
+                12f, FontWeight.Normal, 0.08f, style.DimColor, true,
                 style.Shadow, AppStrings.FontUI, 1.55f);
         }
 
@@ -118,7 +118,7 @@ internal static class LapTableRenderer
             var alpha = row.Dim ? DimAlpha : 1f;
 
             WidgetPainter.DrawTextWithShadow(dc, brush, row.Lap, Pad, rowsTop + cellHeaderGap,
-                CellFont, FontWeight.Normal, 0f, WidgetPainter.ScaleAlpha(style.Dim, alpha), false, style.Shadow,
+                CellFont, FontWeight.Normal, 0f, WidgetPainter.ScaleAlpha(style.DimColor, alpha), false, style.Shadow,
                 AppStrings.FontUI, 1.55f);
             WidgetPainter.DrawTextWithShadow(dc, brush, row.Time, timeRight, rowsTop + cellHeaderGap,
                 CellFont, FontWeight.SemiBold, 0f, WidgetPainter.ScaleAlpha(row.IsBest ? style.Purple : style.Text, alpha), true, style.Shadow,

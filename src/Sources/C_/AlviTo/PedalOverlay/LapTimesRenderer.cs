@@ -62,14 +62,14 @@ internal static class LapTimesRenderer
 
         // The column header.
         WidgetPainter.DrawTextWithShadow(dc, brush, Strings.LapTimesColumn, Pad, 10f,
-            11f, FontWeight.SemiBold, 0.08f, style.Dim, false, style.Shadow, AppStrings.FontUI, 1.55f);
+            11f, FontWeight.SemiBold, 0.08f, style.DimColor, false, style.Shadow, AppStrings.FontUI, 1.55f);
 
         var view = d.View;
         var blockY = 34f;
         if (d.Last)
         {
             DrawBlock(dc, brush, view.LastInvalid ? Strings.LastInvalid : AppStrings.LastLabel,
-                view.Last, view.LastInvalid ? style.Down : style.Dim, view.LastInvalid, blockY, w, scale, style);
+                view.Last, view.LastInvalid ? style.Down : style.DimColor, view.LastInvalid, blockY, w, scale, style);
             blockY += Block + BlockGap;
         }
         if (d.Best)
@@ -109,7 +109,7 @@ internal static class LapTimesRenderer
 
         // Label.
         WidgetPainter.DrawTextWithShadow(dc, brush, label, TextX, top, 11f,
-            FontWeight.Normal, 0.06f, emphasise ? fill : style.Dim, false,
+            FontWeight.Normal, 0.06f, emphasise ? fill : style.DimColor, false,
             style.Shadow, AppStrings.FontUI, 1.55f);
 
         // Time.

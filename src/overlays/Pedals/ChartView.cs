@@ -1,0 +1,4 @@
+namespace RaceOverlay.Rendering;
+
+/// <summary>What a <see cref="ChartWindow"/> plots.</summary>
+internal enum ChartView { Fuel }
