@@ -1112,4 +1112,18 @@ internal static class Labels
     public static string yw() => "Text = ";
     public static string yX() => ", Weight = ";
     public static string ep() => ", Color = ";
+    // the fuel table layout (FuelPanel): column headings, row names, the empty reading, its font
+    public static string CellGoingIn => "USE";
+    public static string CellStint => "FUEL LAPS";
+    public static string CellLapsRemainPreamble => "REFUEL";
+    public static string CellRefuelPreamble => "AT END";
+    public static string DriverRowLabel => "Average";
+    public static string LastLapLabel => "Last lap";
+    public static string CellCell0 => "+1 lap";
+    public static string CellCell1 => "+2 laps";
+    public static string CellCell2 => "+3 laps";
+    public static string DashValue => "—";
+    public static string CanvasFoot => SQ();
+    public static string tm() => "FUEL LEVEL";
+    public static string tN() => "LAPS IN RACE";
 }

@@ -4,6 +4,7 @@ using Vortice.Direct2D1;
 using Vortice.DirectWrite;
 using Vortice.Mathematics;
 using App.Fuel.Projection;
+using RaceOverlay.Race;
 using RaceOverlay.Rendering;
 using TwitchAuth;
 using static Localization.Labels;
@@ -123,6 +124,64 @@ internal static class FuelPanel
         int rows = RowCount(in ctx);
         float rowsH = rows == 0 ? 0f : 27.05f + (rows * RowHeight) + 6f;
         return new(372f, UnitsRowTop(in ctx) + rowsH + (rows == 0 ? 0 : 10) + 1f);
+    }
+
+    /// <summary>
+    /// The table layout (under the panel the caller drew): the column headings on top, the fuel level and the laps in
+    /// the race below them with the pit light's chip at the right, then a row per basis (average, last lap, each extra
+    /// lap) with its use, fuel laps, refuel and fuel at end right-aligned under the headings.
+    /// </summary>
+    public static void Draw(ID2D1DeviceContext deviceContext, ID2D1SolidColorBrush brush, in FuelDisplay ctx, float width, float scale, in OverlayPainter.OverlayStyle2 p)
+    {
+        FuelPlan calc = ctx.View;
+        const float left = 15f;
+        int visible = VisibleColumns(in ctx);
+        float column = (width - 2 * left - LabelW - ValueLabelGap) / BitOperations.PopCount((uint)visible);
+        Span<float> right = stackalloc float[4];
+        float edge = left + LabelW + ValueLabelGap;
+        for (int i = 0; i < right.Length; i++)
+        {
+            right[i] = (visible & (1 << i)) != 0 ? edge += column : float.NaN; // a hidden column's NaN is skipped by DrawHeading
+            DrawHeading(deviceContext, brush, GoingInLabels[i], right[i], 10f + (UnitLabelH - 14f * 1.55f) / 2f, p.DimColor, in p);
+        }
+
+        if (LapsAnySet(in ctx))
+        {
+            string[] values = FuelPanelRenderer.FormatValues(in calc, ctx.Formats);
+            float x = left;
+            if (ctx.FuelLevel)
+                x += DrawRow(deviceContext, brush, tm(), values[0], x, p.Text, in p) + 2 * PreambleRowGap;
+            if (ctx.LapsInRace)
+                DrawRow(deviceContext, brush, tN(), values[1], x, p.Text, in p);
+            if (ctx.PitLight && calc.Light != PitLight.Off)
+            {
+                var (fill, text) = calc.Light switch
+                {
+                    PitLight.Red => (OverlayPainter.OrangeColor, FuelPanelRenderer.DarkPitColor),
+                    PitLight.Yellow => (FuelPanelRenderer.YellowPitColor, FuelPanelRenderer.DarkPitColor),
+                    _ => (FuelPanelRenderer.GreenPitColor, FuelPanelRenderer.DarkGreenPitColor)
+                };
+                FuelPanelRenderer.DrawChip(deviceContext, brush, Oa(), width - left, UnitLabelTop + (RefuelValueH - 21.05f) / 2f,
+                    WidgetPainter.ScaleAlpha(fill, p.Badge), p.ContrastOrFallback(text, null), p.ChipShadow);
+            }
+        }
+
+        float top = UnitsRowTop(in ctx) + UnitsRowGap;
+        WidgetPainter.FillSnappedRect(deviceContext, brush, 1f, width - 1f, top, scale, p.Rule);
+        top += PreambleRowGap;
+        Span<FuelRow> rows = Buffer.AsSpan(0, FillRows(in ctx, Buffer));
+        foreach (ref readonly FuelRow row in rows)
+        {
+            WidgetPainter.DrawTextWithShadow(deviceContext, brush, row.Label, left, top, 14f, FontWeight.Normal, 0f, row.Colour, false, p.Shadow, CanvasFoot, 1.55f);
+            Color4 value = row.Tinted ? row.Colour : p.Text;
+            DrawHeading(deviceContext, brush, row.Use, right[0], top,
+                row.Needed100 != int.MinValue ? FuelPanelRenderer.ColorForLaps(row.Needed100, calc.Average100, in p) : value, in p);
+            DrawHeading(deviceContext, brush, row.FuelLaps, right[1], top, value, in p);
+            DrawHeading(deviceContext, brush, row.Refuel, right[2], top,
+                row.RefuelRed ? OverlayPainter.OrangeColor : row.RefuelOk ? p.GainColor : value, in p);
+            DrawHeading(deviceContext, brush, row.AtEnd, right[3], top, value, in p);
+            top += RowHeight;
+        }
     }
 
     private static void DrawHeading(ID2D1DeviceContext deviceContext, ID2D1SolidColorBrush brush, string text, float x, float y, Color4 colour, in OverlayPainter.OverlayStyle2 p)
