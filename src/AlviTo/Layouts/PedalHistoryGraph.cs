@@ -30,9 +30,6 @@ internal sealed class TraceRenderer : IDisposable
 
     public const int BufferColumns = 2;
 
-    // Speed is m/s; the speed line runs from 0 at the bottom to this (360 km/h) at the top, as the pedals do 0..1.
-    private const float TopSpeed = 100f;
-
     private ID2D1DeviceContext? Device;
     private ID2D1Bitmap1? Frame;
     private ID2D1SolidColorBrush? Paint;
@@ -244,7 +241,7 @@ internal sealed class TraceRenderer : IDisposable
             case Channel.Throttle:
                 return OverlayRenderer.ComputeLeftOffset(s.Throttle, height, width);
             case Channel.Speed:
-                return OverlayRenderer.ComputeLeftOffset(s.Speed / TopSpeed, height, width);
+                return OverlayRenderer.ComputeLeftOffset(s.Speed, height, width);
             default:
                 return OverlayRenderer.ComputeLeftOffset(s.Brake, height, width);
         }
