@@ -6,9 +6,9 @@ using Vortice.Direct2D1;
 namespace RaceOverlay.Rendering;
 
 /// <summary>
-/// The reference graph: the reference lap's inputs at the spot where you are now (the trace the reference tracker
-/// fills), drawn as an input graph with the reference card; its braking shows as zones, and speed as a line for a lap
-/// without pedals.
+/// The reference graph: the reference lap's inputs at the spot where you are now (<see cref="TraceSampler.Trace"/>,
+/// speed already a 0..1 share), drawn as an input graph with the reference card; its braking shows as zones, and speed
+/// as a line for a lap without pedals.
 /// </summary>
 internal readonly record struct GraphSnapshot(OverlayState Graph)
 {
