@@ -102,7 +102,7 @@ public static partial class OverlayRenderer
             return (layer.Entry.Item1, FlagPanelRenderer.GetScaledPanelSize(in layer.Entry.Item2, 1f), layer.Draw);
         }
 
-        internal (string, (int, int), Action<ID2D1DeviceContext, WidgetStyle>) CreateGearEntry((string, WeatherSnapshot) entry)
+        internal (string, (int, int), Action<ID2D1DeviceContext, WidgetStyle>) CreateGearEntry((string, P) entry)
         {
             var layer = new PathLayer();
             layer.Context = this;
@@ -125,7 +125,7 @@ public static partial class OverlayRenderer
             for (int i = 0; i < list.Length; i++)
             {
                 var (_, (width, height), anchor, draw) = list[i];
-                var (x, y) = OverlayLayout.ComputeAnchoredPosition(width, height, bounds, 96u, anchor);
+                var (x, y) = PedalOverlay.OverlayLayout.ComputeAnchoredPosition(width, height, bounds, 96u, anchor);
                 context.Transform = System.Numerics.Matrix3x2.CreateTranslation(x, y);
                 draw(context, styleAt(i));
             }
@@ -135,7 +135,7 @@ public static partial class OverlayRenderer
         internal void SaveImage(string name, SizeI size, Action<ID2D1DeviceContext> draw)
         {
             PaintSettings.SaveBitmapToFile(Path.Combine(CurrentLabel, name), size, draw);
-            Log.WriteLine(string.Create(CultureInfo.InvariantCulture, $"{name} ({size.Width}x{size.Height}"));
+            Log.WriteLine(string.Create(CultureInfo.InvariantCulture, $"{name} ({size.Width}x{size.Height})"));
         }
     }
 
@@ -333,7 +333,7 @@ public static partial class OverlayRenderer
 
     private sealed class PathLayer
     {
-        public (string, WeatherSnapshot) Entry;
+        public (string, P) Entry;
         public RenderContext Context;
 
         internal void Draw(ID2D1DeviceContext context, WidgetStyle style)

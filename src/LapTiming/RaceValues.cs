@@ -20,6 +20,9 @@ internal static class FuelMath
     public static int cuv(int hundredths, int digits) =>
         digits < 2 ? (int)Math.Round(hundredths / 10d, MidpointRounding.AwayFromZero) * 10 : hundredths;
 
+    /// <summary>A time in milliseconds as hundredths of a second, rounded to the shown precision.</summary>
+    public static int RoundToHundredths(int ms, int digits) => A(ms / 1000d, digits);
+
     /// <summary>Whether two row arrays hold the same rows.</summary>
     public static bool A(G[]? a, G[]? b) => ReferenceEquals(a, b) || (a != null && b != null && a.AsSpan().SequenceEqual(b));
 }

@@ -169,8 +169,8 @@ internal sealed class PositionAnimator
 		foreach (TeamClass teamClass in classes)
 		{
 			offset += 29.6f;
-			global::LapTiming.N[] rows = teamClass.Rows ?? Array.Empty<global::LapTiming.N>();
-			foreach (global::LapTiming.N row in rows)
+			global::LapTiming.StandingsRow[] rows = teamClass.Rows ?? Array.Empty<global::LapTiming.StandingsRow>();
+			foreach (global::LapTiming.StandingsRow row in rows)
 			{
 				_nextSlots[(teamClass.Name, row.Number)] = offset;
 				offset += 28f;

@@ -383,7 +383,7 @@ namespace RaceOverlay.Rendering; internal static class TrackOverlayRenderer
 	internal static string GetDotLabelText(in CarState car, DotLabel label) => label switch
 	{
 		DotLabel.CarNumber => car.Number,
-		DotLabel.ClassPosition => NumberText.FormatNumber(car.ClassPos),
+		DotLabel.ClassPosition => WindFormatter.NumberText(car.ClassPos),
 		_ => Localization.Labels.c(),
 	};
 	internal static Vortice.Mathematics.Color4 GetContrastingTextColor(Vortice.Mathematics.Color4 color) => (!(0.2126f * color.R + 0.7152f * color.G + 0.0722f * color.B >= 0.5f)) ? OverlayPainter.IvoryColor : OverlayPainter.DarkText;

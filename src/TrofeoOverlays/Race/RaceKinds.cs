@@ -49,3 +49,6 @@ internal enum CarFlag { None, Yellow, Checkered, Debris, Blue, Black, DqF }
 
 /// <summary>Where a track map's outline comes from; anything but the car's own recording is drawn as derived.</summary>
 internal enum MapSource { Recorded, OsmOutline }
+
+/// <summary>The sign the flag panel shows, from the session flags.</summary>
+internal enum BoardFlag { None, Green, Yellow, Caution, Red, White, Debris, Blue, Chequered, Black, Slowdown, Meatball, Disqualified }

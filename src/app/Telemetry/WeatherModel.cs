@@ -51,7 +51,7 @@ public sealed record WeatherModel(string? Sky, double? RainPct, double? AirC, do
         VarInfo v = frame.Vars.Find(name);
         return v is null ? null : frame.GetInt(v);
     }
-    private static readonly string[] SkyNames = { "clear", "partly cloudy", "mostly cloudy", "overcast" };
+    internal static readonly string[] SkyNames = { "clear", "partly cloudy", "mostly cloudy", "overcast" };
     internal static readonly string[] TrackWetnessNames = { "unknown", "dry", "mostly dry", "very lightly wet",
         "lightly wet", "moderately wet", "very wet", "extremely wet" };
     private static string? SkyName(int? v) => v is not { } i ? null : (uint)i < (uint)SkyNames.Length ? SkyNames[i] : "unknown";

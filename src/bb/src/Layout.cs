@@ -179,7 +179,7 @@ internal static class FuelPanelRenderer
 		using var brush = context.CreateSolidColorBrush(OverlayPainter.IvoryColor);
 		WidgetPainter.DrawPanel(context, brush, in style, width, height, 4);
 		if (d.Pit)
-			DrawPitScreen(context, brush, in v, FuelFormat.Unit(d.Formats), width, height, scale, style);
+			DrawPitScreen(context, brush, in v, ProjectionFormatter.UnitText(d.Formats), width, height, scale, style);
 		else if (d.Table)
 			FuelPanel.Draw(context, brush, in d, width, scale, in style);
 		else
@@ -385,7 +385,7 @@ internal static class FuelPanelRenderer
 		WidgetPainter.FillSnappedRect(context, brush, 1, width - 1, RuleY, scale, style.Rule);
 
 		var statTop = WidgetPainter.CenterTextVertically(StatTop + offset, 30, 1, Localization.Labels.SQ());
-		var added = v.Added10 == int.MinValue ? WeatherText.MissingText : Localization.Labels.ES() + FuelFormat.Tenths(v.Added10);
+		var added = v.Added10 == int.MinValue ? WeatherText.MissingText : Localization.Labels.ES() + ProjectionFormatter.TenthsText(v.Added10);
 		var statWidth = SlotGap + WidgetPainter.DrawText(context, brush, added + Localization.Labels.l(), SlotGap, statTop, 30, FontWeight.SemiBold, 0, style.Text, false, style.Shadow, Localization.Labels.SQ());
 
 		WidgetPainter.DrawText(context, brush, Localization.Labels.UF() + FormatTenths(v.Ordered10) + Localization.Labels.l() + sign, statWidth, statTop, 15, FontWeight.Medium, 0, style.DimColor, false, style.Shadow, Localization.Labels.SQ());
@@ -445,11 +445,11 @@ internal static class FuelPanelRenderer
 
 	internal static Color4 ResolveNumberColor(in OverlayPainter.OverlayStyle2 p) => p.Look.Number ?? DefaultNumberColor;
 
-	internal static string FormatLaps(int value, DisplayFormat f) => value != int.MinValue ? FuelFormat.Amount(value, f) : WeatherText.MissingText;
+	internal static string FormatLaps(int value, DisplayFormat f) => value != int.MinValue ? ProjectionFormatter.HundredthsText(value, f) : WeatherText.MissingText;
 
-	private static string FormatTenths(int value) => value != int.MinValue ? FuelFormat.Tenths(value) : WeatherText.MissingText;
+	private static string FormatTenths(int value) => value != int.MinValue ? ProjectionFormatter.TenthsText(value) : WeatherText.MissingText;
 
-	private static string FormatStops(int value) => value != int.MinValue ? FuelFormat.Integer(value) : WeatherText.MissingText;
+	private static string FormatStops(int value) => value != int.MinValue ? ProjectionFormatter.NumberText(value) : WeatherText.MissingText;
 
 	private static readonly Color4 DefaultNumberColor = WidgetPainter.FromRgb(9224959, 1);
 

@@ -42,8 +42,10 @@ internal sealed record ClassStanding(string Name, int Color, int StrengthOfField
 /// <summary>What the stints table paints for a frame.</summary>
 internal readonly record struct StandingsSnapshot(ClassStanding[]? Classes, bool TeamRacing);
 
-/// <summary>A car dot on the track map.</summary>
-internal readonly record struct CarState(string Number, int ClassPos, int ClassColor);
+/// <summary>A car dot on the track map: its label, class colour (negative: none), lap fraction, whether it is the
+/// focus car and whether it is off the track.</summary>
+internal readonly record struct CarState(string Number, int ClassPos, int ClassColor, double Pct = 0, bool IsFocus = false,
+    bool OffTrack = false);
 
 /// <summary>What the track map paints for a frame: the outline and its wind, the corners, the sector ends and the cars.</summary>
 internal readonly record struct RaceSnapshot2(TrackShape? Shape, int Learning, WindClass[]? Classes, byte[]? Levels, MapSource Source,

@@ -13,4 +13,11 @@ internal static class ProjectionFormatter
 
     public static string NumberText(int value) =>
         value == FuelPlan.Unset ? WeatherText.MissingText : value.ToString(CultureInfo.InvariantCulture);
+
+    /// <summary>A value in tenths with its one decimal (the pit screen's litres).</summary>
+    public static string TenthsText(int value) =>
+        value == FuelPlan.Unset ? WeatherText.MissingText : (value / 10d).ToString("0.0", CultureInfo.InvariantCulture);
+
+    /// <summary>The fuel unit of the format's units.</summary>
+    public static string UnitText(DisplayFormat format) => format.Units == RaceOverlay.Race.UnitSystem.Imperial ? "gal" : "L";
 }

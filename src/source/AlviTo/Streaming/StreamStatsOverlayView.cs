@@ -1,4 +1,5 @@
 using PedalOverlay;
+using Bindings = RaceOverlay.Streaming.EventHub;
 using RaceOverlay.App;
 using RaceOverlay.Overlay;
 using RaceOverlay.Streaming;
