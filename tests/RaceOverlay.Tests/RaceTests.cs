@@ -122,7 +122,7 @@ public sealed class RaceTests : IDisposable
     }
 
     /// <summary>Feeds the tracker (and whatever follows it each frame) up to second <paramref name="until"/>.</summary>
-    private RaceTracker Run(int until = 120, Action<RaceTracker>? each = null)
+    internal RaceTracker Run(int until = 120, Action<RaceTracker>? each = null)
     {
         using var source = PlaybackSource.Open(Race());
         var tracker = new RaceTracker();
