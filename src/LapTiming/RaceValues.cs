@@ -105,6 +105,10 @@ internal sealed class Smoother
 /// <summary>Track facts read from the session info.</summary>
 internal static class TrackInfo
 {
+    /// <summary>The track's key, the sim's own name of the track and its layout: shapes, lanes and pit losses are kept under it.</summary>
+    public static string GetTrackKey(RaceOverlay.Telemetry.SessionInfo session) =>
+        session.Root[Localization.Labels.TrackSectionKey()]?.Text(Localization.Labels.TrackNameKey()) ?? "";
+
     /// <summary>Metres from a track length such as "5.51 km" or "3.42 mi"; -1 when unknown.</summary>
     public static double ParseLength(string text)
     {

@@ -15,7 +15,7 @@ namespace RaceOverlay.Tests;
 /// </summary>
 public sealed class RaceTests : IDisposable
 {
-    private const string Yaml = """
+    internal const string Yaml = """
         ---
         WeekendInfo:
          TrackName: testring
@@ -98,15 +98,24 @@ public sealed class RaceTests : IDisposable
         return (Math.Round(dist, 9), pit, surface);
     }
 
-    private string Race()
+    private string Race() => Write(dir.File("race.ibt"));
+
+    /// <summary>
+    /// The race, <paramref name="seconds"/> long, with the player's own channels: its inputs (full throttle, then
+    /// braking for the last 10 s of each 20) at 50 m/s in 4th, and 100 L of fuel going at 3 L a lap.
+    /// </summary>
+    internal static string Write(string path, int seconds = 120)
     {
         var file = new IbtFile { Yaml = Yaml }
             .Var("SessionTime", VarType.Double).Var("SessionNum", VarType.Int).Var("SessionState", VarType.Int)
             .Var("PlayerCarIdx", VarType.Int).Var("SessionTimeRemain", VarType.Double)
             .Var("CarIdxLapDistPct", VarType.Float, 4).Var("CarIdxLapCompleted", VarType.Int, 4).Var("CarIdxLap", VarType.Int, 4)
             .Var("CarIdxEstTime", VarType.Float, 4).Var("CarIdxOnPitRoad", VarType.Bool, 4).Var("CarIdxTrackSurface", VarType.Int, 4)
-            .Var("CarIdxLastLapTime", VarType.Float, 4).Var("CarIdxBestLapTime", VarType.Float, 4);
-        for (int t = 0; t <= 120; t++)
+            .Var("CarIdxLastLapTime", VarType.Float, 4).Var("CarIdxBestLapTime", VarType.Float, 4)
+            .Var("Throttle", VarType.Float).Var("Brake", VarType.Float).Var("Gear", VarType.Int).Var("Speed", VarType.Float)
+            .Var("LapDistPct", VarType.Float).Var("LapCompleted", VarType.Int).Var("FuelLevel", VarType.Float)
+            .Var("PlayerTrackSurface", VarType.Int).Var("IsOnTrack", VarType.Bool);
+        for (int t = 0; t <= seconds; t++)
         {
             var cars = Enumerable.Range(0, 4).Select(c => At(c, t)).ToArray();
             double[] Of(Func<(double Dist, bool Pit, int Surface), int, double> f) => cars.Select((c, i) => f(c, i)).ToArray();
@@ -116,9 +125,12 @@ public sealed class RaceTests : IDisposable
                 ("CarIdxLapDistPct", Of((c, _) => c.Dist % 1)), ("CarIdxLapCompleted", Of((c, _) => Math.Floor(c.Dist))),
                 ("CarIdxLap", Of((c, _) => Math.Floor(c.Dist) + 1)), ("CarIdxEstTime", Of((c, i) => c.Dist % 1 * (i == 2 ? 80 : 100))),
                 ("CarIdxOnPitRoad", Of((c, _) => c.Pit ? 1 : 0)), ("CarIdxTrackSurface", Of((c, _) => c.Surface)),
-                ("CarIdxLastLapTime", lapTime), ("CarIdxBestLapTime", lapTime));
+                ("CarIdxLastLapTime", lapTime), ("CarIdxBestLapTime", lapTime),
+                ("Throttle", [t % 20 < 10 ? 1 : 0]), ("Brake", [t % 20 < 10 ? 0 : 0.8]), ("Gear", [4]), ("Speed", [50]),
+                ("LapDistPct", [cars[0].Dist % 1]), ("LapCompleted", [Math.Floor(cars[0].Dist)]), ("FuelLevel", [100 - 0.03 * t]),
+                ("PlayerTrackSurface", [3]), ("IsOnTrack", [1]));
         }
-        return file.Write(dir.File("race.ibt"));
+        return file.Write(path);
     }
 
     /// <summary>Feeds the tracker (and whatever follows it each frame) up to second <paramref name="until"/>.</summary>

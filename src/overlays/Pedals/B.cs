@@ -94,7 +94,13 @@ internal sealed class RenderCache<T> : IDisposable where T : struct, IEquatable<
     }
 }
 
-internal readonly record struct ChartWindow(ChartView View, int Length = 300)
+/// <summary>
+/// The pit exit box: <see cref="Length"/> wide, its strip one lap. <see cref="Rejoin"/> is where the car would come out
+/// if it pitted now and <see cref="Markers"/> where the others would be then; without <see cref="Known"/> (no lane loss
+/// learnt yet) only the strip shows.
+/// </summary>
+internal readonly record struct ChartWindow(ChartView View, int Length = 300, RejoinOutcome Rejoin = default, TrackMarker[]? Markers = null,
+    bool Known = false)
 {
     public static readonly ChartWindow Default = new(ChartView.Fuel, 300);
 }

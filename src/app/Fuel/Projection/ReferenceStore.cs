@@ -8,6 +8,22 @@ namespace App.Fuel.Projection;
 /// </summary>
 internal sealed class ReferenceStore(string path)
 {
+    /// <summary>The lane stored for a track; null when there is none.</summary>
+    public PitLane? Read(string key)
+    {
+        if (!File.Exists(path))
+            return null;
+        foreach (string line in File.ReadLines(path))
+        {
+            string[] cells = line.Split('\t');
+            if (cells.Length == 3 && cells[0] == key
+                && double.TryParse(cells[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double start)
+                && double.TryParse(cells[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double span))
+                return new PitLane(start, span);
+        }
+        return null;
+    }
+
     /// <summary>Stores the lane of a track, replacing the one it had, written to a temporary name and moved into place.</summary>
     public void Write(string key, PitLane lane)
     {
