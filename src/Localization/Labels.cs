@@ -1267,4 +1267,21 @@ internal static class Labels
     public static string UH() => "TANK AFTER ";
     public static string Uh() => "REPAIRS ";
     public static string UI() => "LASTS ";
+    // --- engine: the overlay thread, its hotkeys and the track outlines' folder --------------------
+    public static string WindowClass() => "TrofeoOverlays.Messages";
+    public static string OverlayThread() => "overlay";
+    public static string EditHotkeyRejected() => "Ctrl+Shift+L was not registered (error ";
+    public static string ResetHotkeyRejected() => "Ctrl+Shift+H was not registered (error ";
+    public static string HotkeyErrorSuffix() => "): another program holds it";
+    public static string EditHotkeyUnavailable() => "Ctrl+Shift+L is taken by another program: use Edit layout in the tray menu.";
+    public static string ResetHotkeyUnavailable() => "Ctrl+Shift+H is taken by another program: the widgets can't be hidden by key.";
+    public static string WindowFailed() => "the overlay thread's window could not be made";
+    public static string CloseFailed() => "closing the overlays failed";
+    public static string Fetch() => "the overlays failed";
+    public static string DisposeAfterFault() => "closing the overlays after a fault failed";
+    public static string GivingUp() => "the overlays failed again and again: they stay off until the app restarts";
+    public static string GiveUp() => "The overlays keep failing and are off until you restart Trofeo Overlays. Details are in the log.";
+    public static string FetchFailed() => "Something went wrong with the overlays; they start again. Details are in the log.";
+    public static string JoinTimeout() => "the overlay thread did not stop within 5 seconds";
+    public static string RB() => "tracks";
 }

@@ -72,7 +72,9 @@ internal sealed partial class WidgetHost : IDisposable
     // The player's inputs, bound again when the source's layout changes.
     private int layoutVersion = -1;
     private VarInfo? timeVar, throttleVar, brakeVar, clutchVar, steeringVar, steeringMaxVar, gearVar, absVar, speedVar,
-        lapDistVar, rpmVar, onPitRoadVar, bestLapVar, deltaVar, deltaOkVar;
+        lapDistVar, rpmVar, onPitRoadVar, bestLapVar, deltaVar, deltaOkVar, warningsVar, surfaceVar;
+    private bool onPitRoad, limiter;
+    private int playerSurface = 3;
 
     public WidgetHost(ITelemetrySource source, Settings settings, Log log, TimeProvider? clock = null,
         Action<Func<Settings, Settings>>? save = null, string? dataDir = null, string? recordingsFolder = null,
@@ -173,6 +175,7 @@ internal sealed partial class WidgetHost : IDisposable
             referenceTrace.Advance(lap, reference.Version, reference.Zones, frame.LapDist);
         if (source.SessionVersion != sessionVersion)
             OnSession();
+        ReadBoards();
         Make(inputsOnly: false);
     }
 
@@ -207,6 +210,7 @@ internal sealed partial class WidgetHost : IDisposable
         lane = trackKey.Length == 0 ? null : new ReferenceStore(Path.Combine(dataDir, LaneFile)).Read(trackKey);
         lights = ShiftLightsOf(session);
         Volatile.Write(ref sessionClasses, tracker.Roster.Classes.Select(c => (c.ClassName, c.CarIndices.Length)).ToArray());
+        ReadPits(session);
         SessionChanged(session);
     }
 
@@ -215,7 +219,6 @@ internal sealed partial class WidgetHost : IDisposable
     {
         if (onPitRoadVar is null || trackKey.Length == 0 || !double.IsFinite(frame.LapDist))
             return;
-        bool onPitRoad = source.Frame.GetBool(onPitRoadVar);
         if (onPitRoad && double.IsNaN(laneEntry))
             laneEntry = frame.LapDist;
         else if (!onPitRoad && double.IsFinite(laneEntry))
@@ -240,7 +243,10 @@ internal sealed partial class WidgetHost : IDisposable
             if (!IsShown(kind))
             {
                 if (displays[(int)kind] is not null)
-                    Show(kind, displays[(int)kind] = null);
+                {
+                    displays[(int)kind] = null;
+                    Show(kind, null);
+                }
                 continue;
             }
             var every = TimeSpan.FromSeconds(1 / (group == 0 ? rates.Inputs : group == 1 ? rates.Moving : rates.Boards));
@@ -290,9 +296,15 @@ internal sealed partial class WidgetHost : IDisposable
             bestLapVar = vars.Find(Localization.Labels.LapBestLapTime());
             deltaVar = vars.Find(Localization.Labels.LapDeltaToBestLap());
             deltaOkVar = vars.Find(Localization.Labels.LapDeltaOk());
+            warningsVar = vars.Find(Localization.Labels.EngineWarnings());
+            surfaceVar = vars.Find(Localization.Labels.PlayerTrackSurface());
         }
         float Read(VarInfo? v) => v is null ? float.NaN : row.GetFloat(v);
         rpm = rpmVar is null ? 0 : row.GetFloat(rpmVar);
+        onPitRoad = onPitRoadVar is not null && row.GetBool(onPitRoadVar);
+        // The pit speed limiter (irsdk_pitSpeedLimiter) is on: the car is on its way into the pits.
+        limiter = warningsVar is not null && (row.GetInt(warningsVar) & 0x10) != 0;
+        playerSurface = surfaceVar is null ? 3 : row.GetInt(surfaceVar);
         laps.Predict(Read(bestLapVar), Read(deltaVar), deltaOkVar is not null && row.GetBool(deltaOkVar));
         return new TelemetryFrame2(timeVar is null ? row.Tick / (double)Math.Max(1, source.TickRate) : row.GetDouble(timeVar),
             Read(throttleVar), Read(brakeVar), 1 - Read(clutchVar), Read(steeringVar), Read(steeringMaxVar),

@@ -52,3 +52,6 @@ internal enum MapSource { Recorded, OsmOutline }
 
 /// <summary>The sign the flag panel shows, from the session flags.</summary>
 internal enum BoardFlag { None, Green, Yellow, Caution, Red, White, Debris, Blue, Chequered, Black, Slowdown, Meatball, Disqualified }
+
+/// <summary>A track outline in the shape cache: being built, there, or not to be had (the int values are the cache's own).</summary>
+internal enum ShapeState { Pending, Ready, Missing }
