@@ -1284,4 +1284,5 @@ internal static class Labels
     public static string FetchFailed() => "Something went wrong with the overlays; they start again. Details are in the log.";
     public static string JoinTimeout() => "the overlay thread did not stop within 5 seconds";
     public static string RB() => "tracks";
+    public static string tD() => "pitlanes.txt";
 }

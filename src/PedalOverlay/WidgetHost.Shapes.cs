@@ -46,7 +46,7 @@ internal sealed partial class WidgetHost
         if (recordings is null || trackKey.Length == 0 || !settings.Widgets.TrackMap.Enabled)
             return;
         var row = source.Frame;
-        yawNorthVar ??= row.Vars.Find("YawNorth");
+        yawNorthVar ??= row.Vars.Find(Localization.Labels.Yaw());
         if (yawNorthVar is null)
             return;
         shapes.AddSample(trackKey, new TrackSample(frame.Time, frame.LapDist, frame.Speed, row.GetFloat(yawNorthVar),

@@ -99,7 +99,6 @@ internal sealed partial class WidgetHost : IDisposable
     }
 
     private const string PitLossFile = "pitloss.txt";
-    private const string LaneFile = "pitlanes.txt";
 
     /// <summary>Each display as it is made: its kind, the display, and the least time between two of its kind.</summary>
     public Action<WidgetKind, WidgetDisplay, TimeSpan>? WidgetRendered { get; set; }
@@ -207,7 +206,7 @@ internal sealed partial class WidgetHost : IDisposable
         var session = source.Session;
         trackKey = session is null ? "" : TrackInfo.GetTrackKey(session);
         pitLoss.SetStoreKey(trackKey);
-        lane = trackKey.Length == 0 ? null : new ReferenceStore(Path.Combine(dataDir, LaneFile)).Read(trackKey);
+        lane = trackKey.Length == 0 ? null : new ReferenceStore(Path.Combine(dataDir, Localization.Labels.tD())).Read(trackKey);
         lights = ShiftLightsOf(session);
         Volatile.Write(ref sessionClasses, tracker.Roster.Classes.Select(c => (c.ClassName, c.CarIndices.Length)).ToArray());
         ReadPits(session);
@@ -226,7 +225,7 @@ internal sealed partial class WidgetHost : IDisposable
             var learnt = new PitLane(laneEntry, RejoinCalculator.Fraction(frame.LapDist - laneEntry));
             laneEntry = double.NaN;
             if (learnt.ExitWidthPct is > 0 and < 0.5 && learnt != lane)
-                new ReferenceStore(Path.Combine(dataDir, LaneFile)).Write(trackKey, (lane = learnt).Value);
+                new ReferenceStore(Path.Combine(dataDir, Localization.Labels.tD())).Write(trackKey, (lane = learnt).Value);
         }
     }
 
@@ -240,7 +239,9 @@ internal sealed partial class WidgetHost : IDisposable
             int group = GroupOf(kind);
             if (inputsOnly && group != 0)
                 continue;
-            if (!IsShown(kind))
+            bool live = IsShown(kind);
+            // In edit mode every widget turned on shows, with its sample where it has nothing of its own, to be placed.
+            if (!live && !(EditMode && settings.Widgets.Get(kind).Enabled))
             {
                 if (displays[(int)kind] is not null)
                 {
@@ -252,7 +253,8 @@ internal sealed partial class WidgetHost : IDisposable
             var every = TimeSpan.FromSeconds(1 / (group == 0 ? rates.Inputs : group == 1 ? rates.Moving : rates.Boards));
             if (displays[(int)kind] is not null && clock.GetElapsedTime(madeAt[(int)kind], now) < every)
                 continue;
-            if (Build(kind) is not { } display)
+            var display = (live ? Build(kind) : null) ?? (EditMode ? Make(kind, settings, false, null, false, false) : null);
+            if (display is null)
                 continue;
             madeAt[(int)kind] = now;
             displays[(int)kind] = display;

@@ -66,7 +66,7 @@ internal static class RecordingFolders
                     time = frame.Vars.Find(Localization.Labels.SessionTime());
                     pct = frame.Vars.Find(Localization.Labels.LapDistPct());
                     speed = frame.Vars.Find(Localization.Labels.Speed());
-                    yaw = frame.Vars.Find("YawNorth");
+                    yaw = frame.Vars.Find(Localization.Labels.Yaw());
                     surface = frame.Vars.Find(Localization.Labels.PlayerTrackSurface());
                 }
                 if (time is null || pct is null || speed is null || yaw is null || source.Session is not { } session)
@@ -128,13 +128,12 @@ internal static class RecordingFolders
             var (start, end) = (points[0], points[^1]);
             var xs = new float[Points];
             var ys = new float[Points];
-            for (int i = 0, j = 0; i < Points; i++)
+            for (int i = 0; i < Points; i++)
             {
                 double at = (double)i / Points;
                 if (at < start.Pct)
-                    at += 1;
-                while (j < points.Count - 2 && points[j + 1].Pct < at)
-                    j++;
+                    at += 1; // the line itself, reached at the lap's end
+                int j = Math.Clamp(points.FindLastIndex(p => p.Pct <= at), 0, points.Count - 2);
                 var (p0, x0, y0) = points[j];
                 var (p1, x1, y1) = points[j + 1];
                 double f = p1 > p0 ? Math.Clamp((at - p0) / (p1 - p0), 0, 1) : 0;

@@ -105,6 +105,35 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void TheTrackMapIsLearntFromTheFirstCleanLap()
+    {
+        using var race = new SimulatedRace(length: 400);
+        var clock = new StepClock();
+        using var engine = new WidgetHost(race, AllOn(), new Log(dir.Path), clock, recordings: new RecordingOptions(false));
+        var learning = new List<int>();
+        RaceSnapshot2 map = default;
+        while (map.Shape is null && race.State == SourceState.Connected)
+        {
+            engine.Refresh();
+            clock.Ticks += TimeSpan.TicksPerSecond / race.TickRate;
+            map = ((TrackMapStyle)engine.Displays[(int)WidgetKind.TrackMap]!.Display).View;
+            learning.Add(map.Learning);
+        }
+
+        // Mapped as the lap goes from the line, then the outline: the demo track, followed by speed and heading.
+        Assert.Contains(50, learning);
+        Assert.Equal(MapSource.Recorded, map.Source);
+        Assert.InRange(map.Shape!.ClosedLength, 3960, 4040);
+        foreach (double pct in new[] { 0.25, 0.5, 0.75 })
+        {
+            map.Shape.SampleAt(pct, out double x, out double y);
+            SimulatedRace.DefaultTrack.SampleAt(pct, out double tx, out double ty);
+            SimulatedRace.DefaultTrack.SampleAt(0, out double x0, out double y0);
+            Assert.InRange(Math.Sqrt(Math.Pow(x - (tx - x0), 2) + Math.Pow(y - (ty - y0), 2)), 0, 25);
+        }
+    }
+
+    [Fact]
     public void MakeGivesEveryKindASample()
     {
         var settings = new Settings();

@@ -88,7 +88,7 @@ internal static class CueExporter
         {
             if (maxWidth[(int)kind] <= 0)
             {
-                var css = WidgetHost.CreateDisplay(kind, settings, false, null, false, false).Css * scale;
+                var css = WidgetHost.Make(kind, settings, false, null, false, false).Css * scale;
                 (maxWidth[(int)kind], maxHeight[(int)kind]) = ((int)MathF.Round(css.X), (int)MathF.Round(css.Y));
             }
         }
@@ -295,7 +295,7 @@ internal static class CueExporter
                             overlays.Refresh();
                             if (next == 0)
                             {
-                                overlays.Shapes.Load(LapTiming.TrackInfo.GetTrackKey(race.Session))?.Wait(cancellationToken);
+                                overlays.Shapes.GetLoadTask(LapTiming.TrackInfo.GetTrackKey(race.Session))?.Wait(cancellationToken);
                             }
                             long step = TimeSpan.FromMilliseconds(OverlayHost.ComputeWaitMs(overlays.Connected, overlays.FastEvery)).Ticks;
                             next = overlays.EveryRow || (overlays.Connected && step < real) ? Seam(next) : next + step;
