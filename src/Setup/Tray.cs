@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 using System.Windows.Threading;
-using RaceOverlay.Theming;
 using WinForms = System.Windows.Forms;
 
 namespace RaceOverlay.App;

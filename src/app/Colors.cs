@@ -8,6 +8,8 @@ public static IEnumerable<string> Names => Tokens.Keys;
 public static bool IsLight(string theme) => theme == "Light";
 public static M.Color Get(string token, bool light)
     => Argb(light ? Tokens[token].Light : Tokens[token].Dark);
+// The dark value: the splash shows before the settings, and so the theme, are read; dark is the default theme.
+public static M.Color Get(string token) => Get(token, false);
 // Alpha comes first so Color.FromArgb can take it.
 static M.Color Argb(uint argb) => M.Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
 // One frozen brush per token, keyed by the token's name.

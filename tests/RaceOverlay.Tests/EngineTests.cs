@@ -21,7 +21,7 @@ public sealed class EngineTests : IDisposable
     private static readonly WidgetKind[] Kinds = Enum.GetValues<WidgetKind>();
 
     /// <summary>A clock that moves a second a poll, as the recording does.</summary>
-    private sealed class StepClock : TimeProvider
+    internal sealed class StepClock : TimeProvider
     {
         public long Ticks;
         public override long TimestampFrequency => TimeSpan.TicksPerSecond;

@@ -10,11 +10,7 @@ namespace TwitchAuth;
 internal static class SettingsStore2
 {
     /// <summary>fuel.txt in the data folder (TrayApp.DataDir: RACEOVERLAY_DATA_DIR, else %AppData%\TrofeoOverlays).</summary>
-    public static string DefaultPath { get; } = Path.Combine(
-        Environment.GetEnvironmentVariable("RACEOVERLAY_DATA_DIR") is { Length: > 0 } forced
-            ? forced
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TrofeoOverlays"),
-        "fuel.txt");
+    public static string DefaultPath { get; } = Path.Combine(RaceOverlay.App.TrayApp.DataDir(), "fuel.txt");
 
     /// <summary>A track's name as the store keys it: trimmed and lower case.</summary>
     public static string TrackKey(string trackName) => trackName.Trim().ToLowerInvariant();

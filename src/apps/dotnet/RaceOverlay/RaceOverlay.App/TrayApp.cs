@@ -4,7 +4,6 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Windows;
 using App.Fuel.Projection;
-using c;
 using PedalOverlay;
 using RaceOverlay.Paints;
 using RaceOverlay.Race;
@@ -202,7 +201,9 @@ internal static class TrayApp
             car => TextureReload.Reload(car), PaintDownloader.IsOfficialRunning, log.Write, null, null);
         paints.Apply(store.Current.Paints);
         store.Changed += s => paints.Apply(s.Paints);
-        ITelemetrySource source = Source(demo);
+        // The author's switch: paints are fed from the live session and the download loop started; a demo run never downloads.
+        ITelemetrySource source = PaintsOn && !demo ? new PaintFeedSource(Source(demo), paints) : Source(demo);
+        if (PaintsOn && !demo) paints.Start();
         OverlayHost? overlay = null;
         MainWindow? window = null;
         string? installedIn = null; // held back until the window is up
