@@ -9,7 +9,7 @@ using Vortice.Mathematics;
 
 namespace RaceOverlay;
 
-public static partial class OverlayRenderer
+public static partial class Cli
 {
     private sealed partial class RenderContext
     {
@@ -68,13 +68,13 @@ public static partial class OverlayRenderer
         internal void DrawHeader(ID2D1DeviceContext context)
         {
             WidgetStyle style = (WidgetStyle)OverlayStyle.Glass;
-            OverlayRenderer2.DrawOverlay(context, in LapLayoutA, in style, 1f);
+            WeatherRowRenderer.Draw(context, in LapLayoutA, in style, 1f);
         }
 
         internal void DrawForeground(ID2D1DeviceContext context)
         {
             WidgetStyle style = (WidgetStyle)OverlayStyle.Glass;
-            OverlayRenderer2.DrawOverlay(context, in LapLayoutB, in style, 1f);
+            WeatherRowRenderer.Draw(context, in LapLayoutB, in style, 1f);
         }
 
         internal void DrawShadow(ID2D1DeviceContext context)
@@ -279,7 +279,7 @@ public static partial class OverlayRenderer
         internal void Draw(ID2D1DeviceContext context)
         {
             Context.DrawEntries(context, new ScreenRect(0, 0, Size.Width, Size.Height),
-                DelegateCache.StyleFromIndex2 ??= new Func<int, WidgetStyle>(DelegateCache.Instance.StyleFromIndex),
+                _ => OverlayStyle.Glass,
                 Context.ReferenceEntries);
         }
     }
@@ -467,11 +467,11 @@ public static partial class OverlayRenderer
 
     private sealed class CircleLayer
     {
-        public (string, ElementList) Entry;
+        public (string, StreamStatsPair) Entry;
 
         internal void Draw(ID2D1DeviceContext context, WidgetStyle style)
         {
-            ElementListRenderer.Draw(context, in Entry.Item2, in style, 1f);
+            Rendering.OverlayLayout.Draw(context, in Entry.Item2, in style, 1f);
         }
     }
 

@@ -1285,4 +1285,37 @@ internal static class Labels
     public static string JoinTimeout() => "the overlay thread did not stop within 5 seconds";
     public static string RB() => "tracks";
     public static string tD() => "pitlanes.txt";
+
+    // --- command line: the widget clip and cue export (render) ----------------------------------------
+    public static string cT() => "Standings";
+    public static string cs() => "Relative";
+    public static string ct() => "Fuel";
+    public static string cu() => "TrackMap";
+    public static string cS() => "Weather";
+    public static string cU() => "Wind";
+    public static string cV() => "CarLeftRight";
+    public static string bF() => "Pedals";
+    public static string tF() => "Abs";
+    public static string bO() => "Inputs";
+    public static string tf() => "InputsPanel";
+    public static string CK() => "PitHelper";
+    public static string cQ() => "Dash";
+    public static string aD() => "0";
+    public static string TZ() => " frames, more than a clip can have (";
+    public static string Tz() => "a clip must end within the race's first ";
+    public static string tA() => " s: ";
+    public static string ta() => " frames at ";
+    public static string tB() => " a second from ";
+    public static string tb() => " s run past it";
+    public static string tC() => "*";
+    public static string DK() => ".png";
+    public static string yJ() => "D5";
+    public static string yj() => "the two passes over the race differ at frame ";
+    public static string tc() => "could not store the track outline in ";
+    public static string td() => "cues.csv";
+    public static string tE() => "time,cue,sound";
+    public static string mC() => "0.000";
+    public static string yK() => "cue-";
+    public static string yk() => ".wav";
+    public static string te() => "raceoverlay-render-";
 }

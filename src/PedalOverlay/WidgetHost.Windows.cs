@@ -160,7 +160,10 @@ internal sealed partial class WidgetHost
     }
 
     // Where a widget goes with no place of its own; the boards that name none stack down the right.
-    private WidgetAnchor AnchorOf(WidgetKind kind) => kind switch
+    private WidgetAnchor AnchorOf(WidgetKind kind) => DefaultAnchor(kind, Stacked(kind));
+
+    /// <summary>A kind's place with none of its own, a board <paramref name="stacked"/> DIPs below the right-top corner.</summary>
+    internal static WidgetAnchor DefaultAnchor(WidgetKind kind, int stacked) => kind switch
     {
         WidgetKind.Pedals => Gauges.DefaultOptions,
         WidgetKind.Inputs => OverlayRenderer.DefaultLayout,
@@ -180,14 +183,18 @@ internal sealed partial class WidgetHost
         WidgetKind.Stints => StintsRenderer.DefaultStyle,
         WidgetKind.StreamStats => StreamStatsLayout.DefaultDrawOptions,
         WidgetKind.Traffic => WeatherPainter.DefaultLayout,
-        _ => WidgetAnchor.RightTop with { MarginY = WidgetAnchor.RightTop.MarginY + Stacked(kind) },
+        _ => WidgetAnchor.RightTop with { MarginY = WidgetAnchor.RightTop.MarginY + stacked },
     };
+
+    /// <summary>The boards down the right, top first.</summary>
+    internal static readonly WidgetKind[] StackedBoards =
+        [WidgetKind.Standings, WidgetKind.SpectatorStandings, WidgetKind.Relative, WidgetKind.Fuel, WidgetKind.TrackMap, WidgetKind.Wind];
 
     // DIPs below the right-top corner: the boards before this one on the right, with a gap between.
     private int Stacked(WidgetKind kind)
     {
         int y = 0;
-        foreach (var other in (WidgetKind[])[WidgetKind.Standings, WidgetKind.SpectatorStandings, WidgetKind.Relative, WidgetKind.Fuel, WidgetKind.TrackMap, WidgetKind.Wind])
+        foreach (var other in StackedBoards)
         {
             if (other == kind)
                 break;

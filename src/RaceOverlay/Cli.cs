@@ -52,12 +52,12 @@ public static partial class Cli
                     return CaptureChat(file, seconds ?? 30, output, cancel);
             }
             error.WriteLine("usage: RaceOverlay info <file.idbin|file.ibt>");
-            error.WriteLine("       RaceOverlay record [seconds] [--background path]");
-            error.WriteLine("       RaceOverlay record-sample [seconds]");
-            error.WriteLine("       RaceOverlay demo [seconds] [--background path]");
-            error.WriteLine("       RaceOverlay diag [--replay file] [--background path] [--out file]");
-            error.WriteLine("       RaceOverlay show-diagnostics <file>");
-            error.WriteLine("       RaceOverlay render <file> [--seconds N] [--laps file.laps] [--lap N] [--background path] [--driver name] [--settings dir]");
+            error.WriteLine("       RaceOverlay record <file.idbin> [--seconds N]");
+            error.WriteLine("       RaceOverlay record-sample <file|simulation> [--seconds N] [--live]");
+            error.WriteLine("       RaceOverlay demo");
+            error.WriteLine("       RaceOverlay diag <twitch-channel> [--seconds N]");
+            error.WriteLine("       RaceOverlay show-diagnostics <folder> [--background image]");
+            error.WriteLine("       RaceOverlay render <folder> [--seconds N] [--window fps] [--lap start-s] [--scale 0.5-4] [--settings data-folder] [--laps recording]");
             return 2;
         }
         catch (Exception ex)
@@ -199,6 +199,8 @@ public static partial class Cli
                     wind = new WindTelemetryReader();
             }
             tracker?.Update(source);
+            if (tracker != null)
+                fuel?.UpdateCar(tracker); // a timed race's laps left come from the leader, as in the overlay
             fuel?.Update(source);
             if (timeVar != null)
             {

@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using RaceOverlay.App;
+using RaceOverlay.Licensing;
 using RaceOverlay.Rendering;
 using Velopack;
 
@@ -34,7 +35,7 @@ static class ConsoleBootstrap
         if (TesterBuild.RefuseCli(stderr, DateTime.Now, TesterBuild.Expires)) return 3;
         if (LicenceService.ReportIfBlocked(stderr, AssemblyMetadataReader.Required, () => LicenceService.LoadRecord(TrayApp.DataDir(), null), DateTime.UtcNow))
             return 4;
-        return RaceOverlay.OverlayRenderer.Run(args, stdout, stderr, cts.Token, null, null);
+        return RaceOverlay.Cli.Run(args, stdout, stderr, cts.Token, null, null);
     }
 
     /// <summary>Attach to the parent console (works when launched from a terminal, where the

@@ -102,11 +102,12 @@ public sealed class RaceTests : IDisposable
 
     /// <summary>
     /// The race, <paramref name="seconds"/> long, with the player's own channels: its inputs (full throttle, then
-    /// braking for the last 10 s of each 20) at 50 m/s in 4th, and 100 L of fuel going at 3 L a lap.
+    /// braking for the last 10 s of each 20) at 50 m/s in 4th, and 100 L of fuel going at 3 L a lap; other
+    /// <paramref name="yaml"/> and <paramref name="constant"/> channels where given.
     /// </summary>
-    internal static string Write(string path, int seconds = 120)
+    internal static string Write(string path, int seconds = 120, string yaml = Yaml, params (string Name, VarType Type, double Value)[] constant)
     {
-        var file = new IbtFile { Yaml = Yaml }
+        var file = new IbtFile { Yaml = yaml }
             .Var("SessionTime", VarType.Double).Var("SessionNum", VarType.Int).Var("SessionState", VarType.Int)
             .Var("PlayerCarIdx", VarType.Int).Var("SessionTimeRemain", VarType.Double)
             .Var("CarIdxLapDistPct", VarType.Float, 4).Var("CarIdxLapCompleted", VarType.Int, 4).Var("CarIdxLap", VarType.Int, 4)
@@ -115,20 +116,22 @@ public sealed class RaceTests : IDisposable
             .Var("Throttle", VarType.Float).Var("Brake", VarType.Float).Var("Gear", VarType.Int).Var("Speed", VarType.Float)
             .Var("LapDistPct", VarType.Float).Var("LapCompleted", VarType.Int).Var("FuelLevel", VarType.Float)
             .Var("PlayerTrackSurface", VarType.Int).Var("IsOnTrack", VarType.Bool);
+        foreach (var (name, type, _) in constant)
+            file.Var(name, type);
         for (int t = 0; t <= seconds; t++)
         {
             var cars = Enumerable.Range(0, 4).Select(c => At(c, t)).ToArray();
             double[] Of(Func<(double Dist, bool Pit, int Surface), int, double> f) => cars.Select((c, i) => f(c, i)).ToArray();
             // #1 finished a lap of 80 s at 81.6 s.
             double[] lapTime = [-1, -1, t >= 82 ? 80 : -1, -1];
-            file.Row(("SessionTime", [t]), ("SessionState", [4]), ("SessionTimeRemain", [1800 - t]),
+            file.Row([("SessionTime", [t]), ("SessionState", [4]), ("SessionTimeRemain", [1800 - t]),
                 ("CarIdxLapDistPct", Of((c, _) => c.Dist % 1)), ("CarIdxLapCompleted", Of((c, _) => Math.Floor(c.Dist))),
                 ("CarIdxLap", Of((c, _) => Math.Floor(c.Dist) + 1)), ("CarIdxEstTime", Of((c, i) => c.Dist % 1 * (i == 2 ? 80 : 100))),
                 ("CarIdxOnPitRoad", Of((c, _) => c.Pit ? 1 : 0)), ("CarIdxTrackSurface", Of((c, _) => c.Surface)),
                 ("CarIdxLastLapTime", lapTime), ("CarIdxBestLapTime", lapTime),
                 ("Throttle", [t % 20 < 10 ? 1 : 0]), ("Brake", [t % 20 < 10 ? 0 : 0.8]), ("Gear", [4]), ("Speed", [50]),
                 ("LapDistPct", [cars[0].Dist % 1]), ("LapCompleted", [Math.Floor(cars[0].Dist)]), ("FuelLevel", [100 - 0.03 * t]),
-                ("PlayerTrackSurface", [3]), ("IsOnTrack", [1]));
+                ("PlayerTrackSurface", [3]), ("IsOnTrack", [1]), .. constant.Select(c => (c.Name, new[] { c.Value }))]);
         }
         return file.Write(path);
     }

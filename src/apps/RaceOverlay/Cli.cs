@@ -5,7 +5,7 @@ using RaceOverlay.Rendering;
 
 namespace RaceOverlay;
 
-public static partial class OverlayRenderer
+public static partial class Cli
 {
     private static readonly string ListSeparator = Loc.Strings.CliOff;
     private static readonly string SecondaryLabel = Loc.Strings.CliAuto;
@@ -35,9 +35,9 @@ public static partial class OverlayRenderer
     private static double SampleFraction(double fraction, double[] values) =>
         values[Math.Max(0, (int)Math.Ceiling(fraction * values.Length) - 1)];
 
-    internal static GraphSnapshot CreateInputsPanel(InputsPanelOptions options)
+    internal static PedalOverlay.GraphSnapshot CreateInputsPanel(InputsPanelOptions options)
     {
-        return (GraphSnapshot)WidgetHost.ForFixture(
+        return (PedalOverlay.GraphSnapshot)WidgetHost.ForFixture(
             WidgetKind.InputsPanel,
             new Settings { InputsPanel = options },
             showSession: false, lang: null).Display;
