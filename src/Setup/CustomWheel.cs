@@ -7,12 +7,19 @@ namespace RaceOverlay.App;
 // A custom wheel picture for the Pedals: imported from any file WIC can decode,
 // scaled down and kept as a PNG in the app's data folder. Only one picture is
 // kept; each import gets a fresh name.
-static partial class WheelPicture
+static class WheelPicture
 {
     public const long MaxBytes = 8_388_608;   // 8 MB
     public const int MaxSide = 512;
     public const int MaxPixels = 16384;       // per side, checked before scaling
     public const string Folder = "wheels";
+    public const string Prefix = "custom-";
+
+    public static bool IsName(string? name) =>
+        name != null && name.Length == Prefix.Length + 17 + ".png".Length &&
+        name.StartsWith(Prefix, StringComparison.Ordinal) &&
+        name.EndsWith(".png", StringComparison.Ordinal) &&
+        name.AsSpan(Prefix.Length, 17).IndexOfAnyExceptInRange('0', '9') < 0;
 
     public static string? PathOf(string dataDir, string? name) =>
         IsName(name) ? Path.Combine(dataDir, Folder, name!) : null;
