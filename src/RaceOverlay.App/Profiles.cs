@@ -411,7 +411,7 @@ public sealed class Profiles(string dataDir, SettingsStore store)
     }
 
     // Written indented to a temporary file first, then moved into place.
-    private static void WriteAtomic(string path, JsonNode node)
+    internal static void WriteAtomic(string path, JsonNode node)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         string tmp = path + ".tmp";

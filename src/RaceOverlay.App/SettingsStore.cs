@@ -3,16 +3,15 @@ using System.Text.Json.Serialization.Metadata;
 
 namespace RaceOverlay.App;
 
-// The settings of this machine: settings.json in the data folder, read at start and written, to a temporary
-// name first and then moved into place, after every change. A file that can't be read is left as it is and the
-// run goes on from the defaults, so a bad start never costs the real setup.
+// The settings of this machine: settings.json in the data folder, read at start and written after every change,
+// as Profiles writes its files (to a temporary name first, then moved into place). A file that can't be read is
+// left as it is and the run goes on from the defaults, so a bad start never costs the real setup.
 public sealed class SettingsStore : IDisposable
 {
     // camelCase and lenient, as the profile and style files are read. Reading starts from the Unread sentinels
     // instead of the defaults, so Settings.Normalized can see what an old file lacked and convert it.
     public static JsonSerializerOptions Json { get; } = new(JsonSerializerDefaults.Web)
     {
-        WriteIndented = true,
         ReadCommentHandling = JsonCommentHandling.Skip,
         AllowTrailingCommas = true,
         TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { StartUnread } },
@@ -103,16 +102,9 @@ public sealed class SettingsStore : IDisposable
     private void Save(Settings s)
     {
         if (stuck || FellBack) return;
-        string tmp = path + ".tmp";
         try
         {
-            Directory.CreateDirectory(DataDir);
-            using (FileStream fs = new(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
-            {
-                JsonSerializer.Serialize(fs, s, Json);
-                fs.Flush(true);
-            }
-            File.Move(tmp, path, true);
+            Profiles.WriteAtomic(path, JsonSerializer.SerializeToNode(s, Json)!);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
