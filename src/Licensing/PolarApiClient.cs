@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using RaceOverlay.Rendering;
+using TwitchAuth;
 
 namespace RaceOverlay.Licensing;
 
@@ -20,12 +21,10 @@ internal sealed class PolarApiClient(HttpClient http, Uri api, string organizati
     public static string Version { get; } =
         typeof(PolarApiClient).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "";
 
-    // The organisation comes from the build's metadata; the server is Polar's unless RACEOVERLAY_LICENCE_SERVER names another
-    // (an origin: the calls keep their path).
+    // The organisation comes from the build's metadata; the server is Polar's unless RACEOVERLAY_LICENCE_SERVER names another.
     public static PolarApiClient CreateDefault() => new(
         new HttpClient { Timeout = TimeSpan.FromSeconds(15) },
-        new Uri(Environment.GetEnvironmentVariable("RACEOVERLAY_LICENCE_SERVER") is { Length: > 0 } forced
-            ? forced : AssemblyMetadataReader.FallbackLicenceKey),
+        new Uri(ServiceAddress.Of("RACEOVERLAY_LICENCE_SERVER", AssemblyMetadataReader.FallbackLicenceKey)),
         AssemblyMetadataReader.LicenceKey ?? "");
 
     public async Task<PolarAnswer> CheckLicenseAsync(string key, string activationId)

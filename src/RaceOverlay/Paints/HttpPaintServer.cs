@@ -1,13 +1,13 @@
+using TwitchAuth;
+
 namespace RaceOverlay.Paints;
 
 // The paint server over HTTP: the request is a form POST answered in XML (PaintResponse), each file a plain GET.
 internal sealed class HttpPaintServer : IPaintServer, IDisposable
 {
-    // Trading Paints, unless RACEOVERLAY_PAINT_SERVER names another server (an origin, the request keeps its path).
-    const string Default = "https://fetch.tradingpaints.gg";
-
     readonly HttpClient http = new() { Timeout = TimeSpan.FromMinutes(2) };
-    readonly Uri address = new(new Uri(Environment.GetEnvironmentVariable("RACEOVERLAY_PAINT_SERVER") is { Length: > 0 } forced ? forced : Default), "/fetch.php");
+    // Trading Paints, unless RACEOVERLAY_PAINT_SERVER names another server.
+    readonly Uri address = new(ServiceAddress.Of("RACEOVERLAY_PAINT_SERVER", "https://fetch.tradingpaints.gg/fetch.php"));
 
     public async Task<List<PaintFile>> ListAsync(IEnumerable<KeyValuePair<string, string>> form, CancellationToken token)
     {
