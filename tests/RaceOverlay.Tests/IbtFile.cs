@@ -45,8 +45,6 @@ internal sealed class IbtFile
         return this;
     }
 
-    public int RowCount => rows.Count;
-
     public string Write(string path)
     {
         var yaml = Encoding.Latin1.GetBytes(Yaml);
