@@ -55,7 +55,6 @@ internal static class TrackFileStore
         }
     }
 
-    // The key as a file name: letters and digits kept, anything else an underscore, as the lap files are named.
-    private static string PathOf(string directory, string key) =>
-        Path.Combine(directory, new string([.. key.Select(c => char.IsAsciiLetterOrDigit(c) ? char.ToLowerInvariant(c) : '_')]) + Extension);
+    // The key as a file name, as the lap files are named.
+    private static string PathOf(string directory, string key) => Path.ChangeExtension(LapStorage.BuildFilePath(directory, key), Extension);
 }
