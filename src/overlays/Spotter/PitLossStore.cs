@@ -9,14 +9,14 @@ namespace App.Fuel.Projection;
 internal sealed class q
 {
     private const char KeySeparator = '|';
-    private readonly string? path;
+    private readonly string path;
     private readonly Dictionary<string, List<double>> samples = new(StringComparer.Ordinal);
 
-    /// <summary>A store on <paramref name="path"/>, read now; without a path the store lives in memory only.</summary>
-    public q(string? path = null)
+    /// <summary>A store on <paramref name="path"/>, read now.</summary>
+    public q(string path)
     {
         this.path = path;
-        if (path is null || !File.Exists(path))
+        if (!File.Exists(path))
             return;
         foreach (string line in File.ReadLines(path))
         {
@@ -33,8 +33,6 @@ internal sealed class q
     public void A(string key, double loss)
     {
         Add(key, loss);
-        if (path is null)
-            return;
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         string temp = path + ".tmp";
         File.WriteAllLines(temp, samples.SelectMany(p => p.Value.Select(v => p.Key + '\t' + v.ToString("R", CultureInfo.InvariantCulture))));
