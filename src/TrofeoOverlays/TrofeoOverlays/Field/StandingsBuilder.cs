@@ -33,12 +33,14 @@ internal sealed class StandingsBuilder
             int[] order = ClassOrder(state, ci);
             int[] shown = Pick(order, Array.IndexOf(order, focus), ci == focusClass ? layout.ClassRows : layout.OtherRows,
                 ci == focusClass ? layout.TopRows : 0);
+            double classBest = info.CarIndices.Where(c => c < state.Cars && state.bestLap[c] > 0)
+                .Select(c => state.bestLap[c]).DefaultIfEmpty(-1).Min();
             var rows = new StandingsRow[shown.Length];
             for (int k = 0; k < shown.Length; k++)
             {
                 int at = Array.IndexOf(order, shown[k]);
                 rows[k] = BuildRow(state, shown[k], order[0], at > 0 ? order[at - 1] : -1, focus, layout, units, sectors, fromFastest,
-                    focusTimed ? focusSectors : default, ci);
+                    focusTimed ? focusSectors : default, ci, classBest);
             }
             classes[ci] = new TeamClass(info.ClassName, info.FastestLapMs, info.CarCount, info.CarIndices.Length, rows);
         }
@@ -78,14 +80,12 @@ internal sealed class StandingsBuilder
     }
 
     private static StandingsRow BuildRow(RaceTracker state, int car, int leader, int ahead, int focus, StandingsLayout layout,
-        DisplayFormat units, SectorMode sectors, bool fromFastest, ReadOnlySpan<int> focusSectors, int classIndex)
+        DisplayFormat units, SectorMode sectors, bool fromFastest, ReadOnlySpan<int> focusSectors, int classIndex, double classBest)
     {
         RaceSnapshot r = state.Roster;
         CarEntry cfg = r.CarAt(car)!;
         var (name, driver) = r.CarLabel(cfg, units.FullNames);
         bool race = r.Kind == SessionKind.Race;
-        double classBest = r.Classes[classIndex].CarIndices.Where(c => c < state.Cars && state.bestLap[c] > 0)
-            .Select(c => state.bestLap[c]).DefaultIfEmpty(-1).Min();
 
         Span<int> ms = stackalloc int[3];
         state.Sectors.SectorTimes(car, fromFastest, ms);
