@@ -9,6 +9,10 @@ using Vortice.DirectComposition;
 using Vortice.DXGI;
 using Vortice.Mathematics;
 using Vortice.WIC;
+// The track map's layer cache is the pass cache this host names; nothing in the program makes a session cache, so
+// its slot stays a plain disposable.
+using RenderPasses = RaceOverlay.Rendering.TrackMapCache;
+using SessionState = System.IDisposable;
 
 namespace PedalOverlay;
 
@@ -40,6 +44,10 @@ internal sealed partial class GraphicsHost : IDisposable
     private readonly Dictionary<string, ID2D1Bitmap1?> logos = new();
 
     private readonly Dictionary<string, ID2D1Bitmap1?> flags = new();
+
+    internal RenderPasses? regionCache;
+
+    internal SessionState? sessionState;
 
     internal RenderCache<(bool, bool, int, int)>? flagsCache;
 
@@ -87,8 +95,6 @@ internal sealed partial class GraphicsHost : IDisposable
 
     public void Dispose() => ReleaseAll();
 
-    partial void ReleaseBoards();
-
     private void ReleaseAll()
     {
         foreach (var bitmap in logos.Values.Concat(flags.Values))
@@ -99,7 +105,10 @@ internal sealed partial class GraphicsHost : IDisposable
 
         // The scene chain goes with the stack: recreating renderers over devices that
         // are about to be replaced would leak every target.
-        ReleaseBoards();
+        regionCache?.Dispose();
+        regionCache = null;
+        sessionState?.Dispose();
+        sessionState = null;
         flagsCache?.Dispose();
         flagsCache = null;
         indexCache?.Dispose();
