@@ -280,3 +280,5 @@ internal sealed class OverlayHost : IDisposable
         ready.Dispose();
     }
 }
+
+internal readonly record struct OverlayTint(Color4 Color, bool Drop = false);
