@@ -16,13 +16,10 @@ internal static class LayoutScale
         var picked = color is uint rgb ? WidgetPainter.FromRgb((int)(rgb & 0xFFFFFF))
             : platform == Platform.YouTube ? PlatformIcons.YouTubeColor : PlatformIcons.TwitchColor;
         var lifted = picked;
-        for (float toWhite = 0.1f; Luminance(lifted) < MinLuminance && toWhite <= 1f; toWhite += 0.1f)
+        for (float toWhite = 0.1f; OverlayPainter.RelativeLuminance(lifted) < MinLuminance && toWhite <= 1f; toWhite += 0.1f)
             lifted = new Color4(picked.R + (1f - picked.R) * toWhite, picked.G + (1f - picked.G) * toWhite, picked.B + (1f - picked.B) * toWhite, 1f);
         return lifted;
     }
 
     private const double MinLuminance = 0.3;
-
-    private static double Luminance(Color4 c) =>
-        0.2126 * OverlayPainter.LinearizeChannel(c.R) + 0.7152 * OverlayPainter.LinearizeChannel(c.G) + 0.0722 * OverlayPainter.LinearizeChannel(c.B);
 }

@@ -61,7 +61,7 @@ internal static class OverlayPainter
     }
 
     // WCAG relative luminance
-    private static double RelativeLuminance(Color4 u) => 0.2126 * LinearizeChannel(u.R) + 0.7152 * LinearizeChannel(u.G) + 0.0722 * LinearizeChannel(u.B);
+    internal static double RelativeLuminance(Color4 u) => 0.2126 * LinearizeChannel(u.R) + 0.7152 * LinearizeChannel(u.G) + 0.0722 * LinearizeChannel(u.B);
 
     public static StyledRun[] BuildRuns(string label, string value, OverlayStyle2 pal, string drv = "") =>
         value.Length == 0 ? Array.Empty<StyledRun>() :
