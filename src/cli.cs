@@ -68,13 +68,13 @@ public static partial class Cli
         internal void DrawHeader(ID2D1DeviceContext context)
         {
             WidgetStyle style = (WidgetStyle)OverlayStyle.Glass;
-            WeatherRowRenderer.Draw(context, in LapLayoutA, in style, 1f);
+            OverlayRenderer2.DrawOverlay(context, in LapLayoutA, in style, 1f);
         }
 
         internal void DrawForeground(ID2D1DeviceContext context)
         {
             WidgetStyle style = (WidgetStyle)OverlayStyle.Glass;
-            WeatherRowRenderer.Draw(context, in LapLayoutB, in style, 1f);
+            OverlayRenderer2.DrawOverlay(context, in LapLayoutB, in style, 1f);
         }
 
         internal void DrawShadow(ID2D1DeviceContext context)

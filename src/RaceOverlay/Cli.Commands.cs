@@ -147,8 +147,8 @@ public static partial class Cli
             ("Wind-North.png", Pixels(CompassRenderer.GetScaledSize(in context.Foreground, 1f)), context.DrawBackground),
             ("Relative-Empty.png", Pixels(LeaderboardRenderer.DefaultScaledSize(1f)), context.DrawOverlay),
             ("Relative-Imperial.png", Pixels(LeaderboardRenderer.MeasureScaledSize(in context.BarTemplateB, 1f)), context.DrawBorder),
-            ("Weather-Row.png", Pixels(WeatherRowRenderer.MeasurePixels(in context.LapLayoutA, 1f)), context.DrawHeader),
-            ("Weather-Wind.png", Pixels(WeatherRowRenderer.MeasurePixels(in context.LapLayoutB, 1f)), context.DrawForeground),
+            ("Weather-Row.png", Pixels(OverlayRenderer2.MeasurePixels(in context.LapLayoutA, 1f)), context.DrawHeader),
+            ("Weather-Wind.png", Pixels(OverlayRenderer2.MeasurePixels(in context.LapLayoutB, 1f)), context.DrawForeground),
             ("Fuel-Pit.png", Pixels(RoundToPixels(FuelPanelRenderer.MeasureSize(in context.BoardLayoutB))), context.DrawShadow),
             ($"TrackMap-{context.Layers[0].Item1}-Cached.png", Pixels(RoundToPixels(TrackOverlayRenderer.GetLegendSize(in context.OverlayBrush))), context.DrawOutline),
         ];

@@ -12,7 +12,7 @@ namespace RaceOverlay.Rendering;
 /// The weather row: one cell per shown reading (sky, rain and where it is heading, air and track temperature,
 /// humidity, the track's wetness, its usage, and the wind when the wind row is on), a caption over each value.
 /// </summary>
-internal static class WeatherRowRenderer
+internal static class OverlayRenderer2
 {
     public static readonly WidgetAnchor DefaultLayout = new(false, false, 24, 24, false, false, 0);
 
@@ -39,7 +39,7 @@ internal static class WeatherRowRenderer
         return ((int)MathF.Round(size.X * scale), (int)MathF.Round(size.Y * scale));
     }
 
-    public static void Draw(ID2D1DeviceContext context, in OverlayOptions2 row, in WidgetStyle look, float scale)
+    public static void DrawOverlay(ID2D1DeviceContext context, in OverlayOptions2 row, in WidgetStyle look, float scale)
     {
         Matrix3x2 previous = context.Transform;
         context.Transform = Matrix3x2.CreateScale(scale) * previous;
