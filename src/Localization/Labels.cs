@@ -1190,8 +1190,8 @@ internal static class Labels
     public static string Ri() => "Tailwind";
     public static string wi() => "Crosswind";
     // flag panel
-    public static string PanelFont() => "Segoe UI";
-    public static string NoFlagText() => "";
+    public static string PanelFont() => SQ();
+    public static string NoFlagText() => c();
     public static string GreenTitle() => "GREEN FLAG";
     public static string GreenDetail() => "TRACK CLEAR";
     public static string YellowTitle() => "YELLOW FLAG";
@@ -1219,8 +1219,8 @@ internal static class Labels
     // traffic card gap
     public static string LI() => "0.0";
     // stream stats
-    public static string Language() => "Segoe UI";
-    public static string Unknown() => "—";
+    public static string Language() => SQ();
+    public static string Unknown() => DashValue;
     public static string IntegerFormat() => "0";
     public static string ThousandsSuffix() => "K";
     public static string MillionsSuffix() => "M";
@@ -1243,7 +1243,7 @@ internal static class Labels
     public static string UJ() => "LAPS LEFT";
     public static string tP() => "TO ADD";
     public static string Uj() => "FUEL AT END";
-    public static string UK() => "STINT";
+    public static string UK() => WQ();
     public static string UC() => "00.00";
     public static string Uc() => "TOTAL ";
     public static string UD() => "NEED ";
