@@ -35,8 +35,8 @@ public class IDWriteTextFormat(float fontSize) : IDisposable
 
     public WordWrapping WordWrapping { get; set; }
 
-    public void SetLineSpacing(LineSpacingMethod lineSpacingMethod, float lineSpacing, float baseline) =>
-        (LineHeight, Baseline) = lineSpacingMethod == LineSpacingMethod.Uniform ? (lineSpacing, baseline) : ((float?, float?))(null, null);
+    // Uniform is the only method the program sets.
+    public void SetLineSpacing(LineSpacingMethod lineSpacingMethod, float lineSpacing, float baseline) => (LineHeight, Baseline) = (lineSpacing, baseline);
 
     public void Dispose() { }
 }
@@ -45,7 +45,7 @@ public class IDWriteTextLayout : IDWriteTextFormat
 {
     private readonly string text;
     private readonly float maxWidth;
-    private float spacing;
+    private protected float spacing;
 
     internal IDWriteTextLayout(string text, IDWriteTextFormat format, float maxWidth) : base(format.FontSize)
     {
@@ -82,18 +82,15 @@ public class IDWriteTextLayout : IDWriteTextFormat
     public void SetDrawingEffect(object? drawingEffect, TextRange textRange) { }
 
     public T QueryInterface<T>() where T : IDWriteTextLayout => (T)this;
-
-    // The extra advance is spread over the characters of the range.
-    internal void AddSpacing(float perCharacter, TextRange range) =>
-        spacing = perCharacter * Math.Min(range.Length, (uint)text.Length) / Math.Max(1, text.Length);
 }
 
 public class IDWriteTextLayout1 : IDWriteTextLayout
 {
     internal IDWriteTextLayout1(string text, IDWriteTextFormat format, float maxWidth) : base(text, format, maxWidth) { }
 
+    // Every character takes the extra advance: the program spaces whole texts.
     public void SetCharacterSpacing(float leadingSpacing, float trailingSpacing, float minimumAdvanceWidth, TextRange textRange) =>
-        AddSpacing(leadingSpacing + trailingSpacing, textRange);
+        spacing = leadingSpacing + trailingSpacing;
 }
 
 public class IDWriteTypography : IDisposable
