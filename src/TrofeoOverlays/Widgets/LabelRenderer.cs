@@ -25,12 +25,6 @@ internal static class LabelRenderer
         ? new Vector2(3 * CarWidth + 2 * CarGap, 3 * CarLength)
         : new Vector2(d.BarGap + 2 * d.BarWidth, d.BarLength);
 
-    public static (int W, int H) ComputeScaledSize(in CarBarLayout d, float scale)
-    {
-        var size = ComputeSize(in d);
-        return ((int)MathF.Round(size.X * scale), (int)MathF.Round(size.Y * scale));
-    }
-
     public static void Draw(ID2D1DeviceContext dc, in CarBarLayout d, in WidgetStyle look, float scale, GraphicsHost host)
     {
         var previous = dc.Transform;
