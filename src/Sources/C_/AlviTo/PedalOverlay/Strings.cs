@@ -6,7 +6,7 @@ internal static class Strings
     public const string LapTimesTables = "LAP HISTORY";
     public const string LapTimesColumn = "LAP TIMES";
     public const string LapColumn = "LAP";
-    public const string TimeHeader = "TIME";
+    public static string TimeHeader => Localization.Labels.WR();
     public const string ToBest = "TO BEST";
     public const string Fuel = "FUEL";
     public const string LastInvalid = "Last (invalid)";
@@ -21,5 +21,5 @@ internal static class AppStrings
     public const string LastLabel = "Last";
     // Embedded resource names are the assembly name, then the folder path with dots.
     public const string AssetsDir = "RaceOverlay.Assets.";
-    public const string PngExt = ".png";
+    public static string PngExt => Localization.Labels.FlagResourceSuffix();
 }
