@@ -51,6 +51,7 @@ internal sealed partial class WidgetHost : IDisposable
     private readonly long[] madeAt = new long[Kinds.Length];
 
     private Settings settings;
+    private (double Inputs, double Moving, double Boards) rates;
     private DisplayFormat format;
     private UnitSystem units;
     private PedalColors colors;
@@ -145,7 +146,7 @@ internal sealed partial class WidgetHost : IDisposable
         fuel.FuelAtEndSelected = next.Fuel.FuelAtEndMode == "Selected";
         planLaps = -1;
         reference.ApplyOptions(next.Reference);
-        var rates = Rates[Math.Max(0, Array.IndexOf(["Smooth", "Balanced", "Light"], next.Motion))];
+        rates = Rates[Math.Max(0, Array.IndexOf(["Smooth", "Balanced", "Light"], next.Motion))];
         bool inputs = Kinds.Any(k => GroupOf(k) == 0 && next.Widgets.Get(k).Enabled);
         bool moving = Kinds.Any(k => GroupOf(k) == 1 && next.Widgets.Get(k).Enabled);
         double fastest = inputs ? rates.Inputs : moving ? rates.Moving : rates.Boards;
@@ -233,7 +234,6 @@ internal sealed partial class WidgetHost : IDisposable
     private void Make(bool inputsOnly)
     {
         long now = clock.GetTimestamp();
-        var rates = Rates[Math.Max(0, Array.IndexOf(["Smooth", "Balanced", "Light"], settings.Motion))];
         foreach (var kind in Kinds)
         {
             int group = GroupOf(kind);
