@@ -79,7 +79,7 @@ internal sealed partial class WidgetHost
         var shown = Monitor();
         if (shown is null)
             return;
-        var look = WidgetStyle.FromSettings(settings, kind);
+        var look = looks[(int)kind];
         var w = settings.Widgets.Get(kind);
         var place = WindowPlacement.PlaceOn(settings, kind, shown);
         double size = window?.Drag is { Resize: true } ? window.Size : place.Scale;

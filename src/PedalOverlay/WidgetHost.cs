@@ -49,6 +49,7 @@ internal sealed partial class WidgetHost : IDisposable
 
     private readonly WidgetDisplay?[] displays = new WidgetDisplay?[Kinds.Length];
     private readonly long[] madeAt = new long[Kinds.Length];
+    private readonly WidgetStyle[] looks = new WidgetStyle[Kinds.Length];
 
     private Settings settings;
     private (double Inputs, double Moving, double Boards) rates;
@@ -131,7 +132,7 @@ internal sealed partial class WidgetHost : IDisposable
     /// <summary>The displays last made, by kind; null where a widget is not shown.</summary>
     internal IReadOnlyList<WidgetDisplay?> Displays => displays;
 
-    public WidgetStyle DisplayLook(WidgetKind kind) => WidgetStyle.FromSettings(settings, kind);
+    public WidgetStyle DisplayLook(WidgetKind kind) => looks[(int)kind];
 
     public void ApplySettings(Settings next)
     {
@@ -139,6 +140,9 @@ internal sealed partial class WidgetHost : IDisposable
         units = UnitsOf(next);
         format = FormatOf(next);
         colors = PedalColors.FromOptions(next.PedalColors);
+        // Each widget's look, read from its colours here rather than on every frame it is drawn.
+        foreach (var kind in Kinds)
+            looks[(int)kind] = WidgetStyle.FromSettings(next, kind);
         // An empty name is no picture: the Pedals draw their own wheel.
         wheel = next.Pedals.Wheel.Length == 0 ? null : WheelPicture.Usable(dataDir, next.Pedals.Wheel, log);
         fuel.Margin = next.Fuel.Margin;
