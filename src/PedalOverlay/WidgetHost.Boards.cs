@@ -24,6 +24,7 @@ internal sealed partial class WidgetHost
     private WindReading windNow;
     private TrafficAlert alert = TrafficAlert.Empty;
     private FlagSample flagNow;
+    private FuelPlan planNow;
     private VarInfo? timeOfDayVar, brakeBiasVar;
     private int boardLayout = -1;
 
@@ -80,7 +81,7 @@ internal sealed partial class WidgetHost
                 return new OverlayOptions3(windNow, false, settings.Wind.Description, settings.Wind.Heading, settings.Wind.NorthUp,
                     wind.Car10, wind.North10, format);
             case WidgetKind.Fuel:
-                return FuelDisplay.Create(Plan(), settings.Fuel, format);
+                return FuelDisplay.Create(planNow, settings.Fuel, format);
             case WidgetKind.Traffic:
                 return Card(alert);
             case WidgetKind.PitHelper:
@@ -98,6 +99,7 @@ internal sealed partial class WidgetHost
         flagNow = flags.Read(source, settings.FlagPanel);
         var t = settings.Traffic;
         alert = traffic.Advise(tracker, t.Window, t.Ahead, t.Behind);
+        planNow = Plan();
     }
 
     private bool BoardMayShow(WidgetKind kind) => kind switch
@@ -134,7 +136,6 @@ internal sealed partial class WidgetHost
             timeOfDayVar = frame.Vars.Find(Localization.Labels.SessionTimeOfDay());
             brakeBiasVar = frame.Vars.Find("dcBrakeBias");
         }
-        var plan = Plan();
         int classIndex = tracker.Roster.CarAt(car)?.ClassIndex ?? -1;
         static int Ms(double seconds) => seconds > 0 ? (int)Math.Round(seconds * 1000) : 0;
         static int? Set(int value) => value == FuelPlan.Unset ? null : value;
@@ -144,7 +145,7 @@ internal sealed partial class WidgetHost
             weatherNow.Air10 == WeatherSnapshot.Unset ? null : weatherNow.Air10,
             (int)clock.GetLocalNow().TimeOfDay.TotalMinutes, windNow,
             weatherNow.RainPct == WeatherSnapshot.Unset ? null : weatherNow.RainPct, null,
-            timeOfDayVar is null ? null : (int)(frame.GetDouble(timeOfDayVar) / 60), Set(plan.Level100), Set(plan.LapsRemain100),
+            timeOfDayVar is null ? null : (int)(frame.GetDouble(timeOfDayVar) / 60), Set(planNow.Level100), Set(planNow.LapsRemain100),
             weatherNow.Wetness, brakeBiasVar is null ? null : (int)Math.Round(frame.GetFloat(brakeBiasVar) * 10));
     }
 

@@ -80,7 +80,7 @@ internal sealed partial class WidgetHost
     private bool MayShow(WidgetKind kind) => kind switch
     {
         WidgetKind.CarLeftRight => (carLayout = overlap.BuildLayout(source)).Any || settings.CarLeftRight.Show == CarLeftRightOptions.Always,
-        WidgetKind.PitExit => settings.PitExit.Show != PitExitOptions.PitWindow || Plan().Light != PitLight.Off,
+        WidgetKind.PitExit => settings.PitExit.Show != PitExitOptions.PitWindow || planNow.Light != PitLight.Off,
         _ => BoardMayShow(kind),
     };
 
