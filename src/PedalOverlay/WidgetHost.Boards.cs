@@ -25,8 +25,6 @@ internal sealed partial class WidgetHost
     private TrafficAlert alert = TrafficAlert.Empty;
     private FlagSample flagNow;
     private FuelPlan planNow;
-    private VarInfo? timeOfDayVar, brakeBiasVar;
-    private int boardLayout = -1;
 
     private static Vector2 Px((int W, int H) size) => new(size.W, size.H);
 
@@ -130,12 +128,6 @@ internal sealed partial class WidgetHost
     {
         int car = tracker.GetFocusCar();
         var frame = source.Frame;
-        if (source.LayoutVersion != boardLayout)
-        {
-            boardLayout = source.LayoutVersion;
-            timeOfDayVar = frame.Vars.Find(Localization.Labels.SessionTimeOfDay());
-            brakeBiasVar = frame.Vars.Find("dcBrakeBias");
-        }
         int classIndex = tracker.Roster.CarAt(car)?.ClassIndex ?? -1;
         static int Ms(double seconds) => seconds > 0 ? (int)Math.Round(seconds * 1000) : 0;
         static int? Set(int value) => value == FuelPlan.Unset ? null : value;

@@ -14,7 +14,6 @@ internal sealed partial class WidgetHost
     private double trackMetres = -1;
     private (double One, double Two) sectorEnds = (SectorSplits.DefaultFirstSplit, SectorSplits.DefaultSecondSplit);
     private (double P, string S)[]? corners;
-    private VarInfo? yawNorthVar;
     private CarState[] cars = [];
     private int carsVersion;
 
@@ -45,11 +44,9 @@ internal sealed partial class WidgetHost
     {
         if (recordings is null || trackKey.Length == 0 || !settings.Widgets.TrackMap.Enabled)
             return;
-        var row = source.Frame;
-        yawNorthVar ??= row.Vars.Find(Localization.Labels.Yaw());
         if (yawNorthVar is null)
             return;
-        shapes.AddSample(trackKey, new TrackSample(frame.Time, frame.LapDist, frame.Speed, row.GetFloat(yawNorthVar),
+        shapes.AddSample(trackKey, new TrackSample(frame.Time, frame.LapDist, frame.Speed, source.Frame.GetFloat(yawNorthVar),
             playerSurface == 3 && !onPitRoad));
     }
 

@@ -71,10 +71,11 @@ internal sealed partial class WidgetHost : IDisposable
     private long renders;
     private (string Class, int Count)[] sessionClasses = [];
 
-    // The player's inputs, bound again when the source's layout changes.
+    // The player's inputs and the car's other readings, bound again when the source's layout changes.
     private int layoutVersion = -1;
     private VarInfo? timeVar, throttleVar, brakeVar, clutchVar, steeringVar, steeringMaxVar, gearVar, absVar, speedVar,
-        lapDistVar, rpmVar, onPitRoadVar, bestLapVar, deltaVar, deltaOkVar, warningsVar, surfaceVar;
+        lapDistVar, rpmVar, onPitRoadVar, bestLapVar, deltaVar, deltaOkVar, warningsVar, surfaceVar, yawNorthVar, timeOfDayVar,
+        brakeBiasVar;
     private bool onPitRoad, limiter;
     private int playerSurface = 3;
 
@@ -304,6 +305,9 @@ internal sealed partial class WidgetHost : IDisposable
             deltaOkVar = vars.Find(Localization.Labels.LapDeltaOk());
             warningsVar = vars.Find(Localization.Labels.EngineWarnings());
             surfaceVar = vars.Find(Localization.Labels.PlayerTrackSurface());
+            yawNorthVar = vars.Find(Localization.Labels.Yaw());
+            timeOfDayVar = vars.Find(Localization.Labels.SessionTimeOfDay());
+            brakeBiasVar = vars.Find("dcBrakeBias");
         }
         float Read(VarInfo? v) => v is null ? float.NaN : row.GetFloat(v);
         rpm = rpmVar is null ? 0 : row.GetFloat(rpmVar);
