@@ -15,6 +15,7 @@ internal sealed partial class WidgetHost
     private (double One, double Two) sectorEnds = (SectorSplits.DefaultFirstSplit, SectorSplits.DefaultSecondSplit);
     private (double P, string S)[]? corners;
     private CarState[] cars = [];
+    private readonly List<CarState> carsRead = [];
     private int carsVersion;
 
     /// <summary>The track outlines: kept in the data folder, rebuilt from the sim's recordings, or learnt.</summary>
@@ -78,7 +79,8 @@ internal sealed partial class WidgetHost
     {
         int focus = tracker.GetFocusCar();
         var roster = tracker.Roster;
-        var next = new List<CarState>();
+        var next = carsRead;
+        next.Clear();
         for (int i = 0; i < tracker.Cars; i++)
         {
             if (!tracker.IsCarValid(i) || i != focus && !settings.TrackMap.OtherCars || roster.CarAt(i) is not { } car)

@@ -257,9 +257,6 @@ internal sealed partial class WidgetHost
         if (!EditMode || windows[(int)kind] is not { } window || !NativeMethods.GetCursorPos(out var at))
             return false;
         var shown = Monitor();
-        var bounds = shown?.Area ?? window.Rect;
-        int snap = (int)(SnapDistance * (shown?.Dpi ?? 96) / 96);
-        var others = windows.Where(w => w is { Shown: true } && w != window).Select(w => w!.Rect).ToArray();
         switch (message)
         {
             case NativeMethods.WmLButtonDown:
@@ -268,6 +265,10 @@ internal sealed partial class WidgetHost
                 NativeMethods.SetCapture(window.Handle);
                 return true;
             case NativeMethods.WmMouseMove when window.Drag is { } drag:
+                // Read only for a drag: this runs for every message the window gets in edit mode.
+                var bounds = shown?.Area ?? window.Rect;
+                int snap = (int)(SnapDistance * (shown?.Dpi ?? 96) / 96);
+                var others = windows.Where(w => w is { Shown: true } && w != window).Select(w => w!.Rect).ToArray();
                 if (drag.Resize)
                 {
                     // The widget's size at its own scale 1, the way the corner moves when it grows.
