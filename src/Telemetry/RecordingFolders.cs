@@ -53,7 +53,7 @@ internal static class RecordingFolders
         try
         {
             using var source = PlaybackSource.Open(file);
-            var lap = new LapTracer();
+            LapTracer? lap = null;
             VarInfo? time = null, pct = null, speed = null, yaw = null, surface = null;
             int layout = -1;
             while (source.Update())
@@ -71,9 +71,9 @@ internal static class RecordingFolders
                 }
                 if (time is null || pct is null || speed is null || yaw is null || source.Session is not { } session)
                     return null;
+                lap ??= new LapTracer(TrackInfo.GetTrackKey(session), TrackInfo.ParseLength(session.TrackLength));
                 bool onTrack = !onTrackOnly || surface is null || frame.GetInt(surface) == 3;
-                if (lap.Add(new TrackSample(frame.GetDouble(time), frame.GetDouble(pct), frame.GetFloat(speed), frame.GetFloat(yaw), onTrack),
-                        TrackInfo.GetTrackKey(session), TrackInfo.ParseLength(session.TrackLength)) is { } shape)
+                if (lap.Add(new TrackSample(frame.GetDouble(time), frame.GetDouble(pct), frame.GetFloat(speed), frame.GetFloat(yaw), onTrack)) is { } shape)
                     return shape;
             }
         }
@@ -87,7 +87,7 @@ internal static class RecordingFolders
     /// Follows the car round one lap from the line by its speed and heading, and gives the outline once the lap closes:
     /// what the heading got wrong is spread over the lap, and the points are laid evenly round it.
     /// </summary>
-    internal sealed class LapTracer
+    internal sealed class LapTracer(string key, double metres)
     {
         private readonly List<(double Pct, double X, double Y)> points = [];
         private TrackSample last;
@@ -97,7 +97,7 @@ internal static class RecordingFolders
         /// <summary>How much of the lap is traced, 0 to 99.</summary>
         public int Progress => tracing ? (int)Math.Clamp((points[^1].Pct - points[0].Pct) * 100, 0, 99) : 0;
 
-        public TrackShape? Add(in TrackSample s, string key, double metres)
+        public TrackShape? Add(in TrackSample s)
         {
             bool crossed = started && last.Pct > 0.9 && s.Pct < 0.1;
             double dt = s.Time - last.Time;
@@ -110,7 +110,7 @@ internal static class RecordingFolders
                 y += s.Speed * dt * Math.Cos(s.YawNorth);
                 points.Add((crossed ? s.Pct + 1 : s.Pct, x, y));
                 if (crossed)
-                    shape = Close(key, metres);
+                    shape = Close();
             }
             if (crossed && s.OnTrack)
             {
@@ -123,7 +123,7 @@ internal static class RecordingFolders
             return shape;
         }
 
-        private TrackShape? Close(string key, double metres)
+        private TrackShape? Close()
         {
             var (start, end) = (points[0], points[^1]);
             var xs = new float[Points];
@@ -230,8 +230,8 @@ internal sealed class RecordingOptions(bool downloads, HttpClient? http = null, 
         lock (laps)
         {
             if (!laps.TryGetValue(key, out var lap))
-                laps[key] = lap = new RecordingFolders.LapTracer();
-            shape = lap.Add(in sample, key, TrackInfo.ParseLength(session.TrackLength));
+                laps[key] = lap = new RecordingFolders.LapTracer(key, TrackInfo.ParseLength(session.TrackLength));
+            shape = lap.Add(in sample);
         }
         if (shape is not null)
             offers[key] = new OsmShapeMatch(shape, MapSource.Recorded, 100);
