@@ -19,7 +19,7 @@ internal sealed record OsmShapeMatch(TrackShape? Shape, MapSource Source, int Pr
 /// </summary>
 internal static class RecordingFolders
 {
-    private const int Points = 512;
+    internal const int Points = 512;
 
     /// <summary>Where the sim writes its telemetry files.</summary>
     public static string DefaultFolder { get; } =
@@ -243,7 +243,7 @@ internal sealed class RecordingOptions(bool downloads, HttpClient? http = null, 
         var along = new double[x.Length + 1];
         for (int i = 0; i < x.Length; i++)
             along[i + 1] = along[i] + Math.Sqrt(Math.Pow(x[(i + 1) % x.Length] - x[i], 2) + Math.Pow(y[(i + 1) % x.Length] - y[i], 2));
-        const int Points = 512;
+        const int Points = RecordingFolders.Points; // as many as a traced lap has
         var xs = new float[Points];
         var ys = new float[Points];
         for (int k = 0, i = 0; k < Points; k++)
