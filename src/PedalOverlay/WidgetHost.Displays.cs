@@ -84,10 +84,18 @@ internal sealed partial class WidgetHost
         _ => BoardMayShow(kind),
     };
 
-    // The reference lap's card: its time, and whose it is where it is someone else's.
-    private string ReferenceLabel() => reference.Lap is not { } lap ? ""
-        : RaceTextFormatter.FormatLapTime((int)MathF.Round(lap.LapTime * 1000f), format)
-          + (string.IsNullOrEmpty(lap.Label) ? "" : " " + lap.Label);
+    private (long Version, DisplayFormat Format, string Text) referenceLabel = (-1, default, "");
+
+    // The reference lap's card: its time, and whose it is where it is someone else's. The inputs ask for it on every
+    // row: it is made again only when the lap or the format changes.
+    private string ReferenceLabel()
+    {
+        if (referenceLabel.Version != reference.Version || referenceLabel.Format != format)
+            referenceLabel = (reference.Version, format, reference.Lap is not { } lap ? ""
+                : RaceTextFormatter.FormatLapTime((int)MathF.Round(lap.LapTime * 1000f), format)
+                  + (string.IsNullOrEmpty(lap.Label) ? "" : " " + lap.Label));
+        return referenceLabel.Text;
+    }
 
     // The fuel plan: live, or held for the lap and only its pit part live.
     private FuelPlan Plan()
