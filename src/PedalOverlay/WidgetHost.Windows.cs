@@ -27,6 +27,7 @@ internal sealed partial class WidgetHost
     private readonly Window?[] windows = new Window?[Kinds.Length];
     private GraphicsHost? gpu;
     private IReadOnlyList<MonitorInfo> monitors = [];
+    private MonitorInfo? shownOn;
     private long monitorsAt = long.MinValue;
 
     private sealed class Window(nint handle, CompositionSurface surface)
@@ -155,8 +156,9 @@ internal sealed partial class WidgetHost
                 settings = settings with { AutoDisplay = id };
                 save?.Invoke(s => s with { AutoDisplay = id });
             }
+            shownOn = WindowPlacement.FindDefaultWindow(settings, monitors);
         }
-        return WindowPlacement.FindDefaultWindow(settings, monitors);
+        return shownOn;
     }
 
     // Where a widget goes with no place of its own; the boards that name none stack down the right.
