@@ -67,7 +67,6 @@ internal sealed partial class WidgetHost : IDisposable
     private float rpm;
     private ShiftLights lights = DashState.DefaultLightThresholds;
     private double absReleased = double.NaN;
-    private bool inSession;
     private long renders;
     private (string Class, int Count)[] sessionClasses = [];
 
@@ -174,8 +173,7 @@ internal sealed partial class WidgetHost : IDisposable
     public void Refresh()
     {
         ReadRow();
-        inSession = Connected && source.Session is not null;
-        reference.Update(source, inSession, true);
+        reference.Update(source, Connected && source.Session is not null, true);
         if (reference.Lap is { } lap)
             referenceTrace.Advance(lap, reference.Version, reference.Zones, frame.LapDist);
         if (source.SessionVersion != sessionVersion)
