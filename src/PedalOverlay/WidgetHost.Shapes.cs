@@ -14,8 +14,8 @@ internal sealed partial class WidgetHost
     private double trackMetres = -1;
     private (double One, double Two) sectorEnds = (SectorSplits.DefaultFirstSplit, SectorSplits.DefaultSecondSplit);
     private (double P, string S)[]? corners;
-    private VarInfo? yawNorthVar;
     private CarState[] cars = [];
+    private readonly List<CarState> carsRead = [];
     private int carsVersion;
 
     /// <summary>The track outlines: kept in the data folder, rebuilt from the sim's recordings, or learnt.</summary>
@@ -45,11 +45,9 @@ internal sealed partial class WidgetHost
     {
         if (recordings is null || trackKey.Length == 0 || !settings.Widgets.TrackMap.Enabled)
             return;
-        var row = source.Frame;
-        yawNorthVar ??= row.Vars.Find(Localization.Labels.Yaw());
         if (yawNorthVar is null)
             return;
-        shapes.AddSample(trackKey, new TrackSample(frame.Time, frame.LapDist, frame.Speed, row.GetFloat(yawNorthVar),
+        shapes.AddSample(trackKey, new TrackSample(frame.Time, frame.LapDist, frame.Speed, source.Frame.GetFloat(yawNorthVar),
             playerSurface == 3 && !onPitRoad));
     }
 
@@ -81,7 +79,8 @@ internal sealed partial class WidgetHost
     {
         int focus = tracker.GetFocusCar();
         var roster = tracker.Roster;
-        var next = new List<CarState>();
+        var next = carsRead;
+        next.Clear();
         for (int i = 0; i < tracker.Cars; i++)
         {
             if (!tracker.IsCarValid(i) || i != focus && !settings.TrackMap.OtherCars || roster.CarAt(i) is not { } car)

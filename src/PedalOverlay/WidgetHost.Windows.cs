@@ -27,6 +27,7 @@ internal sealed partial class WidgetHost
     private readonly Window?[] windows = new Window?[Kinds.Length];
     private GraphicsHost? gpu;
     private IReadOnlyList<MonitorInfo> monitors = [];
+    private MonitorInfo? shownOn;
     private long monitorsAt = long.MinValue;
 
     private sealed class Window(nint handle, CompositionSurface surface)
@@ -79,7 +80,7 @@ internal sealed partial class WidgetHost
         var shown = Monitor();
         if (shown is null)
             return;
-        var look = WidgetStyle.FromSettings(settings, kind);
+        var look = looks[(int)kind];
         var w = settings.Widgets.Get(kind);
         var place = WindowPlacement.PlaceOn(settings, kind, shown);
         double size = window?.Drag is { Resize: true } ? window.Size : place.Scale;
@@ -155,8 +156,9 @@ internal sealed partial class WidgetHost
                 settings = settings with { AutoDisplay = id };
                 save?.Invoke(s => s with { AutoDisplay = id });
             }
+            shownOn = WindowPlacement.FindDefaultWindow(settings, monitors);
         }
-        return WindowPlacement.FindDefaultWindow(settings, monitors);
+        return shownOn;
     }
 
     // Where a widget goes with no place of its own; the boards that name none stack down the right.
@@ -257,9 +259,6 @@ internal sealed partial class WidgetHost
         if (!EditMode || windows[(int)kind] is not { } window || !NativeMethods.GetCursorPos(out var at))
             return false;
         var shown = Monitor();
-        var bounds = shown?.Area ?? window.Rect;
-        int snap = (int)(SnapDistance * (shown?.Dpi ?? 96) / 96);
-        var others = windows.Where(w => w is { Shown: true } && w != window).Select(w => w!.Rect).ToArray();
         switch (message)
         {
             case NativeMethods.WmLButtonDown:
@@ -268,6 +267,10 @@ internal sealed partial class WidgetHost
                 NativeMethods.SetCapture(window.Handle);
                 return true;
             case NativeMethods.WmMouseMove when window.Drag is { } drag:
+                // Read only for a drag: this runs for every message the window gets in edit mode.
+                var bounds = shown?.Area ?? window.Rect;
+                int snap = (int)(SnapDistance * (shown?.Dpi ?? 96) / 96);
+                var others = windows.Where(w => w is { Shown: true } && w != window).Select(w => w!.Rect).ToArray();
                 if (drag.Resize)
                 {
                     // The widget's size at its own scale 1, the way the corner moves when it grows.

@@ -49,8 +49,10 @@ internal sealed partial class WidgetHost : IDisposable
 
     private readonly WidgetDisplay?[] displays = new WidgetDisplay?[Kinds.Length];
     private readonly long[] madeAt = new long[Kinds.Length];
+    private readonly WidgetStyle[] looks = new WidgetStyle[Kinds.Length];
 
     private Settings settings;
+    private (double Inputs, double Moving, double Boards) rates;
     private DisplayFormat format;
     private UnitSystem units;
     private PedalColors colors;
@@ -65,14 +67,14 @@ internal sealed partial class WidgetHost : IDisposable
     private float rpm;
     private ShiftLights lights = DashState.DefaultLightThresholds;
     private double absReleased = double.NaN;
-    private bool inSession;
     private long renders;
     private (string Class, int Count)[] sessionClasses = [];
 
-    // The player's inputs, bound again when the source's layout changes.
+    // The player's inputs and the car's other readings, bound again when the source's layout changes.
     private int layoutVersion = -1;
     private VarInfo? timeVar, throttleVar, brakeVar, clutchVar, steeringVar, steeringMaxVar, gearVar, absVar, speedVar,
-        lapDistVar, rpmVar, onPitRoadVar, bestLapVar, deltaVar, deltaOkVar, warningsVar, surfaceVar;
+        lapDistVar, rpmVar, onPitRoadVar, bestLapVar, deltaVar, deltaOkVar, warningsVar, surfaceVar, yawNorthVar, timeOfDayVar,
+        brakeBiasVar;
     private bool onPitRoad, limiter;
     private int playerSurface = 3;
 
@@ -130,7 +132,7 @@ internal sealed partial class WidgetHost : IDisposable
     /// <summary>The displays last made, by kind; null where a widget is not shown.</summary>
     internal IReadOnlyList<WidgetDisplay?> Displays => displays;
 
-    public WidgetStyle DisplayLook(WidgetKind kind) => WidgetStyle.FromSettings(settings, kind);
+    public WidgetStyle DisplayLook(WidgetKind kind) => looks[(int)kind];
 
     public void ApplySettings(Settings next)
     {
@@ -138,6 +140,9 @@ internal sealed partial class WidgetHost : IDisposable
         units = UnitsOf(next);
         format = FormatOf(next);
         colors = PedalColors.FromOptions(next.PedalColors);
+        // Each widget's look, read from its colours here rather than on every frame it is drawn.
+        foreach (var kind in Kinds)
+            looks[(int)kind] = WidgetStyle.FromSettings(next, kind);
         // An empty name is no picture: the Pedals draw their own wheel.
         wheel = next.Pedals.Wheel.Length == 0 ? null : WheelPicture.Usable(dataDir, next.Pedals.Wheel, log);
         fuel.Margin = next.Fuel.Margin;
@@ -145,7 +150,7 @@ internal sealed partial class WidgetHost : IDisposable
         fuel.FuelAtEndSelected = next.Fuel.FuelAtEndMode == "Selected";
         planLaps = -1;
         reference.ApplyOptions(next.Reference);
-        var rates = Rates[Math.Max(0, Array.IndexOf(["Smooth", "Balanced", "Light"], next.Motion))];
+        rates = Rates[Math.Max(0, Array.IndexOf(["Smooth", "Balanced", "Light"], next.Motion))];
         bool inputs = Kinds.Any(k => GroupOf(k) == 0 && next.Widgets.Get(k).Enabled);
         bool moving = Kinds.Any(k => GroupOf(k) == 1 && next.Widgets.Get(k).Enabled);
         double fastest = inputs ? rates.Inputs : moving ? rates.Moving : rates.Boards;
@@ -168,8 +173,7 @@ internal sealed partial class WidgetHost : IDisposable
     public void Refresh()
     {
         ReadRow();
-        inSession = Connected && source.Session is not null;
-        reference.Update(source, inSession, true);
+        reference.Update(source, Connected && source.Session is not null, true);
         if (reference.Lap is { } lap)
             referenceTrace.Advance(lap, reference.Version, reference.Zones, frame.LapDist);
         if (source.SessionVersion != sessionVersion)
@@ -233,7 +237,6 @@ internal sealed partial class WidgetHost : IDisposable
     private void Make(bool inputsOnly)
     {
         long now = clock.GetTimestamp();
-        var rates = Rates[Math.Max(0, Array.IndexOf(["Smooth", "Balanced", "Light"], settings.Motion))];
         foreach (var kind in Kinds)
         {
             int group = GroupOf(kind);
@@ -300,6 +303,9 @@ internal sealed partial class WidgetHost : IDisposable
             deltaOkVar = vars.Find(Localization.Labels.LapDeltaOk());
             warningsVar = vars.Find(Localization.Labels.EngineWarnings());
             surfaceVar = vars.Find(Localization.Labels.PlayerTrackSurface());
+            yawNorthVar = vars.Find(Localization.Labels.Yaw());
+            timeOfDayVar = vars.Find(Localization.Labels.SessionTimeOfDay());
+            brakeBiasVar = vars.Find("dcBrakeBias");
         }
         float Read(VarInfo? v) => v is null ? float.NaN : row.GetFloat(v);
         rpm = rpmVar is null ? 0 : row.GetFloat(rpmVar);
