@@ -168,32 +168,43 @@ internal sealed class TrackShape
     /// </summary>
     public static TrackShape CreateCircle()
     {
-        const int Fine = 4096, Points = 512;
+        const int Fine = 4096;
         const double Metres = 4000;
-        var fine = new (double X, double Y)[Fine];
+        double[] x = new double[Fine], y = new double[Fine];
         for (int k = 0; k < Fine; k++)
         {
             double t = 2 * Math.PI * k / Fine;
             double r = 1 + 0.28 * Math.Cos(2 * t) + 0.14 * Math.Sin(3 * t) + 0.07 * Math.Cos(5 * t + 1);
-            fine[k] = (r * Math.Sin(t), r * Math.Cos(t));
+            (x[k], y[k]) = (r * Math.Sin(t), r * Math.Cos(t));
         }
-        var along = new double[Fine + 1];
+        double around = 0;
         for (int k = 0; k < Fine; k++)
-            along[k + 1] = along[k] + Math.Sqrt(Math.Pow(fine[(k + 1) % Fine].X - fine[k].X, 2) + Math.Pow(fine[(k + 1) % Fine].Y - fine[k].Y, 2));
-        double scale = Metres / along[Fine];
+            around += Math.Sqrt(Math.Pow(x[(k + 1) % Fine] - x[k], 2) + Math.Pow(y[(k + 1) % Fine] - y[k], 2));
+        for (int k = 0; k < Fine; k++)
+            (x[k], y[k]) = (x[k] * Metres / around, y[k] * Metres / around);
+        return Even(Localization.Labels.DemoTrackName(), Metres, x, y);
+    }
+
+    /// <summary>A closed outline's points laid evenly round it, as many as a traced lap has.</summary>
+    public static TrackShape Even(string key, double metres, double[] x, double[] y)
+    {
+        var along = new double[x.Length + 1];
+        for (int i = 0; i < x.Length; i++)
+            along[i + 1] = along[i] + Math.Sqrt(Math.Pow(x[(i + 1) % x.Length] - x[i], 2) + Math.Pow(y[(i + 1) % x.Length] - y[i], 2));
+        const int Points = RaceOverlay.Telemetry.RecordingFolders.Points;
         var xs = new float[Points];
         var ys = new float[Points];
-        for (int i = 0, k = 0; i < Points; i++)
+        for (int k = 0, i = 0; k < Points; k++)
         {
-            double at = along[Fine] * i / Points;
-            while (along[k + 1] < at)
-                k++;
-            double f = (at - along[k]) / (along[k + 1] - along[k]);
-            var (a, b) = (fine[k], fine[(k + 1) % Fine]);
-            xs[i] = (float)((a.X + (b.X - a.X) * f) * scale);
-            ys[i] = (float)((a.Y + (b.Y - a.Y) * f) * scale);
+            double at = along[^1] * k / Points;
+            while (i < x.Length - 1 && along[i + 1] < at)
+                i++;
+            double f = along[i + 1] > along[i] ? (at - along[i]) / (along[i + 1] - along[i]) : 0;
+            int next = (i + 1) % x.Length;
+            xs[k] = (float)(x[i] + (x[next] - x[i]) * f);
+            ys[k] = (float)(y[i] + (y[next] - y[i]) * f);
         }
-        return new TrackShape(Localization.Labels.DemoTrackName(), Metres, xs, ys);
+        return new TrackShape(key, metres, xs, ys);
     }
 
     public string Key { get; }

@@ -202,7 +202,7 @@ internal sealed class RecordingOptions(bool downloads, HttpClient? http = null, 
                     return;
                 }
                 if (!known.ContainsKey(key))
-                    offers.TryAdd(key, new OsmShapeMatch(Even(key, metres, route.X, route.Y), MapSource.OsmOutline, 0));
+                    offers.TryAdd(key, new OsmShapeMatch(TrackShape.Even(key, metres, route.X, route.Y), MapSource.OsmOutline, 0));
             }
             catch (Exception e) when (e is HttpRequestException or OperationCanceledException or IOException)
             {
@@ -235,27 +235,5 @@ internal sealed class RecordingOptions(bool downloads, HttpClient? http = null, 
         }
         if (shape is not null)
             offers[key] = new OsmShapeMatch(shape, MapSource.Recorded, 100);
-    }
-
-    // A road's points laid evenly along it, as many as a shape has.
-    private static TrackShape Even(string key, double metres, double[] x, double[] y)
-    {
-        var along = new double[x.Length + 1];
-        for (int i = 0; i < x.Length; i++)
-            along[i + 1] = along[i] + Math.Sqrt(Math.Pow(x[(i + 1) % x.Length] - x[i], 2) + Math.Pow(y[(i + 1) % x.Length] - y[i], 2));
-        const int Points = RecordingFolders.Points; // as many as a traced lap has
-        var xs = new float[Points];
-        var ys = new float[Points];
-        for (int k = 0, i = 0; k < Points; k++)
-        {
-            double at = along[^1] * k / Points;
-            while (i < x.Length - 1 && along[i + 1] < at)
-                i++;
-            double f = along[i + 1] > along[i] ? (at - along[i]) / (along[i + 1] - along[i]) : 0;
-            int next = (i + 1) % x.Length;
-            xs[k] = (float)(x[i] + (x[next] - x[i]) * f);
-            ys[k] = (float)(y[i] + (y[next] - y[i]) * f);
-        }
-        return new TrackShape(key, metres, xs, ys);
     }
 }
