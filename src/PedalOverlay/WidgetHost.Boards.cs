@@ -183,7 +183,7 @@ internal sealed partial class WidgetHost
         var classes = tracker.Roster.Classes;
         int color = (uint)car.ClassIndex < (uint)classes.Length ? classes[car.ClassIndex].FastestLapMs : 0xFFFFFF;
         return new P(a.Kind, car.CarNumber, WidgetPainter.FromRgb(color), (int)Math.Round(a.Gap * 10), Headline(a.Kind, a.Lapping),
-            format.FullNames ? car.FullName : car.ShortName);
+            tracker.Roster.CarLabel(car, format.FullNames).Primary);
     }
 
     private static string Headline(TrafficKind kind, bool lapping) => kind == TrafficKind.Behind

@@ -40,7 +40,7 @@ internal sealed partial class WidgetHost
         public float Opacity = 1;
         public (object? Display, WidgetStyle Look, float Scale) Drawn;
         public bool Shown;
-        public (int X, int Y, ScreenRect Rect, bool Resize)? Drag;
+        public (int X, int Y, ScreenRect Rect, double Size, bool Resize)? Drag;
     }
 
     /// <summary>Hands the messages waiting on the overlay thread to their windows (hotkeys, the mouse in edit mode).</summary>
@@ -119,7 +119,7 @@ internal sealed partial class WidgetHost
         (window.Scale, window.Size) = (scale, size);
         if (window.Opacity != (float)w.Opacity)
             window.Surface.SetOpacity(window.Opacity = (float)w.Opacity);
-        if (window.Drawn == (display.Display, look, scale))
+        if (window.Drawn.Equals((display.Display, look, scale)))
             return;
         var dc = window.Surface.BeginFrame();
         int margin = look.GetBoxShadowMargin(scale);
@@ -263,7 +263,7 @@ internal sealed partial class WidgetHost
         {
             case NativeMethods.WmLButtonDown:
                 int grip = (int)(Grip * window.Scale);
-                window.Drag = (at.X, at.Y, window.Rect, at.X >= window.Rect.Right - grip && at.Y >= window.Rect.Bottom - grip);
+                window.Drag = (at.X, at.Y, window.Rect, window.Size, at.X >= window.Rect.Right - grip && at.Y >= window.Rect.Bottom - grip);
                 NativeMethods.SetCapture(window.Handle);
                 return true;
             case NativeMethods.WmMouseMove when window.Drag is { } drag:
@@ -274,7 +274,7 @@ internal sealed partial class WidgetHost
                 if (drag.Resize)
                 {
                     // The widget's size at its own scale 1, the way the corner moves when it grows.
-                    double unit = window.Size > 0 ? 1 / window.Size : 1;
+                    double unit = drag.Size > 0 ? 1 / drag.Size : 1;
                     window.Size = OverlayLayout.FindScaleToFit(drag.Rect, drag.Rect.Width * unit, drag.Rect.Height * unit, at.X, at.Y, bounds, others, snap);
                 }
                 else

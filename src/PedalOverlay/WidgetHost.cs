@@ -150,6 +150,7 @@ internal sealed partial class WidgetHost : IDisposable
         fuel.FuelAtEndSelected = next.Fuel.FuelAtEndMode == "Selected";
         planLaps = -1;
         reference.ApplyOptions(next.Reference);
+        tracker.ClassColours = ClassColorMap.FromUserColors(next.ClassColors);
         rates = Rates[Math.Max(0, Array.IndexOf(["Smooth", "Balanced", "Light"], next.Motion))];
         bool inputs = Kinds.Any(k => GroupOf(k) == 0 && next.Widgets.Get(k).Enabled);
         bool moving = Kinds.Any(k => GroupOf(k) == 1 && next.Widgets.Get(k).Enabled);

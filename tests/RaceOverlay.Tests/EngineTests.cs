@@ -48,10 +48,18 @@ public sealed class EngineTests : IDisposable
     {
         using var source = PlaybackSource.Open(RaceTests.Write(dir.File("race.ibt"), 300));
         var clock = new StepClock();
-        using var engine = new WidgetHost(source, AllOn(), new Log(dir.Path), clock, hub: Stream());
+        // Two class colours picked on the Styles page, fastest class first, as the tray hands the settings on.
+        var settings = Edition.Effective(AllOn() with { ClassColors = ClassRankColors.Of(["#FF3030", "#30FF30"]) });
+        using var engine = new WidgetHost(source, settings, new Log(dir.Path), clock, hub: Stream());
         T Shown<T>(WidgetKind kind) => (T)engine.Displays[(int)kind]!.Display;
         var seen = new HashSet<WidgetKind>();
-        engine.WidgetRendered = (kind, _, _) => seen.Add(kind);
+        var cards = new HashSet<string>();
+        engine.WidgetRendered = (kind, display, _) =>
+        {
+            seen.Add(kind);
+            if (kind == WidgetKind.Traffic)
+                cards.Add(((P)display.Display).Name);
+        };
         var lapsLeft = new List<int>();
         for (int t = 0; t <= 300; t++, clock.Ticks += TimeSpan.TicksPerSecond)
         {
@@ -67,8 +75,10 @@ public sealed class EngineTests : IDisposable
         // while #1 closed in to lap the player.
         Assert.Equal([WidgetKind.PitHelper, WidgetKind.SpectatorStandings, WidgetKind.FlagPanel], Kinds.Except(seen));
         Assert.Null(engine.Displays[(int)WidgetKind.Traffic]);
+        Assert.Equal(["C. Hart"], cards);
         var standings = Shown<StandingsOptions2>(WidgetKind.Standings).View.Classes!;
         Assert.Equal([["1"], ["12", "7", "33"]], standings.Select(c => c.Rows!.Select(r => r.Number)));
+        Assert.Equal([0xFF3030, 0x30FF30], standings.Select(c => c.Color));
         // Two clean laps of 3 L give the average at 170 s; from there the laps left fall with the fuel.
         Assert.Equal(FuelPlan.Unset, lapsLeft[3]);
         Assert.True(lapsLeft[4] > lapsLeft[5] && lapsLeft[5] > lapsLeft[6], string.Join(",", lapsLeft));
