@@ -279,9 +279,18 @@ public static partial class Cli
         internal void Draw(ID2D1DeviceContext context)
         {
             Context.DrawEntries(context, new ScreenRect(0, 0, Size.Width, Size.Height),
-                _ => OverlayStyle.Glass,
+                DelegateCache.StyleFromIndex2 ??= new Func<int, WidgetStyle>(DelegateCache.Instance.StyleFromIndex),
                 Context.ReferenceEntries);
         }
+    }
+
+    // The one look of the measured layer's entries, whatever their index; its delegate is made once.
+    private sealed class DelegateCache
+    {
+        public static readonly DelegateCache Instance = new();
+        public static Func<int, WidgetStyle>? StyleFromIndex2;
+
+        internal WidgetStyle StyleFromIndex(int index) => OverlayStyle.Glass;
     }
 
     private sealed class LookDraw

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using RaceOverlay.Rendering;
-using TwitchAuth;
 
 namespace RaceOverlay.Licensing;
 
@@ -21,10 +20,11 @@ internal sealed class PolarApiClient(HttpClient http, Uri api, string organizati
     public static string Version { get; } =
         typeof(PolarApiClient).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "";
 
-    // The organisation comes from the build's metadata; the server is Polar's unless RACEOVERLAY_LICENCE_SERVER names another.
+    // The organisation comes from the build's metadata, and the server is always the build's own: no setting or
+    // variable may point the licence check at another one.
     public static PolarApiClient CreateDefault() => new(
         new HttpClient { Timeout = TimeSpan.FromSeconds(15) },
-        new Uri(ServiceAddress.Of("RACEOVERLAY_LICENCE_SERVER", AssemblyMetadataReader.FallbackLicenceKey)),
+        new Uri(AssemblyMetadataReader.FallbackLicenceKey),
         AssemblyMetadataReader.LicenceKey ?? "");
 
     public async Task<PolarAnswer> CheckLicenseAsync(string key, string activationId)

@@ -34,7 +34,6 @@ public sealed class ServicesHost : IAsyncDisposable
         ("RACEOVERLAY_TWITCH_ID", Http),
         ("RACEOVERLAY_YOUTUBE_API", Http),
         ("RACEOVERLAY_PAINT_SERVER", Http),
-        ("RACEOVERLAY_LICENCE_SERVER", Http),
     ];
 
     /// <summary>Starts every service; port 0 takes a free one.</summary>

@@ -6,7 +6,7 @@ namespace RaceOverlay.Tests;
 
 // The checks that decide whether the program runs (licence, tester expiry) and the support prompt's timing.
 [Collection(StubServicesCollection.Name)]
-public sealed class LicenceTests
+public sealed class LicenceTests(StubServicesFixture stub)
 {
     private static readonly DateTime Now = new(2026, 6, 10, 12, 0, 0, DateTimeKind.Utc);
 
@@ -35,7 +35,9 @@ public sealed class LicenceTests
     public async Task TheLicenceServerStandInRefusesAnActivationAndNothingUnlocks()
     {
         using var dir = new TempDir();
-        var licence = new LicenceManager(dir.Path, PolarApiClient.CreateDefault(), new Log(dir.Path));
+        // The program always asks the build's own server; only a test hands the client the refusing stand-in.
+        var client = new PolarApiClient(new HttpClient(), new Uri(stub.Host.Http), AssemblyMetadataReader.LicenceKey ?? "");
+        var licence = new LicenceManager(dir.Path, client, new Log(dir.Path));
 
         Assert.False(licence.WaitForCheck(TimeSpan.FromSeconds(2)));
         Assert.Equal(Localization.Labels.zA(), await licence.ActivateAsync("ABCD-1234-EFGH-5678"));

@@ -105,6 +105,21 @@ public sealed class StreamingTests(StubServicesFixture stub) : IDisposable
     }
 
     [Fact]
+    public async Task ARefusedRefreshKeepsAskingToSignInAgain()
+    {
+        var secrets = Secrets();
+        // tokens Twitch no longer takes: the access token ran out, the refresh token was revoked
+        secrets.Update(s => s with { TwitchAccess = "expired", TwitchRefresh = "revoked" });
+        var hub = new EventHub();
+        _ = new TwitchStreamSource("streamer", ServiceHub.Create(secrets, "overlay-app"), false, true).RunAsync(hub, end.Token);
+        await Until(() => Task.FromResult(hub.Stats[0]?.Problem == TwitchStreamSource.SignInAgainMessage));
+
+        Assert.Null(secrets.Current.TwitchRefresh);
+        await Task.Delay(500);
+        Assert.Equal(TwitchStreamSource.SignInAgainMessage, hub.Stats[0]?.Problem);
+    }
+
+    [Fact]
     public async Task YouTubeFindsTheLiveStreamAndBringsItsChatAndStats()
     {
         var key = (await Send(HttpMethod.Post, "/stub/youtube/keys", new { })).GetProperty("key").GetString()!;

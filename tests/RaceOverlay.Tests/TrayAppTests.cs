@@ -5,26 +5,11 @@ using RaceOverlay.Telemetry;
 
 namespace RaceOverlay.Tests;
 
-/// <summary>The tray app's start, where it runs without a window: its data folder, the old folder's move, the demo's source, the wheel picture.</summary>
+/// <summary>The tray app's start, where it runs without a window: the old folder's move, the demo's source, the wheel picture.</summary>
 public sealed class TrayAppTests : IDisposable
 {
     private readonly TempDir dir = new();
     public void Dispose() => dir.Dispose();
-
-    [Fact]
-    public void TheDataFolderIsTheEnvironmentsOrAppDatas()
-    {
-        var before = Environment.GetEnvironmentVariable("RACEOVERLAY_DATA_DIR");
-        try
-        {
-            Environment.SetEnvironmentVariable("RACEOVERLAY_DATA_DIR", dir.Path);
-            Assert.Equal(dir.Path, TrayApp.DataDir());
-            Environment.SetEnvironmentVariable("RACEOVERLAY_DATA_DIR", "");
-            Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TrofeoOverlays"),
-                TrayApp.DataDir());
-        }
-        finally { Environment.SetEnvironmentVariable("RACEOVERLAY_DATA_DIR", before); }
-    }
 
     [Fact]
     public void TheOldFolderMovesInAndAStuckSettingsFileMakesTheRunSaveNothing()

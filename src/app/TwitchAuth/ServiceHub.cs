@@ -81,9 +81,8 @@ internal sealed class ChatConnection(TcpClient client, Stream stream) : IDisposa
 
 /// <summary>
 /// The outside services' addresses. Each keeps its real one unless its environment variable (RACEOVERLAY_TWITCH_CHAT,
-/// RACEOVERLAY_TWITCH_API, RACEOVERLAY_TWITCH_ID, RACEOVERLAY_YOUTUBE_API, RACEOVERLAY_PAINT_SERVER,
-/// RACEOVERLAY_LICENCE_SERVER) names another origin, such as stubs/Services on this machine: the path stays,
-/// scheme, host and port are taken from the variable.
+/// RACEOVERLAY_TWITCH_API, RACEOVERLAY_TWITCH_ID, RACEOVERLAY_YOUTUBE_API, RACEOVERLAY_PAINT_SERVER) names another
+/// origin, such as stubs/Services on this machine: the path stays, scheme, host and port are taken from the variable.
 /// </summary>
 internal static class ServiceAddress
 {

@@ -44,6 +44,8 @@ internal sealed partial class TwitchStreamSource
             }
             catch (AuthenticationRequiredException)
             {
+                // the refused refresh cleared the tokens itself, which completed the task taken above
+                signedIn = secretsChanged.Task;
                 status = SignInAgainMessage;
                 waitForSignIn = true;
             }
