@@ -193,7 +193,7 @@ namespace LapTiming
             int tried = 0;
             foreach (string p in RecordingFolders.A(this.databasePath, key, token))
             {
-                if (tried++ == MaxCandidates)
+                if (tried == MaxCandidates)
                 {
                     break;
                 }
@@ -205,6 +205,7 @@ namespace LapTiming
                     continue;
                 }
 
+                tried++;
                 TrackShape reconstructed = RecordingFolders.A(p, true, token);
                 if (reconstructed != null)
                 {
