@@ -151,7 +151,7 @@ public sealed class Profiles(string dataDir, SettingsStore store)
         // The running setup lives only in memory until something saves it, so
         // the disk copy can be outdated; carry the real one over.
         bool active = string.Equals(old, Active, StringComparison.OrdinalIgnoreCase);
-        Settings settings = active ? store.Current : ReadStored(old);
+        Settings settings = active && !FileHoldsReal(old) ? store.Current : ReadStored(old);
         string from = PathOf(ProfileDir, old), to = PathOf(ProfileDir, next);
         Io(() =>
         {

@@ -42,12 +42,20 @@ public sealed class SettingsTests : IDisposable
     [Fact]
     public void ADamagedFileFallsBackToTheDefaultsAndIsKept()
     {
+        using (SettingsStore real = Store())
+        {
+            real.Update(s => s with { Units = "Imperial" });
+            new Profiles(dir.Path, real).Create("Wet");
+        }
         const string damaged = """{"theme":"Light", """;
         File.WriteAllText(dir.File("settings.json"), damaged);
         using SettingsStore store = Store();
         Assert.True(store.FellBack);
         Assert.NotNull(store.LoadProblem);
         Assert.Equal(new Settings().Normalized(), store.Current);
+        // renaming the profile in use keeps its stored setup, not the defaults standing in for it
+        new Profiles(dir.Path, store).Rename("Default", "Dry");
+        Assert.Contains("Imperial", File.ReadAllText(dir.File("profiles/Dry.json")));
 
         store.Update(s => s with { Units = "Imperial" });
         Assert.Equal(damaged, File.ReadAllText(dir.File("settings.json")));
