@@ -296,11 +296,11 @@ internal static class OverpassRoutes
                 (long, long) key = ((long)Math.Round(way.Lat[i] * 1e7), (long)Math.Round(way.Lon[i] * 1e7));
                 if (!nodeIds.TryGetValue(key, out int node))
                 {
-                    node = graph.Lats.Count;
+                    node = graph.X.Count;
                     nodeIds[key] = node;
                     ToLocalMeters(way.Lat[i], way.Lon[i], refLat, refLon, out double x, out double y);
-                    graph.Lats.Add(x);
-                    graph.Lons.Add(y);
+                    graph.X.Add(x);
+                    graph.Y.Add(y);
                     nodeDegree.Add(0);
                 }
 
@@ -333,8 +333,8 @@ internal static class OverpassRoutes
                 double length = 0;
                 for (int j = start; j < i; j++)
                 {
-                    length += Math.Sqrt(Math.Pow(graph.Lats[nodes[j + 1]] - graph.Lats[nodes[j]], 2)
-                                        + Math.Pow(graph.Lons[nodes[j + 1]] - graph.Lons[nodes[j]], 2));
+                    length += Math.Sqrt(Math.Pow(graph.X[nodes[j + 1]] - graph.X[nodes[j]], 2)
+                                        + Math.Pow(graph.Y[nodes[j + 1]] - graph.Y[nodes[j]], 2));
                 }
 
                 if (length > 0.1)
@@ -346,7 +346,7 @@ internal static class OverpassRoutes
             }
         }
 
-        graph.Adjacency = new List<(int, int)>[graph.Lats.Count];
+        graph.Adjacency = new List<(int, int)>[graph.X.Count];
         for (int edgeIndex = 0; edgeIndex < graph.Edges.Count; edgeIndex++)
         {
             RouteEdge edge = graph.Edges[edgeIndex];
@@ -387,8 +387,8 @@ internal static class OverpassRoutes
 
     private static DisplayLap ToDisplayLap(RouteGraph graph, RoutePath lap, bool forwardOnly, double fun)
     {
-        List<double> lats = [];
-        List<double> lons = [];
+        List<double> xs = [];
+        List<double> ys = [];
         List<long> ways = [];
 
         foreach ((int edgeIndex, bool forward) in lap.Steps)
@@ -402,12 +402,12 @@ internal static class OverpassRoutes
             for (int i = 0; i < edge.Vertices.Length - 1; i++)
             {
                 int vertex = edge.Vertices[forward ? i : edge.Vertices.Length - 1 - i];
-                lats.Add(graph.Lats[vertex]);
-                lons.Add(graph.Lons[vertex]);
+                xs.Add(graph.X[vertex]);
+                ys.Add(graph.Y[vertex]);
             }
         }
 
-        return new DisplayLap(lats.ToArray(), lons.ToArray(), ways.ToArray(), forwardOnly, fun);
+        return new DisplayLap(xs.ToArray(), ys.ToArray(), ways.ToArray(), forwardOnly, fun);
     }
 
     /// <summary>DFS from each node over higher-numbered nodes only; a path back to
@@ -476,8 +476,8 @@ internal static class OverpassRoutes
 
     private sealed class RouteGraph
     {
-        public readonly List<double> Lats = new();
-        public readonly List<double> Lons = new();
+        public readonly List<double> X = new();
+        public readonly List<double> Y = new();
         public readonly List<RouteEdge> Edges = new();
         public List<(int Edge, int Next)>[] Adjacency = [];
     }
