@@ -88,12 +88,12 @@ internal sealed class RaceSnapshot {
     public char TyreLetterAt(int carIdx) => (uint)carIdx < (uint)TyreLetters.Length ? TyreLetters[carIdx] : '\0';
 
     /// <summary>
-    /// The name cell contents, <paramref name="abbreviated"/> or full. In team racing the team
+    /// The name cell contents, full with <paramref name="fullNames"/>, else abbreviated. In team racing the team
     /// name is the primary text and the driver name the secondary one; otherwise there is no
     /// secondary text.
     /// </summary>
-    public (string Primary, string? Secondary) CarLabel(CarEntry car, bool abbreviated) {
-        var driver = abbreviated ? car.Sponsor : car.Team;
+    public (string Primary, string? Secondary) CarLabel(CarEntry car, bool fullNames) {
+        var driver = fullNames ? car.Sponsor : car.Team;
         if (TeamRacing && car.Code.Length > 0)
             return (car.Code, driver);
         return (driver, null);

@@ -15,22 +15,22 @@ internal sealed class StandingsBuilder2 {
   public TimingBoard Build(RaceTracker state, BoardOptions o = default, DisplayFormat units = default) {
     RaceSnapshot r = state.Roster;
     int idx = state.GetFocusCar();
-    int behind = o.AheadCount;
-    int ahead = o.BehindCount;
+    int aheadCount = o.AheadCount;
+    int behindCount = o.BehindCount;
     sizeDigits = units.GapDigits;
     fullNames = units.FullNames;
     box = o.Box;
     cnf.BeginFrame(state, idx);
     int n = 0;
     if (idx >= 0) {
-      n = CollectRows(state, idx, behind, ahead, o.PitCarsShown);
+      n = CollectRows(state, idx, aheadCount, behindCount, o.PitCarsShown);
     }
     var px = state.GetRemainingLapsTuple(idx);
     int posBefore = px.Item1;
     int posAfter = px.Item2;
     bool classPos = px.Item3;
     int decs = WeatherReader.ConvertToTenths(state.TrackTemp, units.Units, units.WholeTemps);
-    var view = new TimingBoard(decs, r.Sof, state.Incidents, r.IncidentFirst > 0 ? r.IncidentFirst : -1, r.IncidentLimit > 0 ? r.IncidentLimit : -1, state.GetRemainingQuantity(), posBefore, posAfter, classPos, r.Kind, r.Length, null, behind, ahead, r.TyreLetters.Length > 0, r.TeamRacing);
+    var view = new TimingBoard(decs, r.Sof, state.Incidents, r.IncidentFirst > 0 ? r.IncidentFirst : -1, r.IncidentLimit > 0 ? r.IncidentLimit : -1, state.GetRemainingQuantity(), posBefore, posAfter, classPos, r.Kind, r.Length, null, aheadCount, behindCount, r.TyreLetters.Length > 0, r.TeamRacing);
     if (last.Rows != null && last.EqualsFields(in view) && last.Rows.AsSpan().SequenceEqual(rows.AsSpan(0, n))) {
       return last;
     }
@@ -40,15 +40,15 @@ internal sealed class StandingsBuilder2 {
     return last;
   }
 
-  private int CollectRows(RaceTracker state, int me, int ca, int bb, bool pit) {
+  private int CollectRows(RaceTracker state, int me, int aheadCount, int behindCount, bool pit) {
     RaceSnapshot r = state.Roster;
     CarEntry cfg = r.CarAt(me);
     double gap = Pace(r, cfg);
     if (gap <= 0.0) {
       gap = 100.0;
     }
-    int nb = 0;
-    int na = 0;
+    int aheadRows = 0;
+    int behindRows = 0;
     for (int i = 0; i < state.Cars; i++) {
       if (i == me || !state.IsCarValid(i)) {
         continue;
@@ -65,19 +65,19 @@ internal sealed class StandingsBuilder2 {
         continue;
       }
       if (diff < 0.0) {
-        InsertSorted(ahead, aheadGaps, ca, ref nb, i, diff, ascending: true);
+        InsertSorted(ahead, aheadGaps, aheadCount, ref aheadRows, i, diff, ascending: true);
       } else {
-        InsertSorted(behind, behindGaps, bb, ref na, i, diff, ascending: false);
+        InsertSorted(behind, behindGaps, behindCount, ref behindRows, i, diff, ascending: false);
       }
     }
     int n = 0;
     // Cars ahead from the furthest to the nearest, then yourself, then the cars behind from the nearest.
-    for (int k = nb - 1; k >= 0; k--) {
+    for (int k = aheadRows - 1; k >= 0; k--) {
       rows[n++] = BuildRow(state, ahead[k], aheadGaps[k], me);
     }
     // Yourself is always drawn.
     rows[n++] = BuildRow(state, me, 0.0, me);
-    for (int m = 0; m < na; m++) {
+    for (int m = 0; m < behindRows; m++) {
       rows[n++] = BuildRow(state, behind[m], behindGaps[m], me);
     }
     return n;
