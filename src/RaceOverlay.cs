@@ -704,7 +704,7 @@ namespace TwitchAuth {
 
         private static int ConvertFuel(int value, ref ConversionContext context) {
             if (value != Unset) {
-                return global::LapTiming.FuelMath.A(Units.a(value / 100d, context.Units), context.FuelDigits);
+                return global::LapTiming.FuelMath.A(Units.Fuel(value / 100d, context.Units), context.FuelDigits);
             }
 
             return Unset;
@@ -720,7 +720,7 @@ namespace TwitchAuth {
 
         private static int ConvertTenths(int value, ref ConversionContext context) {
             if (value != Unset) {
-                return (int)System.Math.Round(Units.a(value / 10d, context.Units) * 10d, System.MidpointRounding.AwayFromZero);
+                return (int)System.Math.Round(Units.Fuel(value / 10d, context.Units) * 10d, System.MidpointRounding.AwayFromZero);
             }
 
             return Unset;

@@ -41,7 +41,7 @@ internal static class WindFormatter
         return "?";
     }
 
-    public static string UnitsText(DisplayFormat format = default) => Units.a(format.Units);
+    public static string UnitsText(DisplayFormat format = default) => Units.SpeedUnit(format.Units);
 
     public static string SpeedText(in WindReading v, DisplayFormat format = default)
     {

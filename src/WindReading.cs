@@ -15,14 +15,14 @@ internal readonly record struct WindReading(
 
     public static WindReading WithUnits(UnitSystem units)
     {
-        var reading = Sample with { Speed = (int)Math.Round(Units.B(Sample.Speed, units), MidpointRounding.AwayFromZero) };
+        var reading = Sample with { Speed = (int)Math.Round(Units.Speed(Sample.Speed, units), MidpointRounding.AwayFromZero) };
         return reading;
     }
 
     public static WindReading FromSensors(double direction, double speed, double carYaw, UnitSystem units = UnitSystem.Metric)
     {
         var carSpeed = double.IsFinite(speed)
-            ? (int)Math.Round(Units.B(speed * 3.6, units), MidpointRounding.AwayFromZero)
+            ? (int)Math.Round(Units.Speed(speed * 3.6, units), MidpointRounding.AwayFromZero)
             : Missing;
         if (!double.IsFinite(direction))
         {

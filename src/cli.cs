@@ -102,7 +102,7 @@ public static partial class Cli
             return (layer.Entry.Item1, FlagPanelRenderer.GetScaledPanelSize(in layer.Entry.Item2, 1f), layer.Draw);
         }
 
-        internal (string, (int, int), Action<ID2D1DeviceContext, WidgetStyle>) CreateGearEntry((string, P) entry)
+        internal (string, (int, int), Action<ID2D1DeviceContext, WidgetStyle>) CreateGearEntry((string, TrafficCard) entry)
         {
             var layer = new PathLayer();
             layer.Context = this;
@@ -342,7 +342,7 @@ public static partial class Cli
 
     private sealed class PathLayer
     {
-        public (string, P) Entry;
+        public (string, TrafficCard) Entry;
         public RenderContext Context;
 
         internal void Draw(ID2D1DeviceContext context, WidgetStyle style)

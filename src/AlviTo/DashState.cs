@@ -37,7 +37,7 @@ internal readonly record struct DashState(int Speed, int Gear, int Rpm, int Lit,
     private static int ToDisplaySpeed(float speed, UnitSystem units)
     {
         if (float.IsNaN(speed)) return int.MinValue;
-        return (int)Math.Round(global::TwitchAuth.Units.B(Math.Abs(speed) * 3.6, units));
+        return (int)Math.Round(global::TwitchAuth.Units.Speed(Math.Abs(speed) * 3.6, units));
     }
 
     internal static int RoundToTens(float rpm)

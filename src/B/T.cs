@@ -72,7 +72,7 @@ internal static class PedalRenderer {
 		float ring = Math.Clamp(bars/2, 12, 22);
 		float gear = p.ShowGear ? Gauges.MeasureLabelWidth(block) : 0;
 		float speed = p.ShowSpeed ? MathF.Max(WidgetPainter.MeasureTextWidth(Localization.Labels.nZ(), icon, FontWeight.SemiBold, 0, Localization.Labels.SQ()),
-			WidgetPainter.MeasureTextWidth(TwitchAuth.Units.a(p.Units), CaptionSize, FontWeight.Normal, 0, Localization.Labels.SQ())) : 0;
+			WidgetPainter.MeasureTextWidth(TwitchAuth.Units.SpeedUnit(p.Units), CaptionSize, FontWeight.Normal, 0, Localization.Labels.SQ())) : 0;
 		float middleW = Gauges.HasTextColumns(in p) ? gear + (p.ShowGear && p.ShowSpeed ? ColumnGap : 0) + speed
 		                                            + 2*NumberGap : 0;
 		float wheelW = p.Wheel is null ? 2*ring : Gauges.ScaleByPercentDiagonal(ring, p.WheelPictureSize);

@@ -24,7 +24,7 @@ internal static class FuelMath
     public static int RoundToHundredths(int ms, int digits) => A(ms / 1000d, digits);
 
     /// <summary>Whether two row arrays hold the same rows.</summary>
-    public static bool A(G[]? a, G[]? b) => ReferenceEquals(a, b) || (a != null && b != null && a.AsSpan().SequenceEqual(b));
+    public static bool A(RelativeRow[]? a, RelativeRow[]? b) => ReferenceEquals(a, b) || (a != null && b != null && a.AsSpan().SequenceEqual(b));
 }
 
 /// <summary>The laps-left arithmetic of timed sessions, shared by the race tracker and the fuel calculator.</summary>

@@ -111,7 +111,7 @@ namespace PedalOverlay
                 }
                 if (state.ShowSpeed)
                 {
-                    DrawUnitLabel(context, cache.Brush, TwitchAuth.Units.a(state.Units), SpeedCentre, in style);
+                    DrawUnitLabel(context, cache.Brush, TwitchAuth.Units.SpeedUnit(state.Units), SpeedCentre, in style);
                 }
                 if (state.ShowRpm)
                 {

@@ -44,7 +44,7 @@ internal sealed partial class WidgetHost
             (ID2D1DeviceContext dc, in OverlayOptions3 s, in WidgetStyle look, float scale, GraphicsHost _) => CompassRenderer.DrawOverlay(dc, in s, in look, scale)),
         FuelDisplay d => Of(d, FuelPanelRenderer.MeasureSize,
             (ID2D1DeviceContext dc, in FuelDisplay s, in WidgetStyle look, float scale, GraphicsHost _) => FuelPanelRenderer.DrawScaled(dc, in s, in look, scale)),
-        P d => Of(d, WeatherPainter.BaseSize, WeatherPainter.DrawEntry),
+        TrafficCard d => Of(d, WeatherPainter.BaseSize, WeatherPainter.DrawEntry),
         PitHelperState d => Of(d, PitHelperRenderer.ComputeSize, PitHelperRenderer.Draw),
         LapHistoryView d => Of(d, LapTableRenderer.ComputeSize,
             (ID2D1DeviceContext dc, in LapHistoryView s, in WidgetStyle look, float scale, GraphicsHost _) => LapTableRenderer.Draw(dc, in s, in look, scale)),
@@ -171,18 +171,18 @@ internal sealed partial class WidgetHost
             (target, to) = (PitTarget.Exit, lane is { } e ? RejoinCalculator.Fraction(e.ExitPct + e.ExitWidthPct - pct) : double.NaN);
         int metres = double.IsFinite(to) && trackMetres > 0 ? (int)Math.Round(to * trackMetres) : int.MinValue;
         int over = double.IsFinite(pitLimit) && float.IsFinite(frame.Speed)
-            ? (int)Math.Round(Units.B(frame.Speed * 3.6, units) - Units.B(pitLimit, units)) : int.MinValue;
+            ? (int)Math.Round(Units.Speed(frame.Speed * 3.6, units) - Units.Speed(pitLimit, units)) : int.MinValue;
         return new PitHelperState(target, metres, over, units);
     }
 
     // The traffic card of an alert: the car's number, class colour and name, and what it is to the player.
-    private P? Card(TrafficAlert a)
+    private TrafficCard? Card(TrafficAlert a)
     {
         if (a.Kind == TrafficKind.None || tracker.Roster.CarAt(a.Car) is not { } car)
             return null;
         var classes = tracker.Roster.Classes;
         int color = (uint)car.ClassIndex < (uint)classes.Length ? classes[car.ClassIndex].FastestLapMs : 0xFFFFFF;
-        return new P(a.Kind, car.CarNumber, WidgetPainter.FromRgb(color), (int)Math.Round(a.Gap * 10), Headline(a.Kind, a.Lapping),
+        return new TrafficCard(a.Kind, car.CarNumber, WidgetPainter.FromRgb(color), (int)Math.Round(a.Gap * 10), Headline(a.Kind, a.Lapping),
             tracker.Roster.CarLabel(car, format.FullNames).Primary);
     }
 
@@ -233,7 +233,7 @@ internal sealed partial class WidgetHost
                 var plan = FuelPlan.ToUnits(in FuelPlan.Initial, format);
                 return FuelDisplay.Create(pit ? plan with { InPit = true } : plan, s.Fuel, format);
             case WidgetKind.Traffic:
-                return new P(TrafficKind.Behind, "1", WidgetPainter.FromRgb(0xFFDA59), 14, Headline(TrafficKind.Behind, true), "C. Hart");
+                return new TrafficCard(TrafficKind.Behind, "1", WidgetPainter.FromRgb(0xFFDA59), 14, Headline(TrafficKind.Behind, true), "C. Hart");
             case WidgetKind.PitHelper:
                 return new PitHelperState(PitTarget.Box, 32, 2, units);
             default:

@@ -68,7 +68,7 @@ internal sealed partial class WidgetHost
             chart = new LapChart(Time(best, format), laps.AsEnumerable().Reverse().Take(LapHistoryOptions.MaxRows).Select(l => new LapHistoryRow(
                 l.Lap.ToString(CultureInfo.InvariantCulture), Time(l.Seconds, format),
                 double.IsFinite(best) ? RaceTextFormatter.FormatSignedGap((int)Math.Round((l.Seconds - best) * 100), format.GapDigits, "+") : WeatherText.MissingText,
-                double.IsFinite(l.Fuel) ? Units.a(l.Fuel, format.Units).ToString("F" + format.FuelDigits, CultureInfo.InvariantCulture) : WeatherText.MissingText,
+                double.IsFinite(l.Fuel) ? Units.Fuel(l.Fuel, format.Units).ToString("F" + format.FuelDigits, CultureInfo.InvariantCulture) : WeatherText.MissingText,
                 l.Seconds == best && (l.Flags & Cut) == 0, l.Flags != LapFlags.None)).ToArray());
             var clean = laps.Where(l => l.Flags == LapFlags.None).Select(l => l.Seconds).Order().ToArray();
             double median = clean.Length == 0 ? double.NaN

@@ -94,7 +94,7 @@ internal sealed partial class WidgetHost : IDisposable
         fuel = new FuelCalculator(Path.Combine(this.dataDir, Path.GetFileName(SettingsStore2.DefaultPath)));
         weather = new WeatherReader(this.clock);
         reference = new ReferenceTracker(this.dataDir, visibility, cues, log.Write);
-        pitLoss = new PaceTracker(() => new q(Path.Combine(this.dataDir, PitLossFile)));
+        pitLoss = new PaceTracker(() => new PitLossStore(Path.Combine(this.dataDir, PitLossFile)));
         this.settings = settings;
         ApplySettings(settings);
         OpenShapes(recordingsFolder, recordings);

@@ -117,9 +117,9 @@ internal static class LeaderboardRenderer
 				WidgetPainter.FillSnappedRect(context, brush, 1f, panelWidth - 1f, 35.6f, scale, style.Rule);
 				rowsTop += 35.6f;
 			}
-			LapTiming.G[] rows = view.Rows ?? Array.Empty<LapTiming.G>();
+			LapTiming.RelativeRow[] rows = view.Rows ?? Array.Empty<LapTiming.RelativeRow>();
 			int rowCount = VisibleRowCount(in view);
-			int focusIndex = Array.FindIndex(rows, (LapTiming.G row) => row.IsFocus);
+			int focusIndex = Array.FindIndex(rows, (LapTiming.RelativeRow row) => row.IsFocus);
 			int firstSlot = Math.Max(0, ClampRowCount(view.Ahead) - Math.Max(focusIndex, 0));
 			for (int i = 0; i < rows.Length && firstSlot + i < rowCount; i++)
 			{
@@ -144,7 +144,7 @@ internal static class LeaderboardRenderer
 		}
 	}
 
-	private static void DrawRow(ID2D1DeviceContext context, ID2D1SolidColorBrush brush, in LapTiming.G row, float top, float width, bool alternate, in OverlayOptions options, in ColumnLayout columns, GraphicsHost gpu, OverlayPainter.OverlayStyle2 style)
+	private static void DrawRow(ID2D1DeviceContext context, ID2D1SolidColorBrush brush, in LapTiming.RelativeRow row, float top, float width, bool alternate, in OverlayOptions options, in ColumnLayout columns, GraphicsHost gpu, OverlayPainter.OverlayStyle2 style)
 	{
 		OverlayPainter.DrawGradientHighlight(context, brush, top, width, row.IsFocus, alternate, style, options.HighlightFade, gpu);
 		Color4 dim = (row.InPit ? style.Faint : style.DimColor);

@@ -10,14 +10,14 @@ namespace LapTiming;
 /// </summary>
 internal readonly partial record struct TimingBoard(int TrackTemp10, int Sof, int IncMine, int IncPenalty,
     int IncLimit, FuelQuantity Remaining, int Lap, int TotalLaps, bool LapsEstimated, SessionKind Session,
-    FuelQuantity Length, G[] Rows, int Ahead = 3, int Behind = 3, bool HasTyres = false,
+    FuelQuantity Length, RelativeRow[] Rows, int Ahead = 3, int Behind = 3, bool HasTyres = false,
     bool TeamRacing = false)
 {
     private const int GoldClassColor = 0xFFD23F;
     private const int BlueClassColor = 0x33C3FF;
     private const int FocusIndex = 5;
 
-    private static readonly G[] SampleRows =
+    private static readonly RelativeRow[] SampleRows =
     {
         CreateRow(1, Labels.MP(), Labels.PC(), 'A', 463, 87003, 4100, GoldClassColor, -96, LapRelation.Ahead,
             false, default, Trend.None, Labels.Pc(), Labels.Om()),
@@ -70,7 +70,7 @@ internal readonly partial record struct TimingBoard(int TrackTemp10, int Sof, in
     public static TimingBoard BuildBoard(BoardOptions options,
         UnitSystem units = UnitSystem.Metric)
     {
-        var ordered = new List<G>(SampleRows.Length);
+        var ordered = new List<RelativeRow>(SampleRows.Length);
         int taken = 0;
         for (int i = FocusIndex - 1; i >= 0 && taken < options.AheadCount; i--)
         {
@@ -93,19 +93,19 @@ internal readonly partial record struct TimingBoard(int TrackTemp10, int Sof, in
             Rows = ordered.ToArray(),
             Ahead = options.AheadCount,
             Behind = options.BehindCount,
-            TrackTemp10 = (int)Math.Round(Units.A(EmptyBoard.TrackTemp10 / 10.0, units) * 10,
+            TrackTemp10 = (int)Math.Round(Units.Temperature(EmptyBoard.TrackTemp10 / 10.0, units) * 10,
                 MidpointRounding.AwayFromZero),
         };
     }
 
-    private static G CreateRow(int number, string name, string car, char licenseLetter, int safetyRating,
+    private static RelativeRow CreateRow(int number, string name, string car, char licenseLetter, int safetyRating,
         int licenseColor, int iRating, int classColor, int gapTenths, LapRelation relation, bool isMe = false,
         PitStatus pit = default, Trend trend = Trend.None, string? flag = null, string? brand = null,
         PitStatus? pitDisplay = null)
     {
         bool inPit = pit.Kind == PitKind.Live;
         char tire = Labels.ov()[number % 3];
-        return new G(number, name, car, licenseLetter, safetyRating, licenseColor, iRating, classColor,
+        return new RelativeRow(number, name, car, licenseLetter, safetyRating, licenseColor, iRating, classColor,
             gapTenths * 10, relation, inPit, pit, isMe, trend, flag, tire, null, brand,
             pitDisplay ?? ScalePitStatus(pit));
     }

@@ -58,7 +58,7 @@ public sealed class EngineTests : IDisposable
         {
             seen.Add(kind);
             if (kind == WidgetKind.Traffic)
-                cards.Add(((P)display.Display).Name);
+                cards.Add(((TrafficCard)display.Display).Name);
         };
         var lapsLeft = new List<int>();
         for (int t = 0; t <= 300; t++, clock.Ticks += TimeSpan.TicksPerSecond)

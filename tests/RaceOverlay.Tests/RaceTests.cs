@@ -236,7 +236,7 @@ public sealed class RaceTests : IDisposable
     [Fact]
     public void TheLaneLossOfAStopPredictsWhereThePlayerWouldRejoin()
     {
-        var pace = new PaceTracker(() => new q(dir.File("pitloss.txt")));
+        var pace = new PaceTracker(() => new PitLossStore(dir.File("pitloss.txt")));
         var tracker = Run(each: pace.Update);
 
         // #33's stop: 30 s in the lane, 10 s of it standing, over 0.05 of a 100 s lap.

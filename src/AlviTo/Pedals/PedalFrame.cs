@@ -82,5 +82,5 @@ internal readonly record struct OverlaySnapshot(
 		=> float.IsNaN(steering) ? int.MinValue : (int)MathF.Round(steering * 180 / MathF.PI);
 
 	static int SpeedIn(float speed, UnitSystem units)
-		=> float.IsNaN(speed) ? int.MinValue : (int)Math.Round(TwitchAuth.Units.B(Math.Abs(speed) * 3.6, units));
+		=> float.IsNaN(speed) ? int.MinValue : (int)Math.Round(TwitchAuth.Units.Speed(Math.Abs(speed) * 3.6, units));
 }

@@ -9,7 +9,7 @@ internal enum SignInResult { SignedIn, Expired, Denied, Failed }
 /// <summary>The wait between sign-in polls; TwitchAuthClient takes another one so its callers need not wait in real time.</summary>
 internal delegate Task DelayFunc(TimeSpan delay, CancellationToken ct);
 
-internal static class I
+internal static class RealTime
 {
-    public static Task A(TimeSpan delay, CancellationToken ct) => Task.Delay(delay, ct);
+    public static Task Delay(TimeSpan delay, CancellationToken ct) => Task.Delay(delay, ct);
 }

@@ -24,7 +24,7 @@ internal sealed class TwitchAuthClient(HttpClient http, SecretStore store, strin
 	/// <summary>
 	/// The wait between polls. Injectable, so callers need not wait in real time.
 	/// </summary>
-	private readonly DelayFunc delay = wait ?? I.A;
+	private readonly DelayFunc delay = wait ?? RealTime.Delay;
 
 	private SecretStore store = store;
 

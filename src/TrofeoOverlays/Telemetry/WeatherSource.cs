@@ -18,7 +18,7 @@ internal sealed class WeatherReader {
     /// <summary>Converts a canonical Celsius measurement to tenths of the display unit, rounding to whole units first when <paramref name="roundToTens"/> is set. Invalid telemetry yields <see cref="WeatherSnapshot.Unset"/>.</summary>
     public static int ConvertToTenths(double value, UnitSystem units, bool roundToTens) {
         if (!double.IsFinite(value)) return WeatherSnapshot.Unset;
-        double z = Units.A(value, units);
+        double z = Units.Temperature(value, units);
         return roundToTens ? (int)Math.Round(z, MidpointRounding.AwayFromZero) * 10 : (int)Math.Round(z * 10, MidpointRounding.AwayFromZero);
     }
 

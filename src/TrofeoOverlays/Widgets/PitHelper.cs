@@ -42,7 +42,7 @@ internal static class PitHelperRenderer
         WidgetPainter.DrawTextWithShadow(dc, brush, distance, Pad, 22f, 22f, FontWeight.SemiBold, 0f, style.Text, false, style.Shadow, AppStrings.FontUI, 1.1f);
         WidgetPainter.DrawTextWithShadow(dc, brush, "LIMIT", Width - Pad, 6f, 11f, FontWeight.SemiBold, 0.08f, style.DimColor, true, style.Shadow, AppStrings.FontUI, 1.55f);
         string over = d.Over == int.MinValue ? WeatherText.MissingText
-            : (d.Over > 0 ? "+" : "") + d.Over.ToString(inv) + " " + TwitchAuth.Units.a(d.Units);
+            : (d.Over > 0 ? "+" : "") + d.Over.ToString(inv) + " " + TwitchAuth.Units.SpeedUnit(d.Units);
         WidgetPainter.DrawTextWithShadow(dc, brush, over, Width - Pad, 24f, 18f, FontWeight.SemiBold, 0f,
             d.Over == int.MinValue ? style.DimColor : d.Over > 0 ? style.Down : style.GainColor, true, style.Shadow, AppStrings.FontUI, 1.1f);
         if (style.Glass)

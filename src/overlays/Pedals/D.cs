@@ -67,7 +67,7 @@ internal static class OverlayRenderer
         d.ShowSpeed
             ? MathF.Max(WidgetPainter.MeasureTextWidth(Labels.nZ(), InfoGlyphSize(in d),
                                                           FontWeight.SemiBold, 0f, Labels.SQ()),
-                        WidgetPainter.MeasureTextWidth(TwitchAuth.Units.a(d.Units), 9f, FontWeight.Normal, 0f, Labels.SQ()))
+                        WidgetPainter.MeasureTextWidth(TwitchAuth.Units.SpeedUnit(d.Units), 9f, FontWeight.Normal, 0f, Labels.SQ()))
             : 0);
 
     /// <summary>The info column width when it's shown.</summary>
@@ -298,7 +298,7 @@ internal static class OverlayRenderer
         {
             DrawNumber(dc, b, speed, cx, top, size, p.Text, in p, Labels.c());
         }
-        string un = TwitchAuth.Units.a(units);
+        string un = TwitchAuth.Units.SpeedUnit(units);
         WidgetPainter.DrawTextWithShadow(dc, b, un,
             cx - WidgetPainter.MeasureTextWidth(un, 9f, FontWeight.Normal, 0f, Labels.SQ()) / 2,
             unitsY - WidgetPainter.CenterTextVertically(0f, 9f, 1.55f, Labels.SQ()),

@@ -6,14 +6,14 @@ namespace App.Fuel.Projection;
 /// The pit-lane losses measured on earlier visits, per track and class, kept in a small text file
 /// (one "key, tab, seconds" line per stop) so that a new session starts with a figure.
 /// </summary>
-internal sealed class q
+internal sealed class PitLossStore
 {
     private const char KeySeparator = '|';
     private readonly string path;
     private readonly Dictionary<string, List<double>> samples = new(StringComparer.Ordinal);
 
     /// <summary>A store on <paramref name="path"/>, read now.</summary>
-    public q(string path)
+    public PitLossStore(string path)
     {
         this.path = path;
         if (!File.Exists(path))
@@ -27,10 +27,10 @@ internal sealed class q
     }
 
     /// <summary>The key of a class on a track.</summary>
-    public static string A(string trackKey, string classKey) => trackKey + KeySeparator + classKey;
+    public static string KeyOf(string trackKey, string classKey) => trackKey + KeySeparator + classKey;
 
     /// <summary>Adds a measured loss and writes the store.</summary>
-    public void A(string key, double loss)
+    public void Record(string key, double loss)
     {
         Add(key, loss);
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
@@ -40,13 +40,13 @@ internal sealed class q
     }
 
     /// <summary>The losses stored under a key.</summary>
-    public IReadOnlyList<double> A(string key) => samples.TryGetValue(key, out var list) ? list : [];
+    public IReadOnlyList<double> Losses(string key) => samples.TryGetValue(key, out var list) ? list : [];
 
     /// <summary>The stored figure of a key: the median of its losses, NaN without any.</summary>
-    public double a(string key) => samples.TryGetValue(key, out var list) && list.Count > 0 ? PaceTracker.Median(list, new double[list.Count]) : double.NaN;
+    public double MedianLoss(string key) => samples.TryGetValue(key, out var list) && list.Count > 0 ? PaceTracker.Median(list, new double[list.Count]) : double.NaN;
 
     /// <summary>The keys stored for a track.</summary>
-    public IEnumerable<string> B(string trackKey) => samples.Keys.Where(k => k.StartsWith(trackKey + KeySeparator, StringComparison.Ordinal));
+    public IEnumerable<string> KeysForTrack(string trackKey) => samples.Keys.Where(k => k.StartsWith(trackKey + KeySeparator, StringComparison.Ordinal));
 
     private void Add(string key, double loss)
     {

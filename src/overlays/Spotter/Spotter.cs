@@ -12,11 +12,11 @@ namespace App.Fuel.Projection
 
         public const int MinSamples = 3;
 
-        private readonly Func<q> _store;
+        private readonly Func<PitLossStore> _store;
 
-        private q _cache;
+        private PitLossStore _cache;
 
-        private q Store => _cache ??= _store();
+        private PitLossStore Store => _cache ??= _store();
 
         private readonly Dictionary<string, List<double>> _losses = new();
         private readonly List<double> _standing = new();
@@ -29,7 +29,7 @@ namespace App.Fuel.Projection
         private int _resetCount = -1;
         private string _storeKey = global::Localization.Labels.c();
 
-        public PaceTracker(Func<q> store) => _store = store;
+        public PaceTracker(Func<PitLossStore> store) => _store = store;
 
         /// <summary>
         /// Time lost in the lane: the whole stop minus the time standing still and the
@@ -77,7 +77,7 @@ namespace App.Fuel.Projection
             losses.Add(loss);
 
             if (_storeKey.Length > 0)
-                Store.A(q.A(_storeKey, classKey), loss);
+                Store.Record(PitLossStore.KeyOf(_storeKey, classKey), loss);
         }
 
         public void Update(RaceTracker tracker)
@@ -146,9 +146,9 @@ namespace App.Fuel.Projection
             if (losses != null && losses.Count >= MinSamples)
                 return Median(losses, _work);
 
-            string key = _storeKey.Length > 0 ? q.A(_storeKey, classKey) : global::Localization.Labels.c();
-            if (key.Length > 0 && Store.A(key).Count > 0)
-                return Store.a(key);
+            string key = _storeKey.Length > 0 ? PitLossStore.KeyOf(_storeKey, classKey) : global::Localization.Labels.c();
+            if (key.Length > 0 && Store.Losses(key).Count > 0)
+                return Store.MedianLoss(key);
 
             _pool.Clear();
             foreach (var classLosses in _losses.Values)
@@ -159,8 +159,8 @@ namespace App.Fuel.Projection
             if (_storeKey.Length > 0)
             {
                 _pool.Clear();
-                foreach (string storedKey in Store.B(_storeKey))
-                    _pool.AddRange(Store.A(storedKey));
+                foreach (string storedKey in Store.KeysForTrack(_storeKey))
+                    _pool.AddRange(Store.Losses(storedKey));
                 if (_pool.Count > 0)
                     return Median(_pool, _work);
 

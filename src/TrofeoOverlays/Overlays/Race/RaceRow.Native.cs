@@ -21,9 +21,9 @@ internal static class WeatherPainter {
     private static readonly string[] GapLabels = Enumerable.Range(0, 100)
         .Select(r => (r / 10d).ToString(LI(), CultureInfo.InvariantCulture) + mB()).ToArray();
 
-    public static Vector2 BaseSize(in P entry) => new(Width, Height);
+    public static Vector2 BaseSize(in TrafficCard entry) => new(Width, Height);
 
-    public static (int Wpx, int Hpx) ScaledSize(in P entry, float scale) =>
+    public static (int Wpx, int Hpx) ScaledSize(in TrafficCard entry, float scale) =>
         ((int)MathF.Round(Width * scale), (int)MathF.Round(Height * scale));
 
     private static readonly Lazy<ID2D1PathGeometry> PointingDown = new(() => CreateArrow(1f));
@@ -46,7 +46,7 @@ internal static class WeatherPainter {
         return geo;
     }
 
-    public static void DrawEntry(ID2D1DeviceContext context, in P entry, in WidgetStyle style, float scale, GraphicsHost host) {
+    public static void DrawEntry(ID2D1DeviceContext context, in TrafficCard entry, in WidgetStyle style, float scale, GraphicsHost host) {
         (int wpx, int hpx) = ScaledSize(in entry, scale);
         RenderCache<int> cache = host.gridCache ??= new RenderCache<int>();
         bool behind = entry.Kind == TrafficKind.Behind;

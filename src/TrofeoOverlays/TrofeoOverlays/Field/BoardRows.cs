@@ -4,7 +4,7 @@ using RaceOverlay.Race;
 namespace LapTiming;
 
 /// <summary>One row of the relative tower. Delta100 is the gap to the focus car in hundredths.</summary>
-internal readonly record struct G(int ClassPos, string Number, string Name, char LicLetter, int Sr100, int LicColor,
+internal readonly record struct RelativeRow(int ClassPos, string Number, string Name, char LicLetter, int Sr100, int LicColor,
     int IRating, int ClassColor, int Delta100, LapRelation Lap, bool InPit, PitStatus Pit, bool IsFocus, Trend Trend,
     string? Flag, char Tyre, string? Driver, string? Brand, PitStatus Box);
 

@@ -112,7 +112,7 @@ internal sealed class StandingsBuilder2 {
     }
   }
 
-  private G BuildRow(RaceTracker state, int i, double gap, int me) {
+  private RelativeRow BuildRow(RaceTracker state, int i, double gap, int me) {
     CarEntry cfg = state.Roster.CarAt(i);
     // In a race, a car half a lap or more away is marked as laps ahead or behind.
     LapRelation ra = LapRelation.Same;
@@ -135,10 +135,10 @@ internal sealed class StandingsBuilder2 {
     char gh = state.Roster.TyreLetterAt(state.pitCountRaw[i]);
     string pilotn = pilot;
     string fadingestimate = cfg.FullName;
-    return new G(pc, ccc, dddd, f, simple, line, border, frame, size, ra, state.lapDone[i], state.GetPitDisplay(i), i == me, me_tf, numb, gh, pilotn, fadingestimate, box ? state.GetPitSignal(i) : default);
+    return new RelativeRow(pc, ccc, dddd, f, simple, line, border, frame, size, ra, state.lapDone[i], state.GetPitDisplay(i), i == me, me_tf, numb, gh, pilotn, fadingestimate, box ? state.GetPitSignal(i) : default);
   }
 
-  private readonly G[] rows = new G[11];
+  private readonly RelativeRow[] rows = new RelativeRow[11];
   private readonly int[] ahead = new int[5];
   private readonly int[] behind = new int[5];
   private readonly double[] aheadGaps = new double[5];

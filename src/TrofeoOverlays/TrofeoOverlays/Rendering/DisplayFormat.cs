@@ -14,14 +14,14 @@ internal readonly record struct DisplayFormat(IRatingStyle IRating, int SrDigits
 internal static class Units
 {
     /// <summary>A temperature from degrees Celsius.</summary>
-    public static double A(double celsius, UnitSystem units) => units == UnitSystem.Imperial ? celsius * 9 / 5 + 32 : celsius;
+    public static double Temperature(double celsius, UnitSystem units) => units == UnitSystem.Imperial ? celsius * 9 / 5 + 32 : celsius;
 
     /// <summary>A speed from km/h.</summary>
-    public static double B(double kmh, UnitSystem units) => units == UnitSystem.Imperial ? kmh / 1.609344 : kmh;
+    public static double Speed(double kmh, UnitSystem units) => units == UnitSystem.Imperial ? kmh / 1.609344 : kmh;
 
     /// <summary>A fuel volume from litres: US gallons in imperial units.</summary>
-    public static double a(double litres, UnitSystem units) => units == UnitSystem.Imperial ? litres / 3.785411784 : litres;
+    public static double Fuel(double litres, UnitSystem units) => units == UnitSystem.Imperial ? litres / 3.785411784 : litres;
 
     /// <summary>The speed unit.</summary>
-    public static string a(UnitSystem units) => units == UnitSystem.Imperial ? "mph" : "km/h";
+    public static string SpeedUnit(UnitSystem units) => units == UnitSystem.Imperial ? "mph" : "km/h";
 }

@@ -108,7 +108,7 @@ internal sealed class ClassColorMap
     {
         if (!IsEmpty && board.Rows != null)
         {
-            return board with { Rows = Array.ConvertAll<G, G>(board.Rows, RemapRow) };
+            return board with { Rows = Array.ConvertAll<RelativeRow, RelativeRow>(board.Rows, RemapRow) };
         }
 
         return board;
@@ -135,7 +135,7 @@ internal sealed class ClassColorMap
         return standing with { Color = ColorFor(standing.Name, standing.Color) };
     }
 
-    private G RemapRow(G row)
+    private RelativeRow RemapRow(RelativeRow row)
     {
         return row with { ClassColor = ColorFor(row.ClassColor) };
     }
