@@ -704,7 +704,7 @@ namespace TwitchAuth {
 
         private static int ConvertFuel(int value, ref ConversionContext context) {
             if (value != Unset) {
-                return global::LapTiming.FuelMath.A(Units.Fuel(value / 100d, context.Units), context.FuelDigits);
+                return global::LapTiming.FuelMath.ToHundredths(Units.Fuel(value / 100d, context.Units), context.FuelDigits);
             }
 
             return Unset;
@@ -712,7 +712,7 @@ namespace TwitchAuth {
 
         private static int ConvertLaps(int value, ref ConversionContext context) {
             if (value != Unset) {
-                return global::LapTiming.FuelMath.cuv(value, context.FuelDigits);
+                return global::LapTiming.FuelMath.RoundHundredths(value, context.FuelDigits);
             }
 
             return Unset;

@@ -89,7 +89,7 @@ internal static class RaceTextFormatter
     public static string FormatGap(int tenths, DisplayFormat opts = default)
     {
         int digits = tenths is >= 10000 or <= -10000 ? 1 : opts.GapDigits;
-        return FormatSignedGap(tenths, digits, FuelMath.cuv(tenths, digits) > 0 ? Localization.Labels.ES() : Localization.Labels.c());
+        return FormatSignedGap(tenths, digits, FuelMath.RoundHundredths(tenths, digits) > 0 ? Localization.Labels.ES() : Localization.Labels.c());
     }
 
     /// <summary>
@@ -113,7 +113,7 @@ internal static class RaceTextFormatter
     /// </summary>
     public static string FormatSignedGap(int ms, int digits, string leader = "")
     {
-        int diff = FuelMath.cuv(ms, digits);
+        int diff = FuelMath.RoundHundredths(ms, digits);
         int ab = Math.Abs(diff);
         string sign = diff < 0 ? Localization.Labels.Dj() : leader;
         return digits < 2

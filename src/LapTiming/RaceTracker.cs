@@ -916,7 +916,7 @@ internal sealed class RaceTracker
             return default;
         }
 
-        return new Gap(RaceOverlay.Race.GapKind.Time, Math.Max(0, FuelMath.A(seconds, decimals)));
+        return new Gap(RaceOverlay.Race.GapKind.Time, Math.Max(0, FuelMath.ToHundredths(seconds, decimals)));
     }
 
     /// <summary>

@@ -13,18 +13,18 @@ internal readonly record struct FuelQuantity(QuantityKind Kind, int Value);
 internal static class FuelMath
 {
     /// <summary><paramref name="value"/> in hundredths, rounded to one decimal when <paramref name="digits"/> is below two.</summary>
-    public static int A(double value, int digits) =>
+    public static int ToHundredths(double value, int digits) =>
         digits < 2 ? (int)Math.Round(value * 10, MidpointRounding.AwayFromZero) * 10 : (int)Math.Round(value * 100, MidpointRounding.AwayFromZero);
 
     /// <summary>Hundredths rounded to the shown precision: tenths when <paramref name="digits"/> is below two.</summary>
-    public static int cuv(int hundredths, int digits) =>
+    public static int RoundHundredths(int hundredths, int digits) =>
         digits < 2 ? (int)Math.Round(hundredths / 10d, MidpointRounding.AwayFromZero) * 10 : hundredths;
 
     /// <summary>A time in milliseconds as hundredths of a second, rounded to the shown precision.</summary>
-    public static int RoundToHundredths(int ms, int digits) => A(ms / 1000d, digits);
+    public static int RoundToHundredths(int ms, int digits) => ToHundredths(ms / 1000d, digits);
 
     /// <summary>Whether two row arrays hold the same rows.</summary>
-    public static bool A(RelativeRow[]? a, RelativeRow[]? b) => ReferenceEquals(a, b) || (a != null && b != null && a.AsSpan().SequenceEqual(b));
+    public static bool SameRows(RelativeRow[]? a, RelativeRow[]? b) => ReferenceEquals(a, b) || (a != null && b != null && a.AsSpan().SequenceEqual(b));
 }
 
 /// <summary>The laps-left arithmetic of timed sessions, shared by the race tracker and the fuel calculator.</summary>
@@ -235,6 +235,6 @@ internal static class FlairFormatting
     });
 
     /// <summary>The flag code (the country's two letters) for an iRacing flair name; null for none or an unknown name.</summary>
-    public static string? A(string? flairName) =>
+    public static string? FlagCode(string? flairName) =>
         flairName is { Length: > 0 } name && Countries.Value.TryGetValue(name.Trim(), out var code) ? code : null;
 }

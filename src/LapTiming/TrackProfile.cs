@@ -94,7 +94,7 @@ internal sealed class TrackProfile
     public static bool AbsActive(float brake) => brake >= AbsFrom;
 
     /// <summary>Twenty-one seconds of input frames, 60 a second, of the model car on a track: the inputs graph's sample.</summary>
-    internal static TelemetryBuffer a(TrackShape shape)
+    internal static TelemetryBuffer InputSample(TrackShape shape)
     {
         var profile = new TrackProfile(shape);
         var buffer = new TelemetryBuffer();
@@ -110,7 +110,7 @@ internal sealed class TrackProfile
     }
 
     /// <summary>A lap of the model car on a track as a reference lap: the reference graph's sample.</summary>
-    internal static LapRecord A(TrackShape shape)
+    internal static LapRecord ReferenceSample(TrackShape shape)
     {
         var profile = new TrackProfile(shape);
         var lap = new LapRecord { LapTime = (float)profile.lapSeconds };

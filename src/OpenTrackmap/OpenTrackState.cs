@@ -96,7 +96,7 @@ namespace LapTiming
         public void Store(TrackShape shape)
         {
             this.slots[shape.Key] = new CacheSlot { Shape = shape, State = 1 };
-            this.library?.C(shape.Key);
+            this.library?.MarkCached(shape.Key);
 
             _ = Task.Run(() => TrackFileStore.Save(this.shapeDir, shape));
         }
@@ -109,19 +109,19 @@ namespace LapTiming
                 return;
             }
 
-            this.library.A(key, session);
+            this.library.SetSession(key, session);
             if (this.slots.TryGetValue(key, out CacheSlot slot) && slot.State == 2 && !this.cancellation.IsCancellationRequested)
             {
-                this.library.A(key, this.shapeDir, this.cancellation.Token);
+                this.library.ReportMissing(key, this.shapeDir, this.cancellation.Token);
             }
         }
 
-        public OsmShapeMatch Lookup(string offeredKey) => this.library?.A(offeredKey);
+        public OsmShapeMatch Lookup(string offeredKey) => this.library?.Lookup(offeredKey);
 
         /// <summary>Feeds the current sample into the recording options.</summary>
         public void AddSample(string key, in TrackSample sample)
         {
-            this.library?.A(key, in sample);
+            this.library?.AddSample(key, in sample);
         }
 
         private CacheSlot GetOrStart(string key, double expectedLength, out bool added)
@@ -180,18 +180,18 @@ namespace LapTiming
 
             if (r != null)
             {
-                this.library?.C(key);
+                this.library?.MarkCached(key);
             }
             else
             {
-                this.library?.A(key, this.shapeDir, this.cancellation.Token);
+                this.library?.ReportMissing(key, this.shapeDir, this.cancellation.Token);
             }
         }
 
         private TrackShape Reconstruct(string key, CancellationToken token)
         {
             int tried = 0;
-            foreach (string p in RecordingFolders.A(this.databasePath, key, token))
+            foreach (string p in RecordingFolders.FindRecordings(this.databasePath, key, token))
             {
                 if (tried == MaxCandidates)
                 {
@@ -206,7 +206,7 @@ namespace LapTiming
                 }
 
                 tried++;
-                TrackShape reconstructed = RecordingFolders.A(p, true, token);
+                TrackShape reconstructed = RecordingFolders.TraceShape(p, true, token);
                 if (reconstructed != null)
                 {
                     _ = TrackFileStore.Save(this.shapeDir, reconstructed);

@@ -183,7 +183,7 @@ public static partial class Cli
         if (store?.LoadProblem is { } problem)
             output.WriteLine("warning: " + problem);
         var circuit = track is null ? null
-            : Telemetry.RecordingFolders.A(track, true, cancel) ?? throw new InvalidDataException("no whole lap on the track in " + track);
+            : Telemetry.RecordingFolders.TraceShape(track, true, cancel) ?? throw new InvalidDataException("no whole lap on the track in " + track);
         foreach (var (clip, frames, width, height) in CueExporter.BuildWidgetCueFiles(folder, seconds, window, start, cancel,
                      store?.Current, (float)scale, circuit))
             output.WriteLine($"{Path.Combine(folder, clip)}: {frames} frames, {width}x{height}");

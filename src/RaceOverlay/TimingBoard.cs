@@ -48,7 +48,7 @@ internal readonly partial record struct TimingBoard(int TrackTemp10, int Sof, in
         new FuelQuantity(QuantityKind.Seconds, 2700), SampleRows[2..9], 3, 3, true, false);
 
     public bool Equals(TimingBoard other) =>
-        EqualsFields(in other) && FuelMath.A(Rows, other.Rows);
+        EqualsFields(in other) && FuelMath.SameRows(Rows, other.Rows);
 
     public bool EqualsFields(in TimingBoard other) =>
         TrackTemp10 == other.TrackTemp10 && Sof == other.Sof &&

@@ -26,7 +26,7 @@ internal static class RecordingFolders
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "iRacing", "telemetry");
 
     /// <summary>The telemetry files recorded at a track, newest first.</summary>
-    public static IEnumerable<string> A(string folder, string key, CancellationToken token)
+    public static IEnumerable<string> FindRecordings(string folder, string key, CancellationToken token)
     {
         if (!Directory.Exists(folder))
             yield break;
@@ -48,7 +48,7 @@ internal static class RecordingFolders
     }
 
     /// <summary>The track's outline from the first whole lap of a recording, driven on the track; null when it has none.</summary>
-    public static TrackShape? A(string file, bool onTrackOnly, CancellationToken token)
+    public static TrackShape? TraceShape(string file, bool onTrackOnly, CancellationToken token)
     {
         try
         {
@@ -164,7 +164,7 @@ internal sealed class RecordingOptions(bool downloads, HttpClient? http = null, 
     public bool Downloads { get; set; } = downloads;
 
     /// <summary>The track's outline is in the cache: nothing more is learnt or offered for it.</summary>
-    public void C(string key)
+    public void MarkCached(string key)
     {
         known[key] = true;
         offers.TryRemove(key, out _);
@@ -173,10 +173,10 @@ internal sealed class RecordingOptions(bool downloads, HttpClient? http = null, 
     }
 
     /// <summary>The session at a track, for its location and length.</summary>
-    public void A(string key, SessionInfo session) => sessions[key] = session;
+    public void SetSession(string key, SessionInfo session) => sessions[key] = session;
 
     /// <summary>The track has no outline: its roads are looked up once on OpenStreetMap when downloads are allowed.</summary>
-    public void A(string key, string shapeDir, CancellationToken token)
+    public void ReportMissing(string key, string shapeDir, CancellationToken token)
     {
         known.TryRemove(key, out _);
         if (!Downloads || !sessions.TryGetValue(key, out var session) || !double.IsFinite(session.TrackLatitude + session.TrackLongitude)
@@ -212,7 +212,7 @@ internal sealed class RecordingOptions(bool downloads, HttpClient? http = null, 
     }
 
     /// <summary>What there is for a track: the lap learnt once it closes, the OpenStreetMap outline, or how far the lap is mapped.</summary>
-    public OsmShapeMatch? A(string offeredKey)
+    public OsmShapeMatch? Lookup(string offeredKey)
     {
         offers.TryGetValue(offeredKey, out var offer);
         int progress;
@@ -222,7 +222,7 @@ internal sealed class RecordingOptions(bool downloads, HttpClient? http = null, 
     }
 
     /// <summary>A moment of the car's lap at a track without an outline; a closed clean lap becomes its outline.</summary>
-    public void A(string key, in TrackSample sample)
+    public void AddSample(string key, in TrackSample sample)
     {
         if (known.ContainsKey(key) || !sessions.TryGetValue(key, out var session))
             return;

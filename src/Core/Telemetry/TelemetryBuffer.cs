@@ -84,7 +84,7 @@ internal sealed class TelemetryBuffer
 
     public static LapRecord SampleReference => sampleReference.Value;
 
-    private static readonly Lazy<TelemetryBuffer> sample = new(() => TrackProfile.a(TrackShape.CreateCircle()));
+    private static readonly Lazy<TelemetryBuffer> sample = new(() => TrackProfile.InputSample(TrackShape.CreateCircle()));
 
-    private static readonly Lazy<LapRecord> sampleReference = new(() => TrackProfile.A(TrackShape.CreateCircle()));
+    private static readonly Lazy<LapRecord> sampleReference = new(() => TrackProfile.ReferenceSample(TrackShape.CreateCircle()));
 }

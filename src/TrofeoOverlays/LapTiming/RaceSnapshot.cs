@@ -178,7 +178,7 @@ internal sealed class RaceSnapshot {
                     ClassPosition = d.LicColor,
                     LapCount = d.IRating,
                     LastLapTime = d.CarClassEstLapTime,
-                    ShortName = FlairFormatting.A(d.FlairName),
+                    ShortName = FlairFormatting.FlagCode(d.FlairName),
                     BestLapMs = classLists[ci].Entry.FastestLapMs,
                     ClassIndex = ci,
                 };

@@ -185,7 +185,7 @@ internal sealed class OverlapLayoutBuilder
     public OverlapLayout BuildLayout(ITelemetrySource source)
     {
         TelemetryFrame frame = source.Frame;
-        if (decoder.A(source))
+        if (decoder.Rebind(source))
         {
             leftRightVar = frame.Vars.Find(Localization.Labels.GS());
             int slots = decoder.CarSlots;
@@ -300,19 +300,19 @@ internal sealed class OverlapLayoutBuilder
     /// <returns>The count of collected cars.</returns>
     private int Status(TelemetryFrame frame)
     {
-        int driver = decoder.A(frame, driverCarIdx);
+        int driver = decoder.PlayerCar(frame, driverCarIdx);
         if (trackLengthMetres <= 0 || (uint)driver >= (uint)decoder.CarSlots)
         {
             return 0;
         }
 
-        double driverPosition = decoder.a(frame, driver);
+        double driverPosition = decoder.LapDistPct(frame, driver);
         if (!(driverPosition >= 0) || !(driverPosition <= 1))
         {
             return 0;
         }
 
-        bool driverState = decoder.B(frame, driver);
+        bool driverState = decoder.OnPitRoad(frame, driver);
         int count = 0;
         for (int i = 0; i < decoder.CarSlots; i++)
         {
@@ -321,8 +321,8 @@ internal sealed class OverlapLayoutBuilder
                 continue;
             }
 
-            double position = decoder.a(frame, i);
-            if (!(position >= 0 && position <= 1) || decoder.B(frame, i) != driverState)
+            double position = decoder.LapDistPct(frame, i);
+            if (!(position >= 0 && position <= 1) || decoder.OnPitRoad(frame, i) != driverState)
             {
                 continue;
             }

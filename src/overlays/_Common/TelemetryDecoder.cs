@@ -10,7 +10,7 @@ internal sealed class TelemetryDecoder
     public int CarSlots { get; private set; }
 
     /// <summary>Binds the vars when the layout changed; true then.</summary>
-    public bool A(ITelemetrySource source)
+    public bool Rebind(ITelemetrySource source)
     {
         if (source.LayoutVersion == layoutVersion)
             return false;
@@ -24,11 +24,11 @@ internal sealed class TelemetryDecoder
     }
 
     /// <summary>The driver's car: the sim's player car index, else the session's.</summary>
-    public int A(TelemetryFrame frame, int driverCarIdx) => playerCarIdxVar is null ? driverCarIdx : frame.GetInt(playerCarIdxVar, 0);
+    public int PlayerCar(TelemetryFrame frame, int driverCarIdx) => playerCarIdxVar is null ? driverCarIdx : frame.GetInt(playerCarIdxVar, 0);
 
     /// <summary>A car's lap fraction; below 0 when it is not on track.</summary>
-    public double a(TelemetryFrame frame, int car) => lapDistPctVar is null || car >= lapDistPctVar.Count ? -1 : frame.GetFloat(lapDistPctVar, car);
+    public double LapDistPct(TelemetryFrame frame, int car) => lapDistPctVar is null || car >= lapDistPctVar.Count ? -1 : frame.GetFloat(lapDistPctVar, car);
 
     /// <summary>Whether a car is on pit road.</summary>
-    public bool B(TelemetryFrame frame, int car) => onPitRoadVar is not null && car < onPitRoadVar.Count && frame.GetBool(onPitRoadVar, car);
+    public bool OnPitRoad(TelemetryFrame frame, int car) => onPitRoadVar is not null && car < onPitRoadVar.Count && frame.GetBool(onPitRoadVar, car);
 }

@@ -116,7 +116,7 @@ internal sealed class StandingsBuilder
         if (state.Roster.Kind == SessionKind.Race)
             return state.GetGap(ahead, car, state.GetEstLapTime(car), units.GapDigits);
         return state.bestLap[car] > 0 && aheadBest > 0
-            ? new Gap(GapKind.Time, FuelMath.A(state.bestLap[car] - aheadBest, units.GapDigits))
+            ? new Gap(GapKind.Time, FuelMath.ToHundredths(state.bestLap[car] - aheadBest, units.GapDigits))
             : default;
     }
 

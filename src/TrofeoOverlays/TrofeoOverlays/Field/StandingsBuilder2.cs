@@ -129,7 +129,7 @@ internal sealed class StandingsBuilder2 {
     int line = cfg.ClassPosition;
     int border = cfg.LapCount;
     int frame = cfg.BestLapMs;
-    int size = FuelMath.A(gap, sizeDigits);
+    int size = FuelMath.ToHundredths(gap, sizeDigits);
     Trend me_tf = i == me ? Trend.None : cnf.GetTrend(i, state.Time, gap);
     string numb = cfg.ShortName;
     char gh = state.Roster.TyreLetterAt(state.pitCountRaw[i]);

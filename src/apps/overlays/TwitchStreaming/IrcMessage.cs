@@ -13,10 +13,10 @@ internal sealed class IrcMessage(string command, string? nick, string? trailing,
     public string? Trailing => trailing;
 
     /// <summary>A tag's value, unescaped; null when the line has no such tag.</summary>
-    public string? A(string tagName) => tags.TryGetValue(tagName, out var value) ? value : null;
+    public string? Tag(string tagName) => tags.TryGetValue(tagName, out var value) ? value : null;
 
     /// <summary>Parses a line; null for one that holds no command.</summary>
-    public static IrcMessage? a(string line)
+    public static IrcMessage? Parse(string line)
     {
         var rest = line.AsSpan().TrimEnd("\r\n");
         var tags = new Dictionary<string, string>(StringComparer.Ordinal);

@@ -232,7 +232,7 @@ internal sealed partial class TwitchStreamSource : IStreamSource
                         break;
                     }
 
-                    var message = IrcMessage.a(text);
+                    var message = IrcMessage.Parse(text);
                     if (message == null)
                     {
                         continue;
@@ -261,7 +261,7 @@ internal sealed partial class TwitchStreamSource : IStreamSource
                     var includeRefusal = message.Command == Localization.Labels.aAB();
                     if (includeRefusal)
                     {
-                        var notice = message.A(Localization.Labels.aAb());
+                        var notice = message.Tag(Localization.Labels.aAb());
                         includeRefusal = notice == Localization.Labels.aAC() || notice == Localization.Labels.aAc() || notice == Localization.Labels.aAD();
                     }
 
@@ -271,7 +271,7 @@ internal sealed partial class TwitchStreamSource : IStreamSource
                         break;
                     }
 
-                    ChatMessageHandler.A(message, sink, services.Clock.GetUtcNow().UtcDateTime);
+                    ChatMessageHandler.Handle(message, sink, services.Clock.GetUtcNow().UtcDateTime);
                 }
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -291,7 +291,7 @@ internal sealed partial class TwitchStreamSource : IStreamSource
                 });
             }
 
-            await services.Wait(BackoffCalculator.A(++attempt, services.Random()), ct).ConfigureAwait(continueOnCapturedContext: false);
+            await services.Wait(BackoffCalculator.Delay(++attempt, services.Random()), ct).ConfigureAwait(continueOnCapturedContext: false);
         }
     }
 
