@@ -279,9 +279,9 @@ namespace PedalOverlay
 
         private static double EstimateLap(RaceSnapshot roster, CarEntry entry)
         {
-            if (entry.LastLapTime > 0d)
+            if (entry.ClassEstLapTime > 0d)
             {
-                return entry.LastLapTime;
+                return entry.ClassEstLapTime;
             }
 
             double classLap = roster.Classes[entry.ClassIndex].EstimatedLapTime;

@@ -1360,7 +1360,7 @@ internal sealed class RaceTracker
 
         CarEntry entry = Roster.CarAt(car);
         double fallback = entry == null ? Roster.PlayerEstLap :
-            entry.LastLapTime > 0 ? entry.LastLapTime
+            entry.ClassEstLapTime > 0 ? entry.ClassEstLapTime
             : Roster.Classes[entry.ClassIndex].EstimatedLapTime > 0 ? Roster.Classes[entry.ClassIndex].EstimatedLapTime
             : Roster.PlayerEstLap;
 

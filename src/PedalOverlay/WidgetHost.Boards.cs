@@ -181,7 +181,7 @@ internal sealed partial class WidgetHost
         if (a.Kind == TrafficKind.None || tracker.Roster.CarAt(a.Car) is not { } car)
             return null;
         var classes = tracker.Roster.Classes;
-        int color = (uint)car.ClassIndex < (uint)classes.Length ? classes[car.ClassIndex].FastestLapMs : 0xFFFFFF;
+        int color = (uint)car.ClassIndex < (uint)classes.Length ? classes[car.ClassIndex].Color : 0xFFFFFF;
         return new TrafficCard(a.Kind, car.CarNumber, WidgetPainter.FromRgb(color), (int)Math.Round(a.Gap * 10), Headline(a.Kind, a.Lapping),
             tracker.Roster.CarLabel(car, format.FullNames).Primary);
     }

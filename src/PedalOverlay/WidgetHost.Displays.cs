@@ -123,7 +123,7 @@ internal sealed partial class WidgetHost
         for (int i = 0; i < tracker.Cars; i++)
         {
             if (i != me && tracker.IsCarValid(i) && roster.CarAt(i) is { } other && (uint)other.ClassIndex < (uint)roster.Classes.Length)
-                others.Add(new CarSample(i, roster.Classes[other.ClassIndex].FastestLapMs, other.ClassIndex == car.ClassIndex,
+                others.Add(new CarSample(i, roster.Classes[other.ClassIndex].Color, other.ClassIndex == car.ClassIndex,
                     tracker.lapPos[i], tracker.GetEstLapTime(i), tracker.lapDone[i]));
         }
         var entry = lane?.ExitPct ?? double.NaN;

@@ -85,7 +85,7 @@ internal sealed partial class WidgetHost
         {
             if (!tracker.IsCarValid(i) || i != focus && !settings.TrackMap.OtherCars || roster.CarAt(i) is not { } car)
                 continue;
-            int color = (uint)car.ClassIndex < (uint)roster.Classes.Length ? roster.Classes[car.ClassIndex].FastestLapMs : -1;
+            int color = (uint)car.ClassIndex < (uint)roster.Classes.Length ? roster.Classes[car.ClassIndex].Color : -1;
             next.Add(new CarState(car.CarNumber, tracker.classPos[i], color, App.Fuel.Projection.RejoinCalculator.Fraction(tracker.lapPos[i]),
                 i == focus, i == tracker.PlayerIdx && playerSurface == 0));
         }

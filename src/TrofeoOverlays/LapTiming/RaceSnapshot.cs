@@ -93,9 +93,9 @@ internal sealed class RaceSnapshot {
     /// secondary text.
     /// </summary>
     public (string Primary, string? Secondary) CarLabel(CarEntry car, bool fullNames) {
-        var driver = fullNames ? car.Sponsor : car.Team;
-        if (TeamRacing && car.Code.Length > 0)
-            return (car.Code, driver);
+        var driver = fullNames ? car.DriverName : car.AbbreviatedName;
+        if (TeamRacing && car.TeamName.Length > 0)
+            return (car.TeamName, driver);
         return (driver, null);
     }
 
@@ -169,22 +169,22 @@ internal sealed class RaceSnapshot {
                 field.Cars[d.CarIdx] = new CarEntry {
                     CarIndex = d.CarIdx,
                     CarNumber = d.CarNumber,
-                    Team = RaceTextFormatter.FormatAbbreviatedName(d.UserName),
-                    Sponsor = d.UserName.Trim(),
-                    Code = d.TeamName.Trim(),
-                    FullName = RaceTextFormatter.ResolveCategory(d.CarScreenName),
-                    TyreCompound = abbrev,
-                    GridPosition = code,
-                    ClassPosition = d.LicColor,
-                    LapCount = d.IRating,
-                    LastLapTime = d.CarClassEstLapTime,
-                    ShortName = FlairFormatting.FlagCode(d.FlairName),
-                    BestLapMs = classLists[ci].Entry.FastestLapMs,
+                    AbbreviatedName = RaceTextFormatter.FormatAbbreviatedName(d.UserName),
+                    DriverName = d.UserName.Trim(),
+                    TeamName = d.TeamName.Trim(),
+                    Brand = RaceTextFormatter.ResolveCategory(d.CarScreenName),
+                    LicLetter = abbrev,
+                    Sr100 = code,
+                    LicColor = d.LicColor,
+                    IRating = d.IRating,
+                    ClassEstLapTime = d.CarClassEstLapTime,
+                    FlagCode = FlairFormatting.FlagCode(d.FlairName),
+                    ClassColor = classLists[ci].Entry.Color,
                     ClassIndex = ci,
                 };
             }
 
-        field.Sof = RaceTextFormatter.ComputeSkillRating(field.Cars.Where(c => c is not null).Select(c => c.LapCount));
+        field.Sof = RaceTextFormatter.ComputeSkillRating(field.Cars.Where(c => c is not null).Select(c => c.IRating));
 
         field.Grid = new int[field.Cars.Length];
         foreach (var g in s.Grid)
@@ -230,7 +230,7 @@ internal sealed class RaceSnapshot {
             var classEntry = new ClassInfo {
                 Id = classId,
                 CarIndices = cars.Select(d => d.CarIdx).ToArray(),
-                CarCount = RaceTextFormatter.ComputeSkillRating(cars.Select(d => d.IRating)),
+                Sof = RaceTextFormatter.ComputeSkillRating(cars.Select(d => d.IRating)),
             };
             classEntry.ClassName = cars.Select(d => d.CarClassShortName).FirstOrDefault(n => n.Length > 0)
                 ?? cars.Select(d => d.CarScreenNameShort).FirstOrDefault(n => n.Length > 0)
@@ -238,8 +238,8 @@ internal sealed class RaceSnapshot {
             var color = cars
                 .Select(d => d.CarClassColor)
                 .FirstOrDefault(c => c >= 0, 16777215);
-            classEntry.FastestSectorMs = color;
-            classEntry.FastestLapMs = color;
+            classEntry.SessionColor = color;
+            classEntry.Color = color;
             classEntry.EstimatedLapTime = cars
                 .Select(d => d.CarClassEstLapTime)
                 .FirstOrDefault(l => l > 0d, -1d);
@@ -264,10 +264,10 @@ internal sealed class RaceSnapshot {
             return;
         _nameTable = table;
         for (int ci = 0; ci < Classes.Length; ci++)
-            Classes[ci].FastestLapMs = table.ColorOrDefault(ci, Classes[ci].FastestSectorMs);
+            Classes[ci].Color = table.ColorOrDefault(ci, Classes[ci].SessionColor);
         foreach (var car in Cars)
             if (car is not null && (uint)car.ClassIndex < (uint)Classes.Length)
-                car.BestLapMs = Classes[car.ClassIndex].FastestLapMs;
+                car.ClassColor = Classes[car.ClassIndex].Color;
     }
 
     /// <summary>

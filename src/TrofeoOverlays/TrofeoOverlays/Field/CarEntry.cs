@@ -4,16 +4,16 @@ namespace LapTiming;
 internal sealed class CarEntry {
   public string CarNumber = Localization.Labels.c();
   public int ClassIndex;
-  public string Team = Localization.Labels.c();
-  public string Sponsor = Localization.Labels.c();
-  public string Code = Localization.Labels.c();
-  public string ShortName;
-  public char TyreCompound = ' ';
+  public string AbbreviatedName = Localization.Labels.c();
+  public string DriverName = Localization.Labels.c();
+  public string TeamName = Localization.Labels.c();
+  public string FlagCode;
+  public char LicLetter = ' ';
   public int CarIndex;
-  public int LapCount;
-  public int GridPosition = -1;
-  public int ClassPosition = -1;
-  public int BestLapMs = 0xFFFFFF;
-  public double LastLapTime = -1.0;
-  public string FullName;
+  public int IRating;
+  public int Sr100 = -1;
+  public int LicColor = -1;
+  public int ClassColor = 0xFFFFFF;
+  public double ClassEstLapTime = -1.0;
+  public string Brand;
 }

@@ -42,7 +42,7 @@ internal sealed class StandingsBuilder
                 rows[k] = BuildRow(state, shown[k], order[0], at > 0 ? order[at - 1] : -1, focus, layout, units, sectors, fromFastest,
                     focusTimed ? focusSectors : default, ci, classBest);
             }
-            classes[ci] = new TeamClass(info.ClassName, info.FastestLapMs, info.CarCount, info.CarIndices.Length, rows);
+            classes[ci] = new TeamClass(info.ClassName, info.Color, info.Sof, info.CarIndices.Length, rows);
         }
 
         var view = new TeamCatalog(classes, r.TeamRacing, r.TyreLetters.Length > 0, layout.Dif, layout.SessionFlags, sectors,
@@ -98,8 +98,8 @@ internal sealed class StandingsBuilder
 
         int lastMs = ToMs(state.lastLap[car]), bestMs = ToMs(state.bestLap[car]);
         int focusLast = (uint)focus < (uint)state.Cars ? ToMs(state.lastLap[focus]) : 0;
-        return new StandingsRow(cfg.CarNumber, state.GetRankEstimate(car), state.GetPositionsGained(car), cfg.ShortName, driver, name,
-            state.GetPitDisplay(car), cfg.FullName, cfg.TyreCompound, cfg.GridPosition, cfg.ClassPosition, cfg.LapCount,
+        return new StandingsRow(cfg.CarNumber, state.GetRankEstimate(car), state.GetPositionsGained(car), cfg.FlagCode, driver, name,
+            state.GetPitDisplay(car), cfg.Brand, cfg.LicLetter, cfg.Sr100, cfg.LicColor, cfg.IRating,
             race ? IRatingChange(state, car, classIndex) : int.MinValue, r.TyreLetterAt(state.pitCountRaw[car]),
             GapTo(state, leader, car, units, classBest), ahead < 0 ? default : GapTo(state, ahead, car, units, state.bestLap[ahead]),
             bestMs, lastMs, bestMs > 0 && bestMs == ToMs(classBest), lastMs > 0 && lastMs == bestMs,
@@ -140,8 +140,8 @@ internal sealed class StandingsBuilder
     {
         const double Scale = 1600 / 0.69314718055994531;
         var field = state.Roster.Classes[classIndex].CarIndices
-            .Where(c => c < state.Cars && state.Roster.CarAt(c)!.LapCount > 0 && state.GetRankEstimate(c) > 0)
-            .Select(c => (Car: c, Rating: (double)state.Roster.CarAt(c)!.LapCount, Pos: state.GetRankEstimate(c)))
+            .Where(c => c < state.Cars && state.Roster.CarAt(c)!.IRating > 0 && state.GetRankEstimate(c) > 0)
+            .Select(c => (Car: c, Rating: (double)state.Roster.CarAt(c)!.IRating, Pos: state.GetRankEstimate(c)))
             .ToArray();
         int n = field.Length, me = Array.FindIndex(field, f => f.Car == car);
         if (me < 0 || n < 2)

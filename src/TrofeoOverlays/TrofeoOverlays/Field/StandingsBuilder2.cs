@@ -83,8 +83,8 @@ internal sealed class StandingsBuilder2 {
     return n;
   }
 
-  // A car's pace: its last lap, else its class's estimated lap, else the player's estimate.
-  private static double Pace(RaceSnapshot roster, CarEntry cls) => (cls.LastLapTime > 0.0) ? cls.LastLapTime : (roster.Classes[cls.ClassIndex].EstimatedLapTime > 0.0) ? roster.Classes[cls.ClassIndex].EstimatedLapTime : roster.PlayerEstLap;
+  // A car's pace: the sim's estimated lap for its class, else the class's own estimate, else the player's estimate.
+  private static double Pace(RaceSnapshot roster, CarEntry cls) => (cls.ClassEstLapTime > 0.0) ? cls.ClassEstLapTime : (roster.Classes[cls.ClassIndex].EstimatedLapTime > 0.0) ? roster.Classes[cls.ClassIndex].EstimatedLapTime : roster.PlayerEstLap;
 
   // The car's pace, or gap when it has none.
   private static double PaceOr(RaceSnapshot roster, CarEntry cls, double gap) {
@@ -124,17 +124,17 @@ internal sealed class StandingsBuilder2 {
     int pc = state.GetRankEstimate(i);
     string ccc = cfg.CarNumber;
     string dddd = car;
-    char f = cfg.TyreCompound;
-    int simple = cfg.GridPosition;
-    int line = cfg.ClassPosition;
-    int border = cfg.LapCount;
-    int frame = cfg.BestLapMs;
+    char f = cfg.LicLetter;
+    int simple = cfg.Sr100;
+    int line = cfg.LicColor;
+    int border = cfg.IRating;
+    int frame = cfg.ClassColor;
     int size = FuelMath.ToHundredths(gap, sizeDigits);
     Trend me_tf = i == me ? Trend.None : cnf.GetTrend(i, state.Time, gap);
-    string numb = cfg.ShortName;
+    string numb = cfg.FlagCode;
     char gh = state.Roster.TyreLetterAt(state.pitCountRaw[i]);
     string pilotn = pilot;
-    string fadingestimate = cfg.FullName;
+    string fadingestimate = cfg.Brand;
     return new RelativeRow(pc, ccc, dddd, f, simple, line, border, frame, size, ra, state.lapDone[i], state.GetPitDisplay(i), i == me, me_tf, numb, gh, pilotn, fadingestimate, box ? state.GetPitSignal(i) : default);
   }
 

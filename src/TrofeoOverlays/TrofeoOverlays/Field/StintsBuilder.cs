@@ -28,7 +28,7 @@ internal sealed class StintsBuilder
             ClassInfo info = r.Classes[ci];
             int[] order = StandingsBuilder.ClassOrder(state, ci);
             int[] shown = StandingsBuilder.Pick(order, Array.IndexOf(order, focus), ci == focusClass ? options.ClassRows : options.OtherRows, 0);
-            classes[ci] = new ClassStanding(info.ClassName, info.FastestLapMs, info.CarCount, info.CarIndices.Length,
+            classes[ci] = new ClassStanding(info.ClassName, info.Color, info.Sof, info.CarIndices.Length,
                 [.. shown.Select(car => new DriverRow(car == focus, state.GetRankEstimate(car), r.CarAt(car)!.CarNumber,
                     r.CarLabel(r.CarAt(car)!, false).Primary, StintOf(state, car)))]);
         }
