@@ -24,17 +24,17 @@ internal sealed class TrendTracker {
       last = new double[state.Cars];
       count = new int[state.Cars];
       next = new int[state.Cars];
-      tf = new Trend[state.Cars];
-      counterl = -1;
+      trends = new Trend[state.Cars];
+      resetCount = -1;
     }
-    if (me != counter || state.ResetCount != counterl || state.Time < t) {
+    if (me != focusCar || state.ResetCount != resetCount || state.Time < lastTime) {
       Array.Clear(count);
       Array.Clear(next);
-      Array.Clear(tf);
-      counter = me;
-      counterl = state.ResetCount;
+      Array.Clear(trends);
+      focusCar = me;
+      resetCount = state.ResetCount;
     }
-    t = state.Time;
+    lastTime = state.Time;
   }
 
   public void RecordGap(int i, double time, double gap) {
@@ -45,7 +45,7 @@ internal sealed class TrendTracker {
       count[i] = next[i] = 0;
     }
     if (count[i] == 0) {
-      tf[i] = Trend.None;
+      trends[i] = Trend.None;
     }
     if (count[i] > 0 && time - last[i] < MinSampleSpacing) {
       return;
@@ -77,11 +77,11 @@ internal sealed class TrendTracker {
       prev = gaps[k];
     }
     if (double.IsPositiveInfinity(best) || (prev < 0) != gap < 0) {
-      return tf[i] = Trend.None;
+      return trends[i] = Trend.None;
     }
     double d = gap - prev;
-    Trend was = tf[i];
-    return tf[i] = d switch {
+    Trend was = trends[i];
+    return trends[i] = d switch {
       >= 0.099999999 => Trend.Gaining,
       >= 0.049999999 when was == Trend.Gaining => Trend.Gaining,
       <= -0.099999999 => Trend.Losing,
@@ -93,7 +93,7 @@ internal sealed class TrendTracker {
   // Per car, ring buffers of the last SampleCount sample times and gaps, and the last reported trend.
   private double[] times = Array.Empty<double>(), gaps = Array.Empty<double>(), last = Array.Empty<double>();
   private int[] count = Array.Empty<int>(), next = Array.Empty<int>();
-  private Trend[] tf = Array.Empty<Trend>();
-  private int counter = -1, counterl = -1;
-  private double t = double.NegativeInfinity;
+  private Trend[] trends = Array.Empty<Trend>();
+  private int focusCar = -1, resetCount = -1;
+  private double lastTime = double.NegativeInfinity;
 }

@@ -36,26 +36,26 @@ internal static class Analysis
         {
             // Stretched by saving, the tank lasts `extra` laps more; the rest of the race then needs whole laps of fuel.
             double add = Math.Max(0, Math.Ceiling(fuel.LapsInRace - remain - extra)) * average;
-            return new FuelForecast(H(add), H(level + add), H(level / (remain + extra)), longRace ? stintLaps + extra : Unset);
+            return new FuelForecast(Scaled(add), Scaled(level + add), Scaled(level / (remain + extra)), longRace ? stintLaps + extra : Unset);
         }
 
         var (lastRemain, lastRefuel, lastAtEnd, lastTooBig) = Figures(fuel, fuel.LastLap);
         bool pit = fuel.InPit;
         var plan = new FuelPlan(
-            H(level), H(fuel.LapsInRace), H(fuel.LastLap), stops, H(average), H(remain), H(refuel), H(atEnd), tooBig,
+            Scaled(level), Scaled(fuel.LapsInRace), Scaled(fuel.LastLap), stops, Scaled(average), Scaled(remain), Scaled(refuel), Scaled(atEnd), tooBig,
             Forecast(1), Forecast(2), Forecast(3),
-            H(level / tank, 1000), H((level + refuel) / tank, 1000), light, stintLaps,
+            Scaled(level / tank, 1000), Scaled((level + refuel) / tank, 1000), light, stintLaps,
             pit,
-            pit ? H(fuel.Added, 10) : Unset,
-            pit ? H(fuel.Ordered, 10) : Unset,
-            pit ? fuel.Done ? 1000 : H(fuel.Added / fuel.Ordered, 1000) : Unset,
-            pit ? H(fuel.ReadyIn, 10) : Unset,
-            pit ? H(fuel.Repairs, 10) : Unset,
+            pit ? Scaled(fuel.Added, 10) : Unset,
+            pit ? Scaled(fuel.Ordered, 10) : Unset,
+            pit ? fuel.Done ? 1000 : Scaled(fuel.Added / fuel.Ordered, 1000) : Unset,
+            pit ? Scaled(fuel.ReadyIn, 10) : Unset,
+            pit ? Scaled(fuel.Repairs, 10) : Unset,
             pit && fuel.Done,
-            pit ? H(fuel.TankAfter, 10) : Unset,
-            pit ? H(fuel.TankAfter / average, 10) : Unset,
-            H(stint),
-            double.IsFinite(fuel.LastLap) ? new LapBasis(H(lastRemain), H(lastRefuel), H(lastAtEnd), lastTooBig) : null);
+            pit ? Scaled(fuel.TankAfter, 10) : Unset,
+            pit ? Scaled(fuel.TankAfter / average, 10) : Unset,
+            Scaled(stint),
+            double.IsFinite(fuel.LastLap) ? new LapBasis(Scaled(lastRemain), Scaled(lastRefuel), Scaled(lastAtEnd), lastTooBig) : null);
         return inUnits ? FuelPlan.ToUnits(in plan, format) : plan;
     }
 
@@ -77,6 +77,6 @@ internal static class Analysis
     }
 
     /// <summary>A value in hundredths (or another scale), rounded; unset when not a number.</summary>
-    private static int H(double value, int scale = 100) =>
+    private static int Scaled(double value, int scale = 100) =>
         double.IsFinite(value) ? (int)Math.Round(value * scale, MidpointRounding.AwayFromZero) : Unset;
 }
