@@ -144,7 +144,7 @@ sealed class CueSound : ICuePlayer, IDisposable
     {
         double volume = double.IsFinite(o.Volume) ? Math.Clamp(o.Volume, 0, 1) : 0;
         int n = Math.Clamp(o.Beeps, 1, 3);
-        var gap = TimeSpan.FromSeconds((double.IsFinite(o.Lead) ? Math.Clamp(o.Lead, 0.5, 3) : 0.5) / n);
+        var gap = TimeSpan.FromSeconds((double.IsFinite(o.Lead) ? Math.Clamp(o.Lead, ReferenceOptions.MinLead, ReferenceOptions.MaxLead) : ReferenceOptions.MinLead) / n);
         var sounds = (volume, o.BeepSound, o.BrakeSound);
         for (int k = 0; k < n; k++)
         {

@@ -216,7 +216,7 @@ public sealed record Settings
             //an unset lap takes what the old compare setting said
             Lap = Pick(o.Lap == "" && compared != null ? compared : o.Lap, "AllTime", "Session", "ClassBest", "Garage61"),
             Beeps = Math.Clamp(o.Beeps, 1, 3),
-            Lead = double.IsFinite(o.Lead) ? Math.Round(Math.Clamp(o.Lead, .5, 3), 1, MidpointRounding.AwayFromZero) : d.Lead,
+            Lead = double.IsFinite(o.Lead) ? Math.Round(Math.Clamp(o.Lead, ReferenceOptions.MinLead, ReferenceOptions.MaxLead), 1, MidpointRounding.AwayFromZero) : d.Lead,
             Volume = double.IsFinite(o.Volume) ? Math.Clamp(o.Volume, 0, 1) : d.Volume,
             DelayMs = Math.Clamp(o.DelayMs, 0, 300),
             //digits only, and no more than 32 of them
