@@ -13,7 +13,7 @@ internal sealed class TelemetryBuffer
     public const int Capacity = 2048;
     public const double DefaultStep = 0.25;
 
-    private readonly TelemetryFrame2[] frames = new TelemetryFrame2[Capacity];
+    private readonly InputFrame[] frames = new InputFrame[Capacity];
     private int head;
     private int count;
 
@@ -23,11 +23,11 @@ internal sealed class TelemetryBuffer
 
     public int Count => count;
 
-    public TelemetryFrame2 this[int index] => frames[(head + index) & (Capacity - 1)];
+    public InputFrame this[int index] => frames[(head + index) & (Capacity - 1)];
 
-    public TelemetryFrame2 Newest => count != 0 ? this[count - 1] : TelemetryFrame2.Empty;
+    public InputFrame Newest => count != 0 ? this[count - 1] : InputFrame.Empty;
 
-    public bool Add(in TelemetryFrame2 frame)
+    public bool Add(in InputFrame frame)
     {
         if (!double.IsFinite(frame.Time)) return false;
         if (count > 0)

@@ -148,7 +148,7 @@ internal sealed class ReferenceTracker
     /// A live telemetry frame: feeds both trackers, keeps the zones current and plays
     /// the cue due at this point of the lap.
     /// </summary>
-    public void UpdateCues(ITelemetrySource telemetry, in TelemetryFrame2 frame)
+    public void UpdateCues(ITelemetrySource telemetry, in InputFrame frame)
     {
         ownReference.ProcessFrame(telemetry);
         othersReference.Process(telemetry);

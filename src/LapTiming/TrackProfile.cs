@@ -103,7 +103,7 @@ internal sealed class TrackProfile
             double time = k / 60d, fraction = profile.FractionAt(time);
             var (throttle, brake, steer, speed, _, slip) = profile.Sample(fraction);
             int gear = 1 + RaceOverlay.Race.SimulatedRace.GearTops.Count(top => speed * 3.6 > top);
-            buffer.Add(new TelemetryFrame2(time, throttle * (1 - slip), brake, 0f, steer, WheelLock, gear, AbsActive(brake),
+            buffer.Add(new InputFrame(time, throttle * (1 - slip), brake, 0f, steer, WheelLock, gear, AbsActive(brake),
                 slip > 0, speed, (float)fraction));
         }
         return buffer;

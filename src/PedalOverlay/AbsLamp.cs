@@ -15,7 +15,7 @@ internal readonly record struct Highlight(bool Lit, int Rgb = 0xF59E0B) {
 
     /// Acesa com `Abs`, ou dentro de `BlinkWindow` a partir de `blinkStart` (NaN = nunca),
     /// e só na fase acesa do pisca.
-    public static Highlight FromSample(in global::App.Fuel.Projection.TelemetryFrame2 s, AbsOptions options, double blinkStart = double.NaN) => new(
+    public static Highlight FromSample(in global::App.Fuel.Projection.InputFrame s, AbsOptions options, double blinkStart = double.NaN) => new(
         IsLitInWindow(s.Abs, s.Time, blinkStart) && OverlaySnapshot.IsOnGrid(s.Time, AbsOptions.Hz(options.Blink)),
         ColorOf(options));
     internal static bool IsLitInWindow(bool abs, double time, double start)
@@ -66,7 +66,7 @@ internal static class WheelMarker {
     private static readonly Vector2 BaseSize = new(64, LabelHeight + 2 * Padding);
 
     public static readonly WidgetAnchor Layout = new(false, true, 0, Gauges.DefaultOptions.MarginY, false, true,
-        (int)MathF.Ceiling(Gauges.OverlaySize(OverlaySnapshot.FromOptions(global::App.Fuel.Projection.TelemetryFrame2.ExampleFrame,
+        (int)MathF.Ceiling(Gauges.OverlaySize(OverlaySnapshot.FromOptions(global::App.Fuel.Projection.InputFrame.ExampleFrame,
             new PedalsOptions(), UnitSystem.Metric, null, default)).X / 2f)
         + 12 + (int)MathF.Ceiling(BaseSize.X / 2f));
 

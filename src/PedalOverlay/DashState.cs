@@ -11,11 +11,11 @@ internal readonly record struct DashState(int Speed, int Gear, int Rpm, int Lit,
 
     public static DashState CreateSample(DashOptions options, UnitSystem units)
     {
-        var frame = TelemetryFrame2.ExampleFrame with { Speed = 39.72222f, Gear = 4 };
+        var frame = InputFrame.ExampleFrame with { Speed = 39.72222f, Gear = 4 };
         return Create(in frame, 6570f, DefaultLightThresholds, options, units);
     }
 
-    public static DashState Create(in TelemetryFrame2 s, float rpm, ShiftLights lights, DashOptions options, UnitSystem units)
+    public static DashState Create(in InputFrame s, float rpm, ShiftLights lights, DashOptions options, UnitSystem units)
     {
         var segments = options.Segments;
         var lit = lights.IsBlinking(rpm)

@@ -164,7 +164,7 @@ namespace PedalOverlay
 
         static GaugeOverlayRenderer()
         {
-            OverlaySnapshot pedals = OverlaySnapshot.FromOptions(in TelemetryFrame2.ExampleFrame, new PedalsOptions(), UnitSystem.Metric, null, default(PedalColors));
+            OverlaySnapshot pedals = OverlaySnapshot.FromOptions(in InputFrame.ExampleFrame, new PedalsOptions(), UnitSystem.Metric, null, default(PedalColors));
             int pedalsOffset = (int)MathF.Ceiling(Gauges.OverlaySize(in pedals).X / 2f) + 12;
             DashState sample = new DashState(0, 0, 0, 0, 15, true, true, false, UnitSystem.Metric, default(ShiftLights));
             DefaultWindow = new WidgetAnchor(false, true, 0, Gauges.DefaultOptions.MarginY, false, true, -(pedalsOffset + (int)MathF.Ceiling(ContentWidth(in sample) / 2f)));

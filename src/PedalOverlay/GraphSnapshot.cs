@@ -4,7 +4,7 @@ namespace PedalOverlay;
 
 internal readonly record struct GraphSnapshot(OverlayState Graph, OverlaySnapshot Pedals, bool Stack)
 {
-    public static GraphSnapshot Create(TelemetryBuffer t, in TelemetryFrame2 s, RaceOverlay.App.InputsPanelOptions o,
+    public static GraphSnapshot Create(TelemetryBuffer t, in InputFrame s, RaceOverlay.App.InputsPanelOptions o,
         RaceOverlay.Race.UnitSystem units = RaceOverlay.Race.UnitSystem.Metric, string? wheel = null,
         PedalColors colors = default, int columns = 125) =>
         new(new OverlayState(t, t.Version, o.History,

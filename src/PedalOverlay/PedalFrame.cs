@@ -35,13 +35,13 @@ internal readonly record struct OverlaySnapshot(
 	/// </summary>
 	public const double Resolution = 4;
 
-	public static OverlaySnapshot FromOptions(in TelemetryFrame2 frame, PedalsOptions options, UnitSystem units = UnitSystem.Metric, string? wheel = null, PedalColors colors = default)
+	public static OverlaySnapshot FromOptions(in InputFrame frame, PedalsOptions options, UnitSystem units = UnitSystem.Metric, string? wheel = null, PedalColors colors = default)
 	{
 		OverlaySnapshot snapshot = FromFrame(in frame, options.Clutch, options.Steering, options.Gear, options.Speed, options.FlashAbs, options.FlashTc, options.Width, options.Height, units, wheel, colors, options.WheelPictureSize);
 		return snapshot with { Rounded = options.Style == Localization.Labels.ck() };
 	}
 
-	public static OverlaySnapshot FromFrame(in TelemetryFrame2 frame, bool showClutch, bool showSteering, bool showGear, bool showSpeed, bool flashAbs, bool flashTc, int barWidth, int barHeight, UnitSystem units, string? wheel, PedalColors colors = default, int wheelPictureSize = 125)
+	public static OverlaySnapshot FromFrame(in InputFrame frame, bool showClutch, bool showSteering, bool showGear, bool showSpeed, bool flashAbs, bool flashTc, int barWidth, int barHeight, UnitSystem units, string? wheel, PedalColors colors = default, int wheelPictureSize = 125)
 	{
 		bool lit = IsOnGrid(frame.Time);
 

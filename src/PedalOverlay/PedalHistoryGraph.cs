@@ -178,8 +178,8 @@ internal sealed class TraceRenderer : IDisposable
         double bandStart = double.NaN;
         for (int index = from; index + 1 < through; index++)
         {
-            TelemetryFrame2 current = trace[index];
-            TelemetryFrame2 next = trace[index + 1];
+            InputFrame current = trace[index];
+            InputFrame next = trace[index + 1];
             bool braking = current.Brake >= 0.5f && next.Time - current.Time <= 0.25;
             if (braking && double.IsNaN(bandStart))
                 bandStart = current.Time;
@@ -204,8 +204,8 @@ internal sealed class TraceRenderer : IDisposable
         paint.Color = color;
         for (int index = from; index + 1 < through; index++)
         {
-            TelemetryFrame2 current = trace[index];
-            TelemetryFrame2 next = trace[index + 1];
+            InputFrame current = trace[index];
+            InputFrame next = trace[index + 1];
             if (next.Time - current.Time > 0.25)
                 continue;
 
@@ -223,14 +223,14 @@ internal sealed class TraceRenderer : IDisposable
         }
     }
 
-    private static float ChannelY(LapRecord ghost, in TelemetryFrame2 s, Channel channel, int height, float width)
+    private static float ChannelY(LapRecord ghost, in InputFrame s, Channel channel, int height, float width)
     {
         if (!ghost.SampleAt(s.LapDist, out DriverInputs inputs))
             return float.NaN;
         return OverlayRenderer.ComputeLeftOffset(channel == Channel.Brake ? inputs.Brake : inputs.Throttle, height, width);
     }
 
-    private static float ChannelY(in TelemetryFrame2 s, Channel channel, int height, float width)
+    private static float ChannelY(in InputFrame s, Channel channel, int height, float width)
     {
         switch (channel)
         {

@@ -15,7 +15,7 @@ internal sealed partial class WidgetHost
 {
     private readonly StandingsBuilder standings = new();
     private readonly StandingsBuilder spectatorStandings = new();
-    private readonly StandingsBuilder2 relative = new();
+    private readonly RelativeBuilder relative = new();
     private readonly StintsBuilder stints = new();
     private readonly FlagReader flags = new();
     private readonly PositionAnimator standingsMotion = new(), spectatorMotion = new();
@@ -34,14 +34,14 @@ internal sealed partial class WidgetHost
         OverlayOptions d => Of(d, LeaderboardRenderer.MeasureOverlay, LeaderboardRenderer.DrawOverlayScaled),
         TrackMapStyle d => Of(d, TrackOverlayRenderer.GetLegendSize, TrackOverlayRenderer.DrawCachedBitmap),
         FlagPanelState d => Of(d, FlagPanelRenderer.GetPanelSize, FlagPanelRenderer.DrawFlagPanel),
-        OverlayOptions2 d => Of(d, OverlayRenderer2.Measure,
-            (ID2D1DeviceContext dc, in OverlayOptions2 s, in WidgetStyle look, float scale, GraphicsHost _) => OverlayRenderer2.DrawOverlay(dc, in s, in look, scale)),
+        OverlayOptions2 d => Of(d, WeatherRowRenderer.Measure,
+            (ID2D1DeviceContext dc, in OverlayOptions2 s, in WidgetStyle look, float scale, GraphicsHost _) => WeatherRowRenderer.DrawOverlay(dc, in s, in look, scale)),
         StintsSnapshot d => Of(d, StintsRenderer.Measure,
             (ID2D1DeviceContext dc, in StintsSnapshot s, in WidgetStyle look, float scale, GraphicsHost _) => StintsRenderer.Draw(dc, in s, in look, scale)),
         StreamStatsPair d => Of(d, StreamStatsLayout.Measure,
             (ID2D1DeviceContext dc, in StreamStatsPair s, in WidgetStyle look, float scale, GraphicsHost _) => StreamStatsLayout.Draw(dc, in s, in look, scale)),
-        OverlayOptions3 d => Of(d, CompassRenderer.GetPanelSize,
-            (ID2D1DeviceContext dc, in OverlayOptions3 s, in WidgetStyle look, float scale, GraphicsHost _) => CompassRenderer.DrawOverlay(dc, in s, in look, scale)),
+        WindCompassView d => Of(d, CompassRenderer.GetPanelSize,
+            (ID2D1DeviceContext dc, in WindCompassView s, in WidgetStyle look, float scale, GraphicsHost _) => CompassRenderer.DrawOverlay(dc, in s, in look, scale)),
         FuelDisplay d => Of(d, FuelPanelRenderer.MeasureSize,
             (ID2D1DeviceContext dc, in FuelDisplay s, in WidgetStyle look, float scale, GraphicsHost _) => FuelPanelRenderer.DrawScaled(dc, in s, in look, scale)),
         TrafficCard d => Of(d, WeatherPainter.BaseSize, WeatherPainter.DrawEntry),
@@ -76,7 +76,7 @@ internal sealed partial class WidgetHost
             case WidgetKind.StreamStats:
                 return hub is null ? null : StreamStatsPair.FromSource(hub, clock.GetUtcNow().UtcDateTime, settings.StreamStats);
             case WidgetKind.Wind:
-                return new OverlayOptions3(windNow, false, settings.Wind.Description, settings.Wind.Heading, settings.Wind.NorthUp,
+                return new WindCompassView(windNow, false, settings.Wind.Description, settings.Wind.Heading, settings.Wind.NorthUp,
                     wind.Car10, wind.North10, format);
             case WidgetKind.Fuel:
                 return FuelDisplay.Create(planNow, settings.Fuel, format);
@@ -228,7 +228,7 @@ internal sealed partial class WidgetHost
             case WidgetKind.StreamStats:
                 return StreamStatsPair.FromOptions(s.StreamStats);
             case WidgetKind.Wind:
-                return new OverlayOptions3(WindReading.WithUnits(units), false, s.Wind.Description, s.Wind.Heading, s.Wind.NorthUp, Formats: format);
+                return new WindCompassView(WindReading.WithUnits(units), false, s.Wind.Description, s.Wind.Heading, s.Wind.NorthUp, Formats: format);
             case WidgetKind.Fuel:
                 var plan = FuelPlan.ToUnits(in FuelPlan.Initial, format);
                 return FuelDisplay.Create(pit ? plan with { InPit = true } : plan, s.Fuel, format);

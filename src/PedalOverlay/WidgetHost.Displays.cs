@@ -160,7 +160,7 @@ internal sealed partial class WidgetHost
     {
         var units = UnitsOf(s);
         var colors = PedalColors.FromOptions(s.PedalColors);
-        var example = TelemetryFrame2.ExampleFrame;
+        var example = InputFrame.ExampleFrame;
         return kind switch
         {
             WidgetKind.Pedals => OverlaySnapshot.FromOptions(in example, s.Pedals, units, null, colors),

@@ -181,7 +181,7 @@ internal sealed partial class WidgetHost
         WidgetKind.PitExit => ChartRenderer.DefaultPlace,
         WidgetKind.PitHelper => PitHelperRenderer.DefaultPlace,
         WidgetKind.FlagPanel => FlagPanelRenderer.DefaultOptions,
-        WidgetKind.Weather => OverlayRenderer2.DefaultLayout,
+        WidgetKind.Weather => WeatherRowRenderer.DefaultLayout,
         WidgetKind.Stints => StintsRenderer.DefaultStyle,
         WidgetKind.StreamStats => StreamStatsLayout.DefaultDrawOptions,
         WidgetKind.Traffic => WeatherPainter.DefaultLayout,

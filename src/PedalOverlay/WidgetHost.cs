@@ -63,7 +63,7 @@ internal sealed partial class WidgetHost : IDisposable
     private double laneEntry = double.NaN;
     private string trackKey = "";
     private int sessionVersion = -1;
-    private TelemetryFrame2 frame = TelemetryFrame2.Empty;
+    private InputFrame frame = InputFrame.Empty;
     private float rpm;
     private ShiftLights lights = DashState.DefaultLightThresholds;
     private double absReleased = double.NaN;
@@ -91,7 +91,7 @@ internal sealed partial class WidgetHost : IDisposable
         this.dataDir = dataDir ?? Path.GetDirectoryName(log.Dir)!;
         this.dependencies = dependencies;
         this.hub = hub;
-        fuel = new FuelCalculator(Path.Combine(this.dataDir, Path.GetFileName(SettingsStore2.DefaultPath)));
+        fuel = new FuelCalculator(Path.Combine(this.dataDir, Path.GetFileName(FuelPerLapStore.DefaultPath)));
         weather = new WeatherReader(this.clock);
         reference = new ReferenceTracker(this.dataDir, visibility, cues, log.Write);
         pitLoss = new PaceTracker(() => new PitLossStore(Path.Combine(this.dataDir, PitLossFile)));
@@ -281,7 +281,7 @@ internal sealed partial class WidgetHost : IDisposable
         _ => 2,
     };
 
-    private TelemetryFrame2 ReadFrame(TelemetryFrame row)
+    private InputFrame ReadFrame(TelemetryFrame row)
     {
         if (source.LayoutVersion != layoutVersion)
         {
@@ -315,9 +315,9 @@ internal sealed partial class WidgetHost : IDisposable
         limiter = warningsVar is not null && (row.GetInt(warningsVar) & 0x10) != 0;
         playerSurface = surfaceVar is null ? 3 : row.GetInt(surfaceVar);
         laps.Predict(Read(bestLapVar), Read(deltaVar), deltaOkVar is not null && row.GetBool(deltaOkVar));
-        return new TelemetryFrame2(timeVar is null ? row.Tick / (double)Math.Max(1, source.TickRate) : row.GetDouble(timeVar),
+        return new InputFrame(timeVar is null ? row.Tick / (double)Math.Max(1, source.TickRate) : row.GetDouble(timeVar),
             Read(throttleVar), Read(brakeVar), 1 - Read(clutchVar), Read(steeringVar), Read(steeringMaxVar),
-            gearVar is null ? TelemetryFrame2.NoGear : row.GetInt(gearVar), absVar is not null && row.GetBool(absVar), false,
+            gearVar is null ? InputFrame.NoGear : row.GetInt(gearVar), absVar is not null && row.GetBool(absVar), false,
             Read(speedVar), Read(lapDistVar));
     }
 

@@ -27,21 +27,21 @@ namespace RaceOverlay.Rendering
 
         private static Single DialSize(Boolean compact) => MathF.Min(150f, (compact ? CompactWidth : FullWidth) - 2f - 2 * Padding);
 
-        public static Vector2 GetPanelSize(in OverlayOptions3 options)
+        public static Vector2 GetPanelSize(in WindCompassView options)
         {
             Single dial = DialSize(options.Compact);
             return new(options.Compact ? CompactWidth : FullWidth,
                        9f + dial + (options.Description ? 24.15f : 0f) + SpeedHeight + (options.Heading ? HeadingHeight : 0f) + 10f + 1f);
         }
 
-        public static (Int32, Int32) GetScaledSize(in OverlayOptions3 options, Single factor)
+        public static (Int32, Int32) GetScaledSize(in WindCompassView options, Single factor)
         {
             Vector2 size = GetPanelSize(options);
             return ((Int32)Round(size.X * factor), (Int32)Round(size.Y * factor));
         }
 
         // Renders into the current D2D target. Caller owns the D2D device context.
-        public static void DrawOverlay(Device context, in OverlayOptions3 options, in WidgetStyle look, Single factor)
+        public static void DrawOverlay(Device context, in WindCompassView options, in WidgetStyle look, Single factor)
         {
             Matrix3x2 transform = context.Transform;
             Matrix3x2 scale = Matrix3x2.CreateScale(factor) * transform;
@@ -103,7 +103,7 @@ namespace RaceOverlay.Rendering
             context.Transform = transform;
         }
 
-        internal static (Single, Single) ComputeArrowAngles(in OverlayOptions3 options)
+        internal static (Single, Single) ComputeArrowAngles(in WindCompassView options)
         {
             WindReading view = options.View;
             Single car = ParseTenths(options.CarHeadingTenths, view.ArrowCarDeg), north = ParseTenths(options.North10, view.ArrowNorthDeg),

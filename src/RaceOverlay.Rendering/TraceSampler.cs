@@ -139,7 +139,7 @@ namespace RaceOverlay.Rendering
                 {
                     int slot = Math.Min((int)(fraction * Capacity), Capacity - 1);
                     float brake = Pedals ? inputs.Brake : InPulse(WrapTime(time, lapTime), lapTime) ? 1 : 0;
-                    _trace.Add(new TelemetryFrame2(
+                    _trace.Add(new InputFrame(
                         time,
                         Pedals ? inputs.Throttle : float.NaN,
                         brake,

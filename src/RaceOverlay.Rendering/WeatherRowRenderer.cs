@@ -12,7 +12,7 @@ namespace RaceOverlay.Rendering;
 /// The weather row: one cell per shown reading (sky, rain and where it is heading, air and track temperature,
 /// humidity, the track's wetness, its usage, and the wind when the wind row is on), a caption over each value.
 /// </summary>
-internal static class OverlayRenderer2
+internal static class WeatherRowRenderer
 {
     public static readonly WidgetAnchor DefaultLayout = new(false, false, 24, 24, false, false, 0);
 

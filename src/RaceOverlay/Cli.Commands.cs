@@ -17,7 +17,7 @@ public static partial class Cli
     private sealed partial class RenderContext
     {
         // The wind compass turning with the car, and north up.
-        internal OverlayOptions3 Background, Foreground;
+        internal WindCompassView Background, Foreground;
 
         // The --background picture the whole set is placed on.
         internal ID2D1Bitmap Bitmap = null!;
@@ -108,7 +108,7 @@ public static partial class Cli
                 stacked += size.Item2 + PedalOverlay.OverlayLayout.LargeSpacing;
         }
         context.ReferenceEntries = [.. entries];
-        context.Background = (OverlayOptions3)WidgetHost.ForFixture(WidgetKind.Wind, DefaultSettings, false, null).Display;
+        context.Background = (WindCompassView)WidgetHost.ForFixture(WidgetKind.Wind, DefaultSettings, false, null).Display;
         context.Foreground = context.Background with { NorthUp = true };
         context.BarTemplateB = (OverlayOptions)WidgetHost.ForFixture(WidgetKind.Relative, DefaultSettings with { Units = "Imperial" }, false, null).Display;
         context.LapLayoutA = (OverlayOptions2)WidgetHost.ForFixture(WidgetKind.Weather, DefaultSettings, false, null).Display;
@@ -147,8 +147,8 @@ public static partial class Cli
             ("Wind-North.png", Pixels(CompassRenderer.GetScaledSize(in context.Foreground, 1f)), context.DrawBackground),
             ("Relative-Empty.png", Pixels(LeaderboardRenderer.DefaultScaledSize(1f)), context.DrawOverlay),
             ("Relative-Imperial.png", Pixels(LeaderboardRenderer.MeasureScaledSize(in context.BarTemplateB, 1f)), context.DrawBorder),
-            ("Weather-Row.png", Pixels(OverlayRenderer2.MeasurePixels(in context.LapLayoutA, 1f)), context.DrawHeader),
-            ("Weather-Wind.png", Pixels(OverlayRenderer2.MeasurePixels(in context.LapLayoutB, 1f)), context.DrawForeground),
+            ("Weather-Row.png", Pixels(WeatherRowRenderer.MeasurePixels(in context.LapLayoutA, 1f)), context.DrawHeader),
+            ("Weather-Wind.png", Pixels(WeatherRowRenderer.MeasurePixels(in context.LapLayoutB, 1f)), context.DrawForeground),
             ("Fuel-Pit.png", Pixels(RoundToPixels(FuelPanelRenderer.MeasureSize(in context.BoardLayoutB))), context.DrawShadow),
             ($"TrackMap-{context.Layers[0].Item1}-Cached.png", Pixels(RoundToPixels(TrackOverlayRenderer.GetLegendSize(in context.OverlayBrush))), context.DrawOutline),
         ];

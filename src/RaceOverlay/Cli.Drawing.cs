@@ -68,13 +68,13 @@ public static partial class Cli
         internal void DrawHeader(ID2D1DeviceContext context)
         {
             WidgetStyle style = (WidgetStyle)OverlayStyle.Glass;
-            OverlayRenderer2.DrawOverlay(context, in LapLayoutA, in style, 1f);
+            WeatherRowRenderer.DrawOverlay(context, in LapLayoutA, in style, 1f);
         }
 
         internal void DrawForeground(ID2D1DeviceContext context)
         {
             WidgetStyle style = (WidgetStyle)OverlayStyle.Glass;
-            OverlayRenderer2.DrawOverlay(context, in LapLayoutB, in style, 1f);
+            WeatherRowRenderer.DrawOverlay(context, in LapLayoutB, in style, 1f);
         }
 
         internal void DrawShadow(ID2D1DeviceContext context)
@@ -279,7 +279,7 @@ public static partial class Cli
         internal void Draw(ID2D1DeviceContext context)
         {
             Context.DrawEntries(context, new ScreenRect(0, 0, Size.Width, Size.Height),
-                DelegateCache.StyleFromIndex2 ??= new Func<int, WidgetStyle>(DelegateCache.Instance.StyleFromIndex),
+                DelegateCache.StyleFromIndexDelegate ??= new Func<int, WidgetStyle>(DelegateCache.Instance.StyleFromIndex),
                 Context.ReferenceEntries);
         }
     }
@@ -288,7 +288,7 @@ public static partial class Cli
     private sealed class DelegateCache
     {
         public static readonly DelegateCache Instance = new();
-        public static Func<int, WidgetStyle>? StyleFromIndex2;
+        public static Func<int, WidgetStyle>? StyleFromIndexDelegate;
 
         internal WidgetStyle StyleFromIndex(int index) => OverlayStyle.Glass;
     }

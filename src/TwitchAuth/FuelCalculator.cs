@@ -127,7 +127,7 @@ internal sealed class FuelCalculator
 
     public FuelCalculator(string? settingsPath = null)
     {
-        this.settingsPath = settingsPath ?? SettingsStore2.DefaultPath;
+        this.settingsPath = settingsPath ?? FuelPerLapStore.DefaultPath;
     }
 
     /// <summary>How many of the last clean laps the average covers, 1 to <see cref="MaxAverageLaps"/>.</summary>
@@ -769,7 +769,7 @@ internal sealed class FuelCalculator
             }
         }
 
-        string track = SettingsStore2.TrackKey(
+        string track = FuelPerLapStore.TrackKey(
             session?.Root[Localization.Labels.EF()]?.Text(Localization.Labels.kJ()) ?? Localization.Labels.c());
         string key = carName + Localization.Labels.kj() + track + Localization.Labels.kj() + fuelDensity.ToString();
         if (key == settingsKey)
@@ -779,7 +779,7 @@ internal sealed class FuelCalculator
 
         settingsKey = key;
         storedFuelPerLap = double.IsFinite(fuelDensity)
-            ? SettingsStore2.LoadFuelPerLap(settingsPath, carName, track) / fuelDensity
+            ? FuelPerLapStore.LoadFuelPerLap(settingsPath, carName, track) / fuelDensity
             : double.NaN;
     }
 

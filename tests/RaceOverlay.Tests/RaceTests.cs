@@ -170,7 +170,7 @@ public sealed class RaceTests : IDisposable
     {
         var tracker = Run();
 
-        var board = new StandingsBuilder2().Build(tracker, new BoardOptions(3, 3));
+        var board = new RelativeBuilder().Build(tracker, new BoardOptions(3, 3));
         Assert.Equal([("12", -500, LapRelation.Same), ("7", 0, LapRelation.Same), ("1", 200, LapRelation.Ahead), ("33", 3500, LapRelation.Same)],
             board.Rows.Select(r => (r.Number, r.Delta100, r.Lap)));
         Assert.True(board.Rows[1].IsFocus);

@@ -63,7 +63,7 @@ public sealed class ReferenceTests : IDisposable
         for (int i = 0; i < 1000; i++)
         {
             player.At = 0.4f + i * 0.0002f;
-            tracker.UpdateCues(race, new TelemetryFrame2(0, 1, 0, 0, 0, 1, 3, false, false, 40, player.At));
+            tracker.UpdateCues(race, new InputFrame(0, 1, 0, 0, 0, 1, 3, false, false, 40, player.At));
         }
         Assert.Equal([Cue.Beep, Cue.Beep, Cue.Brake], player.Cues.Select(c => c.Cue));
         Assert.InRange(player.Cues[0].LapDist, 0.489f, 0.4899f);

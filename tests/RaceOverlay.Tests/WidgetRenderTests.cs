@@ -19,7 +19,7 @@ namespace RaceOverlay.Tests;
 public sealed class WidgetRenderTests
 {
     // 18 % throttle, 72 % brake, clutch in, 3rd gear, ABS on, 32.8 m/s, at 100 s.
-    private static readonly TelemetryFrame2 Frame = TelemetryFrame2.ExampleFrame;
+    private static readonly InputFrame Frame = InputFrame.ExampleFrame;
 
     [Fact]
     public void PedalsCarryTheFrameAndNarrowWithoutTheClutch()

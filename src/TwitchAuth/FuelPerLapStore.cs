@@ -7,7 +7,7 @@ namespace TwitchAuth;
 /// lap: a text file in the data folder, one "car, tab, track, tab, kilograms per lap" line each. Kilograms, so that
 /// a change of fuel density is followed.
 /// </summary>
-internal static class SettingsStore2
+internal static class FuelPerLapStore
 {
     /// <summary>fuel.txt in the data folder (TrayApp.DataDir: RACEOVERLAY_DATA_DIR, else %AppData%\TrofeoOverlays).</summary>
     public static string DefaultPath { get; } = Path.Combine(RaceOverlay.App.TrayApp.DataDir(), "fuel.txt");

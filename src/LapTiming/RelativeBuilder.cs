@@ -6,7 +6,7 @@ using RaceOverlay.Rendering;
 namespace LapTiming;
 
 // Assembles the Field overlay's view model from the race state.
-internal sealed class StandingsBuilder2 {
+internal sealed class RelativeBuilder {
   private TimingBoard last;
   private int sizeDigits;
   private bool fullNames;
