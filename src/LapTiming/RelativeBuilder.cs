@@ -20,17 +20,14 @@ internal sealed class RelativeBuilder {
     sizeDigits = units.GapDigits;
     fullNames = units.FullNames;
     box = o.Box;
-    cnf.BeginFrame(state, idx);
+    trends.BeginFrame(state, idx);
     int n = 0;
     if (idx >= 0) {
       n = CollectRows(state, idx, aheadCount, behindCount, o.PitCarsShown);
     }
-    var px = state.GetRemainingLapsTuple(idx);
-    int posBefore = px.Item1;
-    int posAfter = px.Item2;
-    bool classPos = px.Item3;
+    var (lap, totalLaps, lapsEstimated) = state.GetRemainingLapsTuple(idx);
     int decs = WeatherReader.ConvertToTenths(state.TrackTemp, units.Units, units.WholeTemps);
-    var view = new TimingBoard(decs, r.Sof, state.Incidents, r.IncidentFirst > 0 ? r.IncidentFirst : -1, r.IncidentLimit > 0 ? r.IncidentLimit : -1, state.GetRemainingQuantity(), posBefore, posAfter, classPos, r.Kind, r.Length, null, aheadCount, behindCount, r.TyreLetters.Length > 0, r.TeamRacing);
+    var view = new TimingBoard(decs, r.Sof, state.Incidents, r.IncidentFirst > 0 ? r.IncidentFirst : -1, r.IncidentLimit > 0 ? r.IncidentLimit : -1, state.GetRemainingQuantity(), lap, totalLaps, lapsEstimated, r.Kind, r.Length, null, aheadCount, behindCount, r.TyreLetters.Length > 0, r.TeamRacing);
     if (last.Rows != null && last.EqualsFields(in view) && last.Rows.AsSpan().SequenceEqual(rows.AsSpan(0, n))) {
       return last;
     }
@@ -60,7 +57,7 @@ internal sealed class RelativeBuilder {
       }
       raw -= gap * Math.Round(raw / gap);
       double diff = -raw;
-      cnf.RecordGap(i, state.Time, diff);
+      trends.RecordGap(i, state.Time, diff);
       if (!pit && state.lapDone[i]) {
         continue;
       }
@@ -115,27 +112,16 @@ internal sealed class RelativeBuilder {
   private RelativeRow BuildRow(RaceTracker state, int i, double gap, int me) {
     CarEntry cfg = state.Roster.CarAt(i);
     // In a race, a car half a lap or more away is marked as laps ahead or behind.
-    LapRelation ra = LapRelation.Same;
+    LapRelation relation = LapRelation.Same;
     if (state.Roster.Kind == SessionKind.Race) {
       double laps = state.lapPos[i] - state.lapPos[me];
-      ra = laps >= 0.5 ? LapRelation.Ahead : laps <= -0.5 ? LapRelation.Behind : LapRelation.Same;
+      relation = laps >= 0.5 ? LapRelation.Ahead : laps <= -0.5 ? LapRelation.Behind : LapRelation.Same;
     }
     var (car, pilot) = state.Roster.CarLabel(cfg, fullNames);
-    int pc = state.GetRankEstimate(i);
-    string ccc = cfg.CarNumber;
-    string dddd = car;
-    char f = cfg.LicLetter;
-    int simple = cfg.Sr100;
-    int line = cfg.LicColor;
-    int border = cfg.IRating;
-    int frame = cfg.ClassColor;
-    int size = FuelMath.ToHundredths(gap, sizeDigits);
-    Trend me_tf = i == me ? Trend.None : cnf.GetTrend(i, state.Time, gap);
-    string numb = cfg.FlagCode;
-    char gh = state.Roster.TyreLetterAt(state.pitCountRaw[i]);
-    string pilotn = pilot;
-    string fadingestimate = cfg.Brand;
-    return new RelativeRow(pc, ccc, dddd, f, simple, line, border, frame, size, ra, state.lapDone[i], state.GetPitDisplay(i), i == me, me_tf, numb, gh, pilotn, fadingestimate, box ? state.GetPitSignal(i) : default);
+    Trend trend = i == me ? Trend.None : trends.GetTrend(i, state.Time, gap);
+    return new RelativeRow(state.GetRankEstimate(i), cfg.CarNumber, car, cfg.LicLetter, cfg.Sr100, cfg.LicColor, cfg.IRating, cfg.ClassColor,
+      FuelMath.ToHundredths(gap, sizeDigits), relation, state.lapDone[i], state.GetPitDisplay(i), i == me, trend, cfg.FlagCode,
+      state.Roster.TyreLetterAt(state.pitCountRaw[i]), pilot, cfg.Brand, box ? state.GetPitSignal(i) : default);
   }
 
   private readonly RelativeRow[] rows = new RelativeRow[11];
@@ -143,5 +129,5 @@ internal sealed class RelativeBuilder {
   private readonly int[] behind = new int[5];
   private readonly double[] aheadGaps = new double[5];
   private readonly double[] behindGaps = new double[5];
-  private readonly TrendTracker cnf = new TrendTracker();
+  private readonly TrendTracker trends = new TrendTracker();
 }
